@@ -1,0 +1,9 @@
+namespace MapView.Data.Repository.Models
+{
+    public enum MediaStatus
+    {
+        OK,
+        NoFilename,
+        FileNotFound
+    }
+}

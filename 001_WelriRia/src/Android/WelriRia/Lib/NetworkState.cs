@@ -1,0 +1,10 @@
+namespace WelriRia
+{
+    public enum NetworkState
+    {
+        Unknown,
+        ConnectedWifi,
+        ConnectedData,
+        Disconnected
+    }
+}

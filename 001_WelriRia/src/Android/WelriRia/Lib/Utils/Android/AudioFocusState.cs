@@ -1,0 +1,11 @@
+namespace WelriRia.Utils.Android
+{
+	enum AudioFocusState
+	{
+		None,
+		Requested,
+		Gained,
+		Lost,
+		Abandoned
+	}
+}

@@ -1,0 +1,7 @@
+namespace WelriRia.Utils
+{
+    public interface INetworkUtilDroid
+    {
+        string GetSSID();
+    }
+}

@@ -1,0 +1,47 @@
+using System;
+using Android.Content;
+using Android.Runtime;
+using Android.Util;
+using Android.Views;
+using Android.Widget;
+
+namespace WelriRia.Utils.Android
+{
+    public class JaFadingTextView : TextView
+    {
+        private float _originalAlpha;
+
+        public JaFadingTextView(Context context) : base(context)
+        {
+        }
+
+        public JaFadingTextView(Context context, IAttributeSet ias) : base(context, ias)
+        {
+        }
+
+        public JaFadingTextView(Context context, IAttributeSet ias, int i32) : base(context, ias, i32)
+        {
+        }
+
+        public JaFadingTextView(Context context, IAttributeSet ias, int i32a, int i32b) : base(context, ias, i32a, i32b)
+        {
+        }
+        public JaFadingTextView(IntPtr handle, JniHandleOwnership owner) : base(handle, owner)
+        {
+        }
+
+        public override bool OnTouchEvent(MotionEvent e)
+        {
+            if (e.Action == MotionEventActions.Down)
+            {
+                _originalAlpha = Alpha;
+                Alpha = 0.3f;
+            }
+            else if (e.Action == MotionEventActions.Up)
+            {
+                Alpha = _originalAlpha;
+            }
+            return base.OnTouchEvent(e);
+        }
+    }
+}

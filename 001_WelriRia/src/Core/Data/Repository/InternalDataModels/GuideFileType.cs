@@ -1,0 +1,10 @@
+namespace MapView.Data.Repository.InternalDataModels
+{
+    public enum GuideFileType
+    {
+		Guide,
+        Audio,
+        Map,
+        AllGuides
+	}
+}

@@ -1,0 +1,9 @@
+using System.Net.Http;
+
+namespace MapView.Data.Repository.InternalDataModels
+{
+    public interface ISavable
+    {
+        void Save();
+    }
+}

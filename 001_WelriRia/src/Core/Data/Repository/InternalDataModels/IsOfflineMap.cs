@@ -1,0 +1,10 @@
+namespace MapView.Data.Repository.InternalDataModels
+{
+    public enum IsOfflineMap
+    {
+        NotChecked,
+        NotExists,
+        NotDownloaded,
+        Downloaded
+    }
+}

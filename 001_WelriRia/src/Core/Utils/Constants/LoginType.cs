@@ -1,0 +1,8 @@
+namespace MapView.Utils
+{
+    public enum LoginType
+    {
+        Login,
+        SignUp
+    }
+}

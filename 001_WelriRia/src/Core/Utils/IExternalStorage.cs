@@ -1,0 +1,12 @@
+using System;
+
+namespace MapView.Utils
+{
+    public interface IAppTimer
+    {
+        void Start(double interval, PerformAction action);
+        void StartRepeatingScheduledTimer(TimeSpan fromSeconds, PerformAction action);
+        void Stop();
+    }
+    public delegate void PerformAction();
+}

@@ -1,0 +1,9 @@
+namespace MapView.Utils
+{
+	public enum PaidState
+	{
+		Unpaid = 0,
+		PaidForPeriod,
+		Expired
+	}
+}

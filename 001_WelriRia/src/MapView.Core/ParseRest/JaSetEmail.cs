@@ -1,0 +1,8 @@
+namespace MapView.ParseRest
+{
+    class JaSetEmail
+    {
+        public string jaEmail { get; set; }
+        public bool needsEmail { get; set; }
+    }
+}

@@ -1,0 +1,73 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using MapView.Data;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace MapView.ParseRest
+{
+    class RestParser
+    {
+        public static List<GuideFromParse> ParseJsonGuides(string guidesAsJson)
+        {
+            var allGuidesFromParse = ParseJsonObjects<GuideFromParseJson>(guidesAsJson);
+            var retval = new List<GuideFromParse>();
+            foreach (var guideFromParseJson in allGuidesFromParse)
+            {
+                if (guideFromParseJson.live && !guideFromParseJson.comingSoon && guideFromParseJson.featured) 
+                {
+                    retval.Add(new GuideFromParse(guideFromParseJson));
+                }
+            }
+            return retval;
+        }
+
+        public static List<T> ParseJsonObjects<T>(string replyAsJson)
+        {
+            var retval = new List<T>();
+            try
+            {
+                JObject googleSearch = JObject.Parse(replyAsJson);
+                IList<JToken> results = googleSearch["results"].Children().ToList();
+                foreach (var item in results)
+                {
+                    var searchResult = JsonConvert.DeserializeObject<T>(item.ToString());
+                    retval.Add(searchResult);
+                }
+            }
+            catch (Exception)
+            {
+            }
+            return retval;
+        }
+
+        public static JaUserJson ParseJsonUser(string replyAsJson)
+        {
+            var theUser = JsonConvert.DeserializeObject<JaUserJson>(replyAsJson);
+            if (string.IsNullOrEmpty(theUser.sessionToken) || string.IsNullOrWhiteSpace(theUser.sessionToken))
+            {
+                theUser.sessionToken = "";
+            }
+            if (string.IsNullOrEmpty(theUser.jaEmail) || string.IsNullOrWhiteSpace(theUser.jaEmail))
+            {
+                theUser.needsEmail = true;
+            }
+            if (string.IsNullOrEmpty(theUser.userLicenseId) || string.IsNullOrWhiteSpace(theUser.userLicenseId))
+            {
+                theUser.userLicenseId = "";
+            }
+            if (string.IsNullOrEmpty(theUser.objectId) || string.IsNullOrWhiteSpace(theUser.objectId))
+            {
+                theUser.objectId = "";
+            }
+            return theUser;
+        }
+
+        public static T ParseJsonObject<T>(string replyAsJson)
+        {
+            var retval = JsonConvert.DeserializeObject<T>(replyAsJson);
+            return retval;
+        }
+    }
+}

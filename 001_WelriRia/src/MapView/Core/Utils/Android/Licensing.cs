@@ -1,0 +1,8 @@
+using System;
+using Android.Content;
+using Xamarin.InAppBilling;
+
+namespace MapView.Utils
+{
+    delegate void LicensesChangedEventHandler(object sender, EventArgs e);
+}

@@ -1,0 +1,26 @@
+using System;
+using System.Net.Mail;
+
+namespace WelriRia.Core.FormLess.Helpers
+{
+    public static class CoreExtensions
+    {
+        public static bool IsEmail(this string owner)
+        {
+            try
+            {
+                _ = new MailAddress(owner);
+
+                return true;
+            }
+            catch (FormatException)
+            {
+                return false;
+            }
+            catch (ArgumentException)
+            {
+                return false;
+            }
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace WelriRia.Core.Models
+{
+    public abstract class BaseModel
+    {
+    }
+}

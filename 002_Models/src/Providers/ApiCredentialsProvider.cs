@@ -1,0 +1,9 @@
+using WelriRia.Core.Models;
+
+namespace WelriRia.Core.Providers
+{
+    public interface IApiCredentialsProvider
+    {
+        ApiCredentials GetApiCredentials();
+    }
+}

@@ -1,0 +1,9 @@
+namespace WelriRia.Core.Services
+{
+    public interface IJsonSerializationService
+    {
+        string SerializeObject<T>(T obj);
+
+        T DeserializeObject<T>(string json);
+    }
+}
