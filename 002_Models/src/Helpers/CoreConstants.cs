@@ -2,7 +2,7 @@ namespace WelriRia.Core.Helpers
 {
     public static class CoreConstants
     {
-        public const string BaseUrl = "https://api.service.example/";
+        public static string BaseUrl = "https://api.service.example/";
 
         public const string UserCreationEndpoint = "api/transition/users";
 
