@@ -7,5 +7,6 @@ var app = builder.Build();
 
 var parse = new ParseStore(app.Configuration["ParseUrl"] ?? "http://127.0.0.1:1337/1/");
 AccountApi.Map(app, parse, app.Configuration["ApiKey"] ?? "YOUR_API_KEY");
+GuideFiles.Map(app); // the guide CDN and the on-site guide server (GuideFiles.cs)
 
 app.Run();

@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Starts Debian's PostgreSQL (cluster, role and database made when missing) and parse-server
-# on 127.0.0.1:1337, then waits until it answers. Log: stubs/parse/parse.log.
+# on 127.0.0.1:1337, waits until it answers, then seeds the guide catalogue (seed.js).
+# Log: stubs/parse/parse.log.
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 
@@ -20,4 +21,5 @@ if ! curl -sf http://127.0.0.1:1337/1/health >/dev/null; then
   for i in $(seq 60); do curl -sf http://127.0.0.1:1337/1/health >/dev/null && break; sleep 1; done
 fi
 curl -sf http://127.0.0.1:1337/1/health >/dev/null || { cat "$here/parse.log"; exit 1; }
+node "$here/seed.js"
 echo "parse-server: http://127.0.0.1:1337/1/"
