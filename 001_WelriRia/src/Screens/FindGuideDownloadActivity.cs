@@ -16,9 +16,7 @@ using MapView.Data.Repository.InternalDataModels;
 using MapView.Data.Repository.Models;
 using MapView.Utils;
 using Xamarin.InAppBilling;
-using static MapView.Data.Repository.Models.BridgeStarter;
 using Android.Graphics.Drawables;
-using static WelriRia.Utils.LocationService;
 using WelriRia.Utils.Android;
 using Button = Android.Widget.Button;
 

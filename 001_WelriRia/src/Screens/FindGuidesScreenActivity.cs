@@ -167,7 +167,7 @@ namespace WelriRia.Screens
             }
             else
             {
-                Navigations.NavigateTo(sender, typeof(FindGuidesScreenActivity), null, null, finishCurrentScreen: true);
+                Navigations.NavigateTo(sender, typeof(FindGuidesScreenActivity), null, null, setClearTopFlag: true);
             }
         }
     }

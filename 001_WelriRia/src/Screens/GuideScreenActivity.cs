@@ -169,7 +169,7 @@ namespace WelriRia.Screens
                         { "_sampleImageView", _sampleImageViewStatus }
                     };
 
-                AnalyticsUtils.LogToInsight(ex, eventProperties: eventProperties);
+                AnalyticsUtils.LogToInsight(ex, dict: eventProperties);
             }
         }
 

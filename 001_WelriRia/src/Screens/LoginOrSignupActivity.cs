@@ -6,6 +6,7 @@ using Android.Views;
 using Android.Widget;
 using MapView.Data.Repository.InternalDataModels;
 using MapView.Utils;
+using WelriRia.Utils;
 
 namespace WelriRia.Screens
 {

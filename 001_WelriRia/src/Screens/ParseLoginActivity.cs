@@ -410,7 +410,7 @@ namespace WelriRia.Screens
                 {
                     RunOnUiThread(() =>
                     {
-                        Navigations.NavigateTo(this, _popToThis.GetType(), overrideFinishLogic: true);
+                        Navigations.NavigateTo(this, _popToThis.GetType(), setClearTopFlag: true);
                     });
 
                     var activity = _popToThis as FindGuideDownloadActivity;

@@ -8,6 +8,7 @@ using Android.Content;
 using Android.Database;
 using Android.Net;
 using Android.OS;
+using Android.Runtime;
 using Android.Util;
 
 using WelriRia.Utils.Android;
@@ -343,6 +344,7 @@ namespace WelriRia
         public static void Cancel(string url)
         {
             _downloadManager.Remove(GetDownloadId(url));
+            _downloadManagerIds.Remove(url);
         }
 
         private static void BroadcastReceiverDownloadStatusChanged(object sender, EventArgs e)

@@ -14,7 +14,7 @@ namespace MapView.Utils
     {
         static string _folderName = (Android.OS.Environment.GetExternalStoragePublicDirectory(Android.OS.Environment.DirectoryDownloads)).AbsolutePath;
         static object _locObject = new object();
-        public static void Log(string logFileName, string text, bool flushImmediately)
+        public static void Log(string logFileName, string text, bool flushImmediately = false)
         {
             if (AppWideCode.DoInstantLog)
             {

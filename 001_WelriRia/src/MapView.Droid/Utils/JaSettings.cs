@@ -132,6 +132,51 @@ namespace MapView.Utils
                     {
                         AppWideCode.DoInstantLog = true;
                     }
+
+                    if (line.IndexOf("PARSE_SERVER") >= 0)
+                    {
+                        var substrings = notParsedLine.Split(' ');
+                        if (substrings.Length > 1)
+                        {
+                            AppWideCode.JaParseBackEndServer = new ParseBackEndServerParams(
+                                substrings[1],
+                                AppWideCode.JaParseBackEndServer.ApplicationId,
+                                AppWideCode.JaParseBackEndServer.MasterKey,
+                                AppWideCode.JaParseBackEndServer.RestKey);
+                        }
+                    }
+
+                    if (line.IndexOf("GUIDES_SERVER") >= 0)
+                    {
+                        var substrings = notParsedLine.Split(' ');
+                        if (substrings.Length > 1)
+                        {
+                            WelriRia.Utils.Android.DataService.AMAZON_LINK = substrings[1].TrimEnd('/') + "/guides/";
+                            MapView.Data.GuideFromParse.AMAZON_IMAGES_LINK = substrings[1].TrimEnd('/') + "/images/";
+                        }
+                    }
+
+                    if (line.IndexOf("API_SERVER") >= 0)
+                    {
+                        var substrings = notParsedLine.Split(' ');
+                        if (substrings.Length > 1)
+                        {
+                            WelriRia.Core.Helpers.CoreConstants.BaseUrl = substrings[1].TrimEnd('/') + "/";
+                        }
+                    }
+
+                    if (line.IndexOf("LOCAL_SERVER") >= 0)
+                    {
+                        var substrings = notParsedLine.Split(' ');
+                        if (substrings.Length > 2)
+                        {
+                            var localServers = WelriRia.Services.LocalServerCheckServiceDroid.LocalServers;
+                            if (!localServers.Exists(s => s.SSID == substrings[1] && s.Address == substrings[2]))
+                            {
+                                localServers.Insert(0, new WelriRia.Services.LocalServerInfo() { SSID = substrings[1], Address = substrings[2] });
+                            }
+                        }
+                    }
                 }
             }
 

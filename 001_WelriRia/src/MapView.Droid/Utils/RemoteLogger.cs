@@ -4,7 +4,6 @@ using System.Linq;
 using Android.Content;
 using Android.Locations;
 using Android.Util;
-using Lg = MapView.Data.Repository.InternalDataModels.LogPart;
 
 namespace MapView.Utils
 {

@@ -2,7 +2,6 @@ using MapView.Data.Repository.InternalDataModels;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Lg = MapView.Data.Repository.InternalDataModels.LogPart;
 
 namespace MapView.Utils
 {

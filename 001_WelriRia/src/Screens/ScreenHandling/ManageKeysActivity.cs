@@ -495,18 +495,18 @@ namespace WelriRia.Screens
 
                         if (expDateFromKey.ValidationResult == KeyValidationResult.AlreadyExpired)
                         {
-                            spannableExpDate = new SpannableString("Expired:" + Environment.NewLine + expDateFromKey.ExpDate.ToShortDateString());
+                            spannableExpDate = new SpannableString("Expired:" + System.Environment.NewLine + expDateFromKey.ExpDate.ToShortDateString());
                             spannableExpDate.SetSpan(new Android.Text.Style.ForegroundColorSpan(Color.Red), 0, spannableExpDate.Length(), SpanTypes.ExclusiveExclusive);
                         }
                         else if (expDateFromKey.ValidationResult == KeyValidationResult.Valid)
                         {
                             if (expDateFromKey.IsForever)
                             {
-                                spannableExpDate = new SpannableString("Expires:" + Environment.NewLine + "Never");
+                                spannableExpDate = new SpannableString("Expires:" + System.Environment.NewLine + "Never");
                             }
                             else
                             {
-                                spannableExpDate = new SpannableString("Expires:" + Environment.NewLine + expDateFromKey.ExpDate.ToShortDateString());
+                                spannableExpDate = new SpannableString("Expires:" + System.Environment.NewLine + expDateFromKey.ExpDate.ToShortDateString());
                             }
                         }
                         else

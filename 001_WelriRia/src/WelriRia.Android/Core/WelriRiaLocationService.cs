@@ -253,7 +253,7 @@ namespace WelriRia
             MediaSession.SetCallback(new MediaSessionCallbackReceiver());
 
             MetadataBuilder = new MediaMetadata.Builder()
-                .PutBitmap(MediaMetadata.MetadataKeyAlbumArt, BitmapFactory.DecodeResource(Resources, Icon.miCircleLogo))
+                .PutBitmap(MediaMetadata.MetadataKeyAlbumArt, BitmapFactory.DecodeResource(Resources, Resource.Drawable.ic_launcher))
                 .PutString(MediaMetadata.MetadataKeyAlbumArtist, GetString(Resource.String.AppName))
                 .PutString(MediaMetadata.MetadataKeyAlbum, TheGuide?.Title ?? "WelriRia Guide")
                 .PutString(MediaMetadata.MetadataKeyDisplayTitle, "Tour Location")

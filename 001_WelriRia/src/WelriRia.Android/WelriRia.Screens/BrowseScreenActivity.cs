@@ -5,7 +5,6 @@ using Android.Support.V4.Content;
 using Android.Support.V4.Widget;
 using Android.Views;
 using Android.Widget;
-using WelriRia.Loggers.Loggly;
 using WelriRia.Screens;
 using MapView.Utils;
 using System.Collections.Generic;
@@ -45,7 +44,7 @@ namespace WelriRia.Screens
 
         void BtnSettings_Click(object sender, System.EventArgs e)
         {
-            Utils.Android.Navigations.NavigateTo(this, typeof(ManageKeysActivity));
+            Navigations.NavigateTo(this, typeof(ManageKeysActivity));
         }
 
         protected override void OnPause()

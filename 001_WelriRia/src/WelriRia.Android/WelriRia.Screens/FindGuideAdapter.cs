@@ -46,11 +46,11 @@ namespace WelriRia.Screens
                 {
                     GuideFromParse.AdGuide = findObjectHolder.GuideData;
                     var img = (ImageView)s;
-                    Utils.Android.Navigations.NavigateTo(context, typeof(FindGuidesDetailActivity), "params",
-                                                            new string[] { Utils.Parameters.GUIDE_ID, img.Tag.ToString(),
-                                                                    Utils.Parameters.SHOW_DOWNLOAD_BUTTON, "true",
-                                                                    Utils.Parameters.GOTO_THIS, typeof(BrowseScreenActivity).FullName,
-                                                                    Utils.Parameters.GO_BACK, typeof(FindGuidesScreenActivity).FullName });
+                    Navigations.NavigateTo(context, typeof(FindGuidesDetailActivity), "params",
+                                                            new string[] { Navigations.PARAM_GUIDE_ID, img.Tag.ToString(),
+                                                                    Navigations.PARAM_SHOW_DOWNLOAD_BUTTON, "true",
+                                                                    Navigations.PARAM_GOTO_THIS, typeof(BrowseScreenActivity).FullName,
+                                                                    Navigations.PARAM_GO_BACK, typeof(FindGuidesScreenActivity).FullName });
 
                 };
             }
@@ -58,7 +58,7 @@ namespace WelriRia.Screens
             {
                 findObjectHolder.GuideImage.Click += (s, e) =>
                 {
-                    Utils.Android.Navigations.NavigateTo(context, typeof(ManageKeysActivity));
+                    Navigations.NavigateTo(context, typeof(ManageKeysActivity));
                 };
             }
 

@@ -14,7 +14,7 @@ namespace WelriRia.Utils.Android
         public static string LOCAL_SERVER = "http://localhost/";
 
         public const string BUCKET_NAME = "guides";
-        private const string AMAZON_LINK = "https://cdn.guides.example/guides/";
+        public static string AMAZON_LINK = "https://cdn.guides.example/guides/";
         private const string WELRIRIA_PHP = "welriria.php";
 
         public static string LOCAL_LINK

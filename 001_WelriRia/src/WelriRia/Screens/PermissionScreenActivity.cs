@@ -60,7 +60,7 @@ namespace WelriRia.Screens
 
         public void CheckExternalStoragePermission()
         {
-            Navigations.NavigateTo(this, typeof(MainScreenActivity), overrideFinishLogic:true);
+            Navigations.NavigateTo(this, typeof(MainScreenActivity), setClearTopFlag:true);
             Finish();
         }
 
@@ -74,7 +74,7 @@ namespace WelriRia.Screens
                         if (everyThingWorksFine)
                         {
                             Toast.MakeText(this, Resource.String.permission_write_granted, ToastLength.Short).Show();
-                            Navigations.NavigateTo(this, typeof(MainScreenActivity), overrideFinishLogic: true);
+                            Navigations.NavigateTo(this, typeof(MainScreenActivity), setClearTopFlag: true);
                             Finish();
                         }
                         else

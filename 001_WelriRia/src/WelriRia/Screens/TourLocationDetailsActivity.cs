@@ -8,6 +8,7 @@ using Android.OS;
 using Android.Views;
 using Android.Widget;
 using WelriRia.Screens.MapScreen;
+using Mapbox.MapboxSdk.Api;
 using Mapbox.MapboxSdk.Geometry;
 using Mapbox.MapboxSdk.Overlay;
 using Mapbox.MapboxSdk.TileProvider.Tilesource;

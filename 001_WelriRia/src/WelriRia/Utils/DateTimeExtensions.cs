@@ -10,5 +10,10 @@ namespace WelriRia.Utils
         {
             return (long)owner.Subtract(_unixTime).TotalSeconds;
         }
+
+        public static DateTime FromUnixTime(this long owner)
+        {
+            return _unixTime.AddSeconds(owner);
+        }
     }
 }

@@ -9,7 +9,7 @@ using System.Globalization;
 using WelriRia;
 using WelriRia.Screens;
 using MapView.Data.Repository.Models;
-using ParseMessages;
+using static MapView.Utils.ParseMessages;
 
 namespace MapView.Utils
 {

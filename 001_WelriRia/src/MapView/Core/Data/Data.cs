@@ -5,7 +5,11 @@ namespace MapView.Data
     public enum ParseEventType
     {
         AwaitQueryFailure = 1,
-        DownloadImageFailure = 2
+        DownloadImageFailure = 2,
+        NetworkAccessError = 3,
+        NetworkAccessException = 4,
+        ParseNetworkConnectionFailed = 5,
+        ParseUnknownError = 6
  
     }
 

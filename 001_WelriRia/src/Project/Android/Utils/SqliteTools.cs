@@ -7,7 +7,7 @@ using SQLite;
 
 namespace MapView.Utils
 {
-    public class SqliteTools
+    public static class SqliteTools
     {
         static public bool CheckTableExists(GuideDatabase db, string tableName)
         {
@@ -52,7 +52,7 @@ namespace MapView.Utils
         }
 
 
-        public static void ExecuteIfNotField(GuideDatabase db, string table, string column, string addColumnStatement)
+        public static void ExecuteIfNotField(this GuideDatabase db, string table, string column, string addColumnStatement)
         {
             if (CheckColumnExists(db, table, column))
             {
@@ -62,7 +62,7 @@ namespace MapView.Utils
             ExecuteSql(db, addColumnStatement);
         }
 
-        public static void ExecuteSql(GuideDatabase db, string sql)
+        public static void ExecuteSql(this GuideDatabase db, string sql)
         {
             try
             {
@@ -105,7 +105,7 @@ namespace MapView.Utils
         /// <param name="db">SQLite database connection</param>
         /// <param name="tableName">table name to add</param>
         /// <typeparam name="T">type of the table 'schema'</typeparam>
-        public static void AddTableIfNot<T>(GuideDatabase db, string tableName)
+        public static void AddTableIfNot<T>(this GuideDatabase db, string tableName)
         {
             if (TableExists(db, tableName))
             {

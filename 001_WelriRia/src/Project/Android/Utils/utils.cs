@@ -230,7 +230,7 @@ namespace MapView.Utils
 
     public static class Toys
     {
-        public static readonly string NewLine = Environment.NewLine;
+        public static readonly string NewLine = System.Environment.NewLine;
         private const string GAP = "       ";
         static int _updateLocCounter = 0;
         private static int index = 0;
@@ -562,7 +562,7 @@ namespace MapView.Utils
             return enumerable.Aggregate(string.Empty, (current, i) => current + (current.Length > 0 ? "," : "") + i);
         }
 
-        public static bool EqualStrings(string s1, string s2)
+        public static bool EqualStrings(this string s1, string s2)
         {
             return (!string.IsNullOrEmpty(s1) && !string.IsNullOrEmpty(s2) && s1 == s2)
                    || (string.IsNullOrEmpty(s1) && string.IsNullOrEmpty(s2));

@@ -87,13 +87,15 @@ namespace WelriRia.Services
         {
             startStopCts?.Cancel();
         }
+        public static readonly List<LocalServerInfo> LocalServers = new List<LocalServerInfo>()
+        {
+            new LocalServerInfo() { SSID = "welriria-public-wifi", Address = "192.168.15.8" },
+            new LocalServerInfo() { SSID = "TestLabWifi", Address = "192.168.1.132" }
+        };
+
         private List<LocalServerInfo> GetLocalServerInfo()
         {
-            var infos = new List<LocalServerInfo>();
-            infos.Add(new LocalServerInfo() { SSID = "welriria-public-wifi", Address = "192.168.15.8" });
-            infos.Add(new LocalServerInfo() { SSID = "TestLabWifi", Address = "192.168.1.132" });
-
-            return infos;
+            return LocalServers;
         }
 
         private async Task CheckForLocalServer()

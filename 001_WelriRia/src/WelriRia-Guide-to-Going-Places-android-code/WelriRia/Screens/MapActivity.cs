@@ -46,6 +46,7 @@ namespace WelriRia.Screens
     using Exception = System.Exception;
     using Location = Android.Locations.Location;
     using Math = System.Math;
+    using Resource = WelriRia.Resource;
     #endregion
 
     [Activity(

@@ -20,7 +20,7 @@ namespace MapView.Data
 {
     public class GuideFromParse
     {
-        private const string AMAZON_IMAGES_LINK = "https://cdn.guides.example/images/";
+        public static string AMAZON_IMAGES_LINK = "https://cdn.guides.example/images/";
         private static readonly TimeSpan AMAZON_COVER_IMAGE_TIMEOUT = new TimeSpan(20000);
         private static List<GuideFromParse> _guidesFromParse = new List<GuideFromParse>();
 

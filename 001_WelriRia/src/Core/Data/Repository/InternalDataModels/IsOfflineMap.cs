@@ -5,6 +5,7 @@ namespace MapView.Data.Repository.InternalDataModels
         NotChecked,
         NotExists,
         NotDownloaded,
-        Downloaded
+        Downloaded,
+        Unknown
     }
 }

@@ -156,13 +156,13 @@ namespace WelriRia.Screens
 
         private void GoBackAndBuy()
         {
-            Navigations.NavigateTo(this, typeof(FindGuideDownloadActivity), overrideFinishLogic: true);
+            Navigations.NavigateTo(this, typeof(FindGuideDownloadActivity), setClearTopFlag: true);
             FindGuideDownloadActivity.BuyCallBack();
         }
 
         void PopToMainScreen()
         {
-            Navigations.NavigateTo(this, typeof(MainScreenActivity), overrideFinishLogic: true);
+            Navigations.NavigateTo(this, typeof(MainScreenActivity), setClearTopFlag: true);
         }
 
         protected override void OnDestroy()

@@ -235,7 +235,7 @@ namespace MapView.Data.Repository.InternalDataModels
                         {
                             guideData.IsOfflineMap = IsOfflineMap.NotDownloaded;
                             guideData.SaveRequest();
-                        });
+                        }, null);
                 }
             }
             guideData.SaveRequest();

@@ -14,7 +14,6 @@ using Android.Widget;
 using MapView.Utils;
 using MapView.Data;
 using MapView.Data.Repository.Models;
-using MapView.Screens;
 
 using WelriRia.Utils;
 using WelriRia.Screens;
@@ -232,9 +231,9 @@ namespace WelriRia.Screens
             {
                 AndroidSpecificUtils.ShowProgress(this, out _progress, "Loading ...");
 
-                _getImageFindTask = GuideFromParse.DownloadImageAsync(GuideFromParse.AdGuide, this, ParseColumn.GuideFindImage);
+                _getImageFindTask = GuideFromParse.DownloadImageAsync(GuideFromParse.AdGuide, this, ParseColumn.GuideFindImage, null);
                 _getImageFindHeaderTask = GuideFromParse.DownloadImageAsync(GuideFromParse.AdGuide, 
-                    null, ParseColumn.GuideFindHeaderImage);
+                    null, ParseColumn.GuideFindHeaderImage, null);
 
             }
         }
@@ -244,7 +243,7 @@ namespace WelriRia.Screens
             string title = "";
             string subTitle = "";
             AppWideCode.PrepareTextForDownloadButton(guideData, out title, out subTitle);
-            Android.Text.SpannableStringBuilder spanTitle = AndroidSpecificUtils.GenerateSpannableText(title, subTitle);
+            Android.Text.SpannableStringBuilder spanTitle = AndroidSpecificUtils.GenerateSpannableText(title, subTitle, -1, -1);
             button.SetText(spanTitle, TextView.BufferType.Spannable);
         }
 
