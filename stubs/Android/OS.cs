@@ -6,178 +6,146 @@ using System.IO;
 using System.Threading;
 using Android.Runtime;
 
-namespace Android.OS
+namespace Android.OS;
+
+public interface IParcelable : IJavaObject { }
+
+public interface IBinder : IJavaObject { }
+
+public class Binder : Java.Lang.Object, IBinder { }
+
+public enum BuildVersionCodes { M = 23, O = 26, Oreo = 26, P = 28 }
+
+public enum BatteryStatus { Unknown = 1, Charging = 2, Discharging = 3, NotCharging = 4, Full = 5 }
+
+public static class Build
 {
-    public interface IParcelable : IJavaObject { }
-
-    public interface IBinder : IJavaObject { }
-
-    public class Binder : Java.Lang.Object, IBinder { }
-
-    public enum BuildVersionCodes
+    public static class VERSION
     {
-        M = 23,
-        O = 26,
-        Oreo = 26,
-        P = 28,
+        // The device is an Android 9 (API 28) phone.
+        public static BuildVersionCodes SdkInt => BuildVersionCodes.P;
+    }
+}
+
+public sealed class Bundle : Java.Lang.Object, IParcelable
+{
+    readonly Dictionary<string, object> _values = new();
+    internal void Put(string key, object value) => _values[key] = value;
+    internal T Get<T>(string key, T fallback) => _values.TryGetValue(key, out var v) && v is T t ? t : fallback;
+}
+
+public static class Environment
+{
+    public const string DirectoryDownloads = "Download";
+    public const string MediaMounted = "mounted";
+
+    public static Java.IO.File ExternalStorageDirectory => new Java.IO.File(AndroidHost.SdcardDir);
+    public static string ExternalStorageState => Directory.Exists(AndroidHost.SdcardDir) ? MediaMounted : "removed";
+    public static Java.IO.File GetExternalStoragePublicDirectory(string type) => new Java.IO.File(Path.Combine(AndroidHost.SdcardDir, type ?? ""));
+}
+
+public sealed class Looper : Java.Lang.Object
+{
+    static Looper _main;
+    readonly Thread _thread;
+    readonly object _gate = new object();
+    readonly List<(long due, long seq, Action action)> _queue = new List<(long, long, Action)>();
+    long _seq;
+
+    Looper(Thread thread) { _thread = thread; }
+
+    public static Looper MainLooper => _main;
+    public static Looper MyLooper() => _main != null && _main.IsCurrent ? _main : null;
+
+    internal bool IsCurrent => _thread == Thread.CurrentThread;
+    internal long Posted { get { lock (_gate) return _seq; } }
+    internal static long Now() => System.Environment.TickCount64;
+
+    // Makes the calling thread the UI thread: its SynchronizationContext posts to this queue.
+    internal static Looper PrepareMain()
+    {
+        _main = new Looper(Thread.CurrentThread);
+        SynchronizationContext.SetSynchronizationContext(new UiContext(_main));
+        return _main;
     }
 
-    public static class Build
+    internal void Post(Action action, long delayMillis = 0)
     {
-        public static class VERSION
+        lock (_gate)
         {
-            // The device is an Android 9 (API 28) phone.
-            public static BuildVersionCodes SdkInt => BuildVersionCodes.P;
+            _queue.Add((Now() + Math.Max(0, delayMillis), _seq++, action));
+            Monitor.PulseAll(_gate);
         }
     }
 
-    public enum BatteryStatus
+    // Runs the items due now in order (what they post runs on the next call); returns how many ran.
+    internal int RunPending()
     {
-        Unknown = 1,
-        Charging = 2,
-        Discharging = 3,
-        NotCharging = 4,
-        Full = 5,
-    }
-
-    public sealed class Bundle : Java.Lang.Object, IParcelable
-    {
-        internal readonly Dictionary<string, object> Values = new Dictionary<string, object>();
-
-        public Bundle() { }
-        internal Bundle(Bundle other) { foreach (var kv in other.Values) Values[kv.Key] = kv.Value; }
-
-        internal void Put(string key, object value) => Values[key] = value;
-        internal T Get<T>(string key, T fallback) => Values.TryGetValue(key, out var v) && v is T t ? t : fallback;
-    }
-
-    public static class Environment
-    {
-        public const string DirectoryDownloads = "Download";
-        public const string MediaMounted = "mounted";
-
-        public static Java.IO.File ExternalStorageDirectory => new Java.IO.File(AndroidHost.SdcardDir);
-        public static string ExternalStorageState => Directory.Exists(AndroidHost.SdcardDir) ? MediaMounted : "removed";
-
-        public static Java.IO.File GetExternalStoragePublicDirectory(string type) =>
-            new Java.IO.File(Path.Combine(AndroidHost.SdcardDir, type ?? ""));
-    }
-
-    public sealed class Looper : Java.Lang.Object
-    {
-        static Looper _main;
-        internal readonly Thread Thread;
-        readonly object _gate = new object();
-        readonly List<(long due, long seq, Action action)> _queue = new List<(long, long, Action)>();
-        long _seq;
-        internal long Posted;
-
-        Looper(Thread thread) { Thread = thread; }
-
-        public static Looper MainLooper => _main;
-        public static Looper MyLooper() => _main != null && _main.Thread == Thread.CurrentThread ? _main : null;
-
-        internal static Looper PrepareMain()
+        int ran = 0;
+        long limit;
+        lock (_gate) limit = _seq;
+        while (true)
         {
-            _main = new Looper(Thread.CurrentThread);
-            SynchronizationContext.SetSynchronizationContext(new UiSynchronizationContext(_main));
-            return _main;
-        }
-
-        internal bool IsCurrent => Thread == Thread.CurrentThread;
-
-        internal void Post(Action action, long delayMillis = 0)
-        {
+            Action next;
             lock (_gate)
             {
-                _queue.Add((Now() + Math.Max(0, delayMillis), _seq++, action));
-                Posted++;
-                Monitor.PulseAll(_gate);
+                int best = -1;
+                long now = Now();
+                for (int i = 0; i < _queue.Count; i++)
+                    if (_queue[i].due <= now && _queue[i].seq < limit && (best < 0 || _queue[i].due < _queue[best].due || (_queue[i].due == _queue[best].due && _queue[i].seq < _queue[best].seq)))
+                        best = i;
+                if (best < 0) return ran;
+                next = _queue[best].action;
+                _queue.RemoveAt(best);
             }
+            AndroidHost.RunGuarded(next);
+            ran++;
         }
+    }
 
-        internal static long Now() => System.Diagnostics.Stopwatch.GetTimestamp() * 1000 / System.Diagnostics.Stopwatch.Frequency;
-
-        // Runs every item that is due now, including items posted while running; returns how many ran.
-        internal int RunPending()
-        {
-            int ran = 0;
+    // Blocks until an item is due or the time is up; true when work is due.
+    internal bool WaitForWork(int millis)
+    {
+        long end = Now() + millis;
+        lock (_gate)
             while (true)
             {
-                Action next = null;
-                lock (_gate)
-                {
-                    long now = Now();
-                    int best = -1;
-                    for (int i = 0; i < _queue.Count; i++)
-                        if (_queue[i].due <= now && (best < 0 || _queue[i].due < _queue[best].due || (_queue[i].due == _queue[best].due && _queue[i].seq < _queue[best].seq)))
-                            best = i;
-                    if (best < 0) return ran;
-                    next = _queue[best].action;
-                    _queue.RemoveAt(best);
-                }
-                AndroidHost.RunGuarded(next);
-                ran++;
+                long now = Now(), nextDue = long.MaxValue;
+                foreach (var q in _queue) nextDue = Math.Min(nextDue, q.due);
+                if (nextDue <= now) return true;
+                if (now >= end) return false;
+                Monitor.Wait(_gate, (int)Math.Max(1, Math.Min(end, nextDue) - now));
             }
-        }
-
-        // Blocks until an item is due (or posted) or the time is up.
-        internal bool WaitForWork(int millis)
-        {
-            long end = Now() + millis;
-            lock (_gate)
-            {
-                while (true)
-                {
-                    long now = Now();
-                    long nextDue = long.MaxValue;
-                    foreach (var q in _queue) nextDue = Math.Min(nextDue, q.due);
-                    if (nextDue <= now) return true;
-                    if (now >= end) return false;
-                    Monitor.Wait(_gate, (int)Math.Max(1, Math.Min(end, nextDue) - now));
-                }
-            }
-        }
-
-        internal bool HasDueWork
-        {
-            get { lock (_gate) { long now = Now(); foreach (var q in _queue) if (q.due <= now) return true; return false; } }
-        }
     }
 
-    sealed class UiSynchronizationContext : SynchronizationContext
+    sealed class UiContext : SynchronizationContext
     {
         readonly Looper _looper;
-        public UiSynchronizationContext(Looper looper) { _looper = looper; }
-
+        public UiContext(Looper looper) { _looper = looper; }
         public override void Post(SendOrPostCallback d, object state) => _looper.Post(() => d(state));
+        public override SynchronizationContext CreateCopy() => this;
 
         public override void Send(SendOrPostCallback d, object state)
         {
             if (_looper.IsCurrent) { d(state); return; }
-            using (var done = new ManualResetEventSlim())
-            {
-                _looper.Post(() => { try { d(state); } finally { done.Set(); } });
-                done.Wait();
-            }
+            using var done = new ManualResetEventSlim();
+            _looper.Post(() => { try { d(state); } finally { done.Set(); } });
+            done.Wait();
         }
-
-        public override SynchronizationContext CreateCopy() => this;
     }
+}
 
-    public class Handler : Java.Lang.Object
+public class Handler : Java.Lang.Object
+{
+    readonly Looper _looper;
+
+    // A new Handler belongs to the calling thread's Looper, and only the UI thread has one.
+    public Handler() : this(Looper.MyLooper() ?? throw new Java.Lang.RuntimeException("Can't create handler inside thread that has not called Looper.prepare()")) { }
+    public Handler(Looper looper) { _looper = looper ?? throw new ArgumentNullException(nameof(looper)); }
+
+    public bool Post(Action action)
     {
-        readonly Looper _looper;
-
-        // Android binds a new Handler to the calling thread's Looper, and only the UI thread has one.
-        public Handler() : this(Looper.MyLooper() ?? throw new Java.Lang.RuntimeException("Can't create handler inside thread that has not called Looper.prepare()")) { }
-
-        public Handler(Looper looper) { _looper = looper ?? throw new ArgumentNullException(nameof(looper)); }
-
-        public bool Post(Action action)
-        {
-            _looper.Post(action);
-            return true;
-        }
+        _looper.Post(action);
+        return true;
     }
 }

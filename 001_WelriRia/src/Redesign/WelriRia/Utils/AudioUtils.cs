@@ -132,9 +132,9 @@ namespace MapView.Utils
             CurrentAudioIndex = audioIndex;
             _listEnded = false;
 
+            WelriRiaLocationService.RequestAudioFocus();
             try
             {
-                WelriRiaLocationService.RequestAudioFocus();
                 AudioPlayer.Play(media, position, AudioCompleted);
                 Logger.Log(Lg.Play, Toys.CatSpace("Playing", audioIndex, media.Id, media.FileName), false);
             }
