@@ -37,8 +37,11 @@ static class AppProcess
         AndroidHost.RecordExternal(intent);
     }
 
+    static Type _main;
+
     internal static void Launcher(Type main)
     {
+        _main = main;
         var intent = new Intent(Application.Context, main) { Action = "android.intent.action.MAIN", Flags = ActivityFlags.NewTask };
         Looper.MainLooper.Post(() => Launch(main, intent));
     }
@@ -175,8 +178,10 @@ static class AppProcess
         InBackground = true;
     }
 
+    // The launcher icon: back to the task, or, when back emptied it, the MainLauncher activity again.
     internal static void Resume()
     {
+        if (Top == null && _main != null) { Launcher(_main); return; }
         if (!InBackground) return;
         InBackground = false;
         ResumeTop();

@@ -151,42 +151,46 @@ public class View : Java.Lang.Object
     // and otherwise clicks.
     public virtual bool OnTouchEvent(MotionEvent e)
     {
-        if (!_enabled) return Click != null || LongClick != null;
+        if (!_enabled) return Click != null || LongClick != null || Clickable;
         if (e.Action == MotionEventActions.Up && !_longPressConsumed)
         {
             bool focusTaken = FocusableInTouchMode && !HasFocus && RequestFocus();
             if (focusTaken) Android.Views.InputMethods.InputMethodManager.KeyboardShown = true;
             else PerformClick();
         }
-        return Click != null || LongClick != null || FocusableInTouchMode;
+        return Click != null || LongClick != null || Clickable || FocusableInTouchMode;
     }
 
     internal virtual bool FocusableInTouchMode => false;
+    // android:clickable's default: true for buttons, which take a touch even with no listener.
+    internal virtual bool Clickable => false;
 
     bool _longPressConsumed;
 
     // One touch of the finger at the view's centre: Touch listeners first (Xamarin marks them handled by default), then OnTouchEvent.
+    // A view that does not take the touch (no listener, not clickable) passes it to its parent, as Android does.
     internal void DispatchTap(bool longPress)
     {
         int x = 0, y = 0;
         for (var v = this; v != null; v = v.ParentGroup) { x += v.Left; y += v.Top; }
         x += Width / 2; y += Height / 2;
-        _longPressConsumed = false;
-        Dispatch(new MotionEvent(MotionEventActions.Down, x, y));
-        if (longPress && _enabled) _longPressConsumed = PerformLongClick();
-        Dispatch(new MotionEvent(MotionEventActions.Up, x, y));
-        _longPressConsumed = false;
+        var target = this;
+        while (!target.Dispatch(new MotionEvent(MotionEventActions.Down, x, y)))
+            if ((target = target.ParentGroup) == null) return;
+        if (longPress && target._enabled) target._longPressConsumed = target.PerformLongClick();
+        target.Dispatch(new MotionEvent(MotionEventActions.Up, x, y));
+        target._longPressConsumed = false;
     }
 
-    void Dispatch(MotionEvent e)
+    bool Dispatch(MotionEvent e)
     {
         if (Touch != null && _enabled)
         {
             var args = new TouchEventArgs(true, e);
             Touch(this, args);
-            if (args.Handled) return;
+            if (args.Handled) return true;
         }
-        OnTouchEvent(e);
+        return OnTouchEvent(e);
     }
 
     internal void RaiseFocusChange(bool hasFocus) => FocusChange?.Invoke(this, new FocusChangeEventArgs(hasFocus));

@@ -94,6 +94,7 @@ public class Button : TextView
     public Button(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs) { }
     public Button(Context context, IAttributeSet attrs, int defStyleAttr, int defStyleRes) : base(context, attrs) { }
     protected Button(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
+    internal override bool Clickable => true;
 }
 
 // A CompoundButton: a click toggles it.
@@ -145,6 +146,7 @@ public class ImageButton : ImageView
 {
     public ImageButton(Context context) : base(context) { }
     public ImageButton(Context context, IAttributeSet attrs) : base(context, attrs) { }
+    internal override bool Clickable => true;
 }
 
 public class ProgressBar : View
