@@ -84,6 +84,41 @@ namespace WelriRia.Tests
             return Screen;
         }
 
+        /// <summary>The number of the first list or grid row on the screen that shows the text.</summary>
+        public int RowOf(string text)
+        {
+            var row = Screen.Split('\n').First(l => l.TrimStart().StartsWith("row ") && l.Contains(text)).Trim();
+            return int.Parse(row.Substring(4, row.IndexOf(':') - 4));
+        }
+
+        /// <summary>
+        /// Downloads a catalogue guide as a user does (Find, its tile, Download, the free download or the
+        /// free sample) and waits in My Guides until it is there with its files.
+        /// </summary>
+        public string DownloadGuide(string title)
+        {
+            Run("tap btnFind");
+            WaitFor(title);
+            Run($"item gridviewId {RowOf(title)}");
+            Run("tap DownloadButton");
+            Run("tap btnFreeTrial");
+            if (Screen.Contains("[Download Sample]"))
+            {
+                Run("dialog Download Sample");
+                Run("dialog OK");
+            }
+            var until = DateTime.Now.AddSeconds(30);
+            while (!Screen.Contains($"\"{title}\" | downloadSize TextView \"\" hidden"))
+            {
+                if (DateTime.Now > until)
+                {
+                    throw new TimeoutException($"'{title}' did not download; the screen:\n{Screen}");
+                }
+                Run("wait 250");
+            }
+            return Screen;
+        }
+
         /// <summary>Switches the phone off and on again: the app starts anew on the same storage.</summary>
         public void Restart()
         {
