@@ -127,6 +127,10 @@ public class DownloadManager : Java.Lang.Object
         {
             r = new Record { Id = _nextId++, Request = request };
             r.Path = request.Destination ?? System.IO.Path.Combine(AndroidHost.DeviceDir, "data", "downloads", r.Id + "-" + System.IO.Path.GetFileName(request.Uri.Path));
+            // as Android's DownloadProvider, never two downloads into one file: a taken name gets "-1", "-2", ... before its extension
+            var wanted = r.Path;
+            for (int i = 1; File.Exists(r.Path) || _records.Values.Any(o => o.Path == r.Path); i++)
+                r.Path = System.IO.Path.ChangeExtension(wanted, null) + "-" + i + System.IO.Path.GetExtension(wanted);
             _records[r.Id] = r;
         }
         Task.Run(() => Download(r));

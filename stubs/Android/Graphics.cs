@@ -81,6 +81,8 @@ public sealed class Bitmap : Java.Lang.Object
     public int Height { get; }
     public bool IsRecycled { get; private set; }
     internal int Erase;
+    // Host side, not Android's: the drawable it was decoded from, for the screen (a map marker's icon).
+    public string ResourceName { get; internal set; }
 
     public sealed class Config : Java.Lang.Object
     {
@@ -122,6 +124,13 @@ public static class BitmapFactory
     // A drawable or mipmap of the app. The resources stand in for missing artwork with blank XML shapes: such a placeholder
     // decodes as a blank bitmap of its <size> (1x1 without one), and so does a drawable that has no file at all.
     public static Bitmap DecodeResource(Resources res, int id)
+    {
+        var bitmap = DecodeDrawable(id);
+        if (bitmap != null) bitmap.ResourceName = ResourceTable.DrawableName(id);
+        return bitmap;
+    }
+
+    static Bitmap DecodeDrawable(int id)
     {
         if (ResourceTable.DrawableName(id) == null) throw new Resources.NotFoundException("Resource ID #0x" + id.ToString("x"));
         var file = ResourceTable.DrawableFile(id);

@@ -313,8 +313,8 @@ public static partial class AndroidHost
         var intent = new Intent(Intent.ActionBatteryChanged);
         intent.PutExtra("level", Math.Clamp(level, 0, 100)).PutExtra("scale", 100).PutExtra("plugged", charging ? 1 : 0);
         intent.PutExtra("status", (int)(!charging ? BatteryStatus.Discharging : level >= 100 ? BatteryStatus.Full : BatteryStatus.Charging));
-        Broadcasts.Send(intent, true);
         if (_charging.HasValue && _charging != charging) Broadcasts.Send(new Intent(charging ? Intent.ActionPowerConnected : Intent.ActionPowerDisconnected));
+        Broadcasts.Send(intent, true);
         _charging = charging;
     }
     // Runs each playing MediaPlayer to its end (Completion follows on the UI queue).

@@ -12,6 +12,7 @@ using System.Reflection;
 using System.Text;
 using System.Threading;
 using Android.Runtime;
+using Xamarin.InAppBilling;
 using ZXing.Mobile;
 
 namespace WelriRia.Stubs;
@@ -22,6 +23,7 @@ public sealed class Device : IDisposable
     readonly BlockingCollection<Action> _work = new BlockingCollection<Action>();
     readonly Thread _ui;
     Exception _crashShown;
+    int _intentsShown;
 
     public string Dir { get; }
     public string AppDir { get; }
@@ -107,7 +109,8 @@ public sealed class Device : IDisposable
         "tap" or "longtap" => cmd + " <id> [n]", "type" => "type <id> <text>", "item" => "item <id> <n>", "dialog" => "dialog <button text>",
         "menu" => "menu <item id>", "gps" => "gps <lat> <lon> [speed m/s] [bearing]", "scan" => "scan <text>", "audio" => "audio end",
         "media" => "media play|pause|next|previous", "net" => "net wifi|mobile|none [ssid]", "battery" => "battery <level> <charging|discharging>",
-        "wait" => "wait <ms>", _ => "screen, tap, longtap, type, item, dialog, menu, back, gps, scan, audio end, media, home, resume, net, battery, wait, quit",
+        "wait" => "wait <ms>", "store" => "store own|approve <product id>",
+        _ => "screen, tap, longtap, type, item, dialog, menu, back, gps, scan, audio end, media, home, resume, net, battery, store, wait, quit",
     };
 
     // Carries out the command; true when it already waited (wait) or needs no wait.
@@ -123,6 +126,10 @@ public sealed class Device : IDisposable
             case "tap": AndroidHost.Tap(a[1], Index(2)); break;
             case "longtap": AndroidHost.LongTap(a[1], Index(2)); break;
             case "type": AndroidHost.Type(a[1], Rest(2)); break;
+            case "item" when AndroidHost.FindView(a[1]) is Mapbox.MapboxSdk.Views.MapView map: // marker n of the map, tapped as a finger does
+                var marker = map.Markers.ElementAtOrDefault(int.Parse(a[2])) ?? throw new AndroidHost.CommandException("the map has no marker " + a[2]);
+                new Android.OS.Handler(Android.OS.Looper.MainLooper).Post(() => map.TapOnMarker(marker));
+                break;
             case "item": AndroidHost.TapItem(a[1], int.Parse(a[2])); break;
             case "dialog": AndroidHost.PressDialogButton(Rest(1)); break;
             case "menu": AndroidHost.ChooseMenuItem(a[1]); break;
@@ -145,6 +152,12 @@ public sealed class Device : IDisposable
                 if (a[2] != "charging" && a[2] != "discharging") throw new FormatException();
                 AndroidHost.SetBattery(int.Parse(a[1]), a[2] == "charging");
                 break;
+            // A test's own purchase in the billing stand-in: owned now (own) or the next BuyProduct of it completes (approve).
+            case "store":
+                if (a[1] == "own") BillingStore.AddPurchase(Rest(2));
+                else if (a[1] == "approve") BillingStore.ApproveNextPurchase(Rest(2));
+                else throw new FormatException();
+                break;
             case "wait": AndroidHost.Pump(int.Parse(a[1])); return true;
             case "quit": Quit = true; _work.CompleteAdding(); return true;
             default: throw new AndroidHost.CommandException("unknown command '" + line + "'; commands: " + Usage(""));
@@ -161,12 +174,20 @@ public sealed class Device : IDisposable
         else if (s.Activity == null) b.AppendLine("no activity shown (resume)");
         if (s.Activity != null)
             b.AppendLine("activity " + s.Activity + Q(s.Title) + (s.KeepScreenOn ? " [keep screen on]" : "") + (s.KeyboardShown ? " [keyboard]" : ""));
+        if (AndroidHost.FindView("map") is Mapbox.MapboxSdk.Views.MapView map) // the map's centre, zoom and tiles, its markers as its rows
+        {
+            var mv = s.Views.First(v => v.Id == "map");
+            mv.Detail = map.Center + " zoom " + map.ZoomLevel.ToString(CultureInfo.InvariantCulture) + ", " + map.TileSource;
+            mv.Rows = map.Markers.Select(m => new System.Collections.Generic.List<AndroidHost.ScreenView> { new AndroidHost.ScreenView { Id = "marker", Type = "Marker", Text = m.Title,
+                Detail = ((m.Icon?.Drawable as Android.Graphics.Drawables.BitmapDrawable)?.Bitmap)?.ResourceName } }).ToList();
+        }
         foreach (var v in s.Views) View(b, v, "  " + new string(' ', 2 * v.Depth));
         foreach (var d in s.Dialogs)
             b.AppendLine((d.Progress ? "progress dialog" : "dialog") + Q(d.Title) + Q(d.Message) + string.Concat(d.Buttons.Select(t => " [" + t + "]")));
         if (s.Menu != null) b.AppendLine("menu: " + string.Join(", ", s.Menu));
         if (MobileBarcodeScanner.IsScanning) b.AppendLine("scanner open (scan <text>, back)");
         foreach (var t in s.Toasts) b.AppendLine("toast" + Q(t));
+        foreach (var i in AndroidHost.ExternalIntents.Skip(_intentsShown)) { b.AppendLine("intent " + i); _intentsShown++; } // sent out of the app since the last screen
         foreach (var n in s.Notifications) b.AppendLine("notification " + n);
         foreach (var p in s.Audio) b.AppendLine("audio " + p);
         return b.ToString();

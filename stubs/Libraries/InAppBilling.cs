@@ -6,8 +6,8 @@
 // - QueryInventoryAsync answers a Product for each requested id, priced from BillingStore's
 //   catalogue (or BillingStore.DefaultPrice), except the reserved "android.test.item_unavailable".
 // - BuyProduct never completes a purchase by itself: an owned product answers BuyProductError
-//   (BillingResult.ItemAlreadyOwned) at once, as Play does; any other purchase screen comes back
-//   cancelled, raising OnUserCanceled later.
+//   (BillingResult.ItemAlreadyOwned) at once, as Play does; the store refuses any other purchase,
+//   raising OnProductPurchasedError (BillingResult.Error) later, as the library does for a refused one.
 // - GetPurchases is empty and ConsumePurchase finds nothing to consume unless a test's own call
 //   to BillingStore set a purchase: AddPurchase (owned now) or ApproveNextPurchase (the next
 //   BuyProduct of that id completes and raises OnProductPurchased). Nothing else sets one.
@@ -34,6 +34,7 @@ namespace Xamarin.InAppBilling
     {
         public const int OK = 0;
         public const int UserCanceled = 1;
+        public const int Error = 6;
         public const int ItemAlreadyOwned = 7;
         public const int ItemNotOwned = 8;
     }
@@ -245,9 +246,9 @@ namespace Xamarin.InAppBilling
         public event OnPurchaseConsumedDelegate OnPurchaseConsumed;
         public event OnPurchaseConsumedErrorDelegate OnPurchaseConsumedError;
         public event BuyProductErrorDelegate BuyProductError;
-        public event OnUserCanceledDelegate OnUserCanceled;
-#pragma warning disable CS0067 // raised by Play failures that the stand-in store does not have
         public event OnProductPurchasedErrorDelegate OnProductPurchasedError;
+#pragma warning disable CS0067 // raised by Play failures that the stand-in store does not have
+        public event OnUserCanceledDelegate OnUserCanceled;
         public event OnPurchaseFailedValidationDelegate OnPurchaseFailedValidation;
         public event QueryInventoryErrorDelegate QueryInventoryError;
         public event OnGetProductsErrorDelegate OnGetProductsError;
@@ -271,8 +272,8 @@ namespace Xamarin.InAppBilling
 
         /// <summary>
         /// Opens the purchase. An owned product answers ItemAlreadyOwned at once; an approved one
-        /// (BillingStore.ApproveNextPurchase) completes later with OnProductPurchased; any other
-        /// purchase screen comes back cancelled (OnUserCanceled, later).
+        /// (BillingStore.ApproveNextPurchase) completes later with OnProductPurchased; the store
+        /// refuses any other (OnProductPurchasedError, later).
         /// </summary>
         public void BuyProduct(Product product)
         {
@@ -288,7 +289,7 @@ namespace Xamarin.InAppBilling
                 var purchase = BillingStore.TakeApproval(sku, ItemType.Product, out var orderId);
                 if (purchase == null)
                 {
-                    OnUserCanceled?.Invoke();
+                    OnProductPurchasedError?.Invoke(BillingResult.Error, sku);
                     return;
                 }
 

@@ -28,7 +28,7 @@ CREATE TABLE TestTrack (Time BIGINT PRIMARY KEY NOT NULL, Latitude FLOAT, Longit
 -- DefaultTours is a JSON int array (MapActivity deserialises it).
 INSERT INTO Guide VALUES (1, 'Sedona Red Rock Drive',
   'Drive from Uptown Sedona past Tlaquepaque and the Chapel of the Holy Cross to Bell Rock.',
-  '1', 'com.welriria.guide1', 1, 0, '2,7,9', 1, '[1]', NULL, NULL);
+  '1', 'com.welriria.guide1', 1, 0, '2,7,9', 1, '[1]', 'https://www.welriria.com/planner/sedona', NULL);
 
 -- Location 2 is a stopped location: its story plays only when the car stands still.
 INSERT INTO Locations VALUES
@@ -45,7 +45,7 @@ INSERT INTO Bonus VALUES
   (2, 'Fay Canyon Arch', 'A hidden arch up a side canyon', 34.9010, -111.8660, '', '10', 'X', 1);
 
 -- Angles are the approach sector (0-360, may wrap over north), Geofence in metres.
--- Direction 7 is free of charge (Free 'x'): it plays without using a trial story.
+-- Direction 7 is free of charge (Free 'x'): it plays without using a trial story; it offers bonus 1.
 INSERT INTO Directions VALUES
   (1, 'Uptown from the south', 'Any approach', 0, 360, 150, '2,3', '', 0),
   (2, 'Uptown from the north', 'Coming down Oak Creek Canyon', 315, 45, 100, '4', '', 0),
@@ -53,7 +53,7 @@ INSERT INTO Directions VALUES
   (4, 'Chapel Road', 'Turning off Highway 179', 90, 270, 120, '6,7', '', 0),
   (5, 'Bell Rock from the north', 'Southbound on 179', 300, 60, 150, '8', '', 0),
   (6, 'Bell Rock from the south', 'Northbound from the Village of Oak Creek', 120, 240, 150, '9', '', 0),
-  (7, 'Airport Mesa', 'Any approach', 0, 360, 100, '10', 'x', 0),
+  (7, 'Airport Mesa', 'Any approach', 0, 360, 100, '10', 'x', 1),
   (8, 'Red Rock Crossing', 'From the west', 180, 360, 50, '11', '', 0),
   (9, 'Sugarloaf', 'Any approach', 0, 360, 60, '12', '', 1),
   (10, 'Fay Canyon', 'Any approach', 0, 360, 50, '13', '', 2);

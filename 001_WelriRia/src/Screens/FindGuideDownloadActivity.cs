@@ -426,7 +426,9 @@ namespace WelriRia.Screens
 
         void BtnAdventurer_TouchUpInside(object sender, EventArgs e)
         {
-            if (AppWideCode.CurrentUser != null)
+            if (AppWideCode.CurrentUser != null && AppWideCode.CurrentUser.needsEmail)
+                Navigations.NavigateTo(this, typeof(ParseEmailActivity));
+            else if (AppWideCode.CurrentUser != null)
             {
                 var button = FindViewById<Button>(Resource.Id.btnAdventurer);
                 button.Enabled = false;

@@ -549,7 +549,7 @@ namespace MapView.Utils
         /// <returns></returns>
         public static string GetQueuedFilePath()
         {
-            string folder = AppWideCode.InternalMode ? GuidePath.GetDocsPath() : GuidePath.GetFolderFromType(FolderType.LibraryCaches);
+            string folder = AppWideCode.InternalMode ? GuidePath.GetDocsPath() : GuidePath.GetGuidesFolder();
             return Path.Combine(folder, QUEUED_FILE);
         }
 

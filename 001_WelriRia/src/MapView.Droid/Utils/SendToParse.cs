@@ -56,6 +56,8 @@ namespace MapView.Utils
             _timerInterval = interval;
             _parseSendTimer.Interval = _timerInterval;
             _parseSendTimer.Elapsed += ParseSendTimerElapsed;
+            foreach (var queued in ReadObjectsFromFile())
+                _theQueue.Enqueue(queued);
 
         }
 

@@ -470,6 +470,8 @@ namespace WelriRia
             ServiceConnection?.Dispose();
             ServiceConnection = null;
 
+            if (Instance == null) return;
+
             Instance.MediaController?.UnregisterCallback(Instance._mediaControllerCallback);
             Instance.MediaController?.Dispose();
             Instance.MediaController = null;

@@ -25,6 +25,7 @@ namespace WelriRia.Screens
 
             anchor.Click += (s, e) =>
             {
+                ClearData();
                 MapView.Data.Repository.InternalDataModels.StateData.IncrementGuideStartCount();
                 Navigations.NavigateTo(this, typeof(MapActivity));
             };
@@ -32,7 +33,6 @@ namespace WelriRia.Screens
             fadingTextView.Click += (s, e) =>
             {
                 // Log it to check when this situation occurred
-                WelriRiaLocationService.TheGuide.ClearCounters();
                 if (AppWideCode.InternalMode)
                 {
                     LogCat.LogPoint("ContinueActivity to MapActivity");

@@ -97,7 +97,7 @@ namespace MapView.Utils
 			var jaKey = new JaKey ();
 			jaKey.DecryptedKey = decryptedKey;
 			var keyItems = decryptedKey.Split (',');
-			if (keyItems.Length < 6) {
+			if (keyItems.Length < MIN_LEN) {
 				jaKey.ValidationResult = KeyValidationResult.InvalidKey;
 				return jaKey;
 			}

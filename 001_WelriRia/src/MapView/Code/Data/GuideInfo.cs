@@ -102,8 +102,6 @@ namespace MapView.Data
                 Downloading.Remove(GuideFullPath);
             }
 
-            GuideData.DownloadMapIfExists(this);
-
             DownloadComplete?.Invoke(this, EventArgs.Empty);
         }
 

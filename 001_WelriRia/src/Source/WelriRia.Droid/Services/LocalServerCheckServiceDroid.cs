@@ -105,12 +105,12 @@ namespace WelriRia.Services
             if (null != localServerInfo)
             {
                 var client = _clientProvider.GetClient();
-                client.Timeout = TimeSpan.FromSeconds(3);
+                using var timeout = CancellationTokenSource.CreateLinkedTokenSource(startStopCts.Token); timeout.CancelAfter(TimeSpan.FromSeconds(3));
                 var localServerInfoUrl = "http://" + localServerInfo.Address + "/";
                 try
                 {
                     var requestUrl = localServerInfoUrl + "index.html";
-                    using (var response = await client.GetAsync(requestUrl, HttpCompletionOption.ResponseHeadersRead, startStopCts.Token).ConfigureAwait(false))
+                    using (var response = await client.GetAsync(requestUrl, HttpCompletionOption.ResponseHeadersRead, timeout.Token).ConfigureAwait(false))
                     {
                         response.EnsureSuccessStatusCode();
                         Interlocked.Exchange(ref DataService.LOCAL_SERVER, localServerInfoUrl);

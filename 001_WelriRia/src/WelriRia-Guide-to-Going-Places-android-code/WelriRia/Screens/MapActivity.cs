@@ -792,11 +792,24 @@ namespace WelriRia.Screens
             if (simul.Value.EnableSimulation)
             {
                 ButtonSimulateGps.SetBackgroundColor(Color.Red);
+                global::MapView.Simulation.MovementSimulator.LocationChanged -= this.SimulatedLocationChanged;
+                global::MapView.Simulation.MovementSimulator.LocationChanged += this.SimulatedLocationChanged;
+                global::MapView.Simulation.MovementSimulator.StartSimulation(null, 0, 1000, false, null, null, false);
             }
             else
             {
                 ButtonSimulateGps.SetBackgroundColor(Color.Green);
+                global::MapView.Simulation.MovementSimulator.StopSimulation();
             }
+        }
+
+        // A TestTrack point of the simulation, handed to the location service as a fix of its simulation provider.
+        private void SimulatedLocationChanged(global::MapView.Data.Location location, bool manualGps)
+        {
+            WelriRiaLocationService.Instance?.OnLocationChanged(new Location("GPS simulation povider")
+            {
+                Latitude = location.Coordinate.Latitude, Longitude = location.Coordinate.Longitude, Speed = (float)location.Speed, Bearing = (float)location.Course
+            });
         }
 
         private void ShowCounter()

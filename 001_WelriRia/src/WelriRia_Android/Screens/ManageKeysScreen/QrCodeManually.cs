@@ -30,6 +30,7 @@ namespace WelriRia.Screens.ManageKeysScreen
 
         private async void SubmitOnClick(object sender, EventArgs eventArgs)
         {
+            Activation.ProcessQrCode(this, Activation.ToFindScreen, Activation.ToBrowseScreen, _codeText.Text, null, null, false);
         }
     }
 }

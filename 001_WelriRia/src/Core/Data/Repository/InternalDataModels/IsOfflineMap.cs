@@ -6,6 +6,6 @@ namespace MapView.Data.Repository.InternalDataModels
         NotExists,
         NotDownloaded,
         Downloaded,
-        Unknown
+        Unknown = NotChecked
     }
 }

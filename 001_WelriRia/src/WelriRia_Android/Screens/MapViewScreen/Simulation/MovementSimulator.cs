@@ -107,7 +107,6 @@ namespace MapView.Simulation
                 Timer.Stop();
             }
             Timer.Start(subtract.TotalMilliseconds, UpdatePosition);
-            Timer.TimerStatusChanged += Timer_StatusChanged;
 
         }
 
