@@ -40,6 +40,12 @@ async function addIfMissing(cls, match, row) {
       added += await addIfMissing(cls, { key }, { key, value });
     }
   }
+  // The app asks for a user's licences with {"$or":[{"objectId":…},{"userLicenseId":…}]}: on Postgres a query
+  // naming a column the class lacks answers no rows, where Parse on MongoDB still matches the objectId branch.
+  const { fields } = await (await fetch(new URL('schemas/userLicense', serverUrl), { headers })).json();
+  const column = { className: 'userLicense', fields: { userLicenseId: { type: 'String' } } };
+  if (!fields) await parse('POST', 'schemas/userLicense', column);
+  else if (!fields.userLicenseId) await parse('PUT', 'schemas/userLicense', column);
   console.log(`catalogue seed: ${added} rows added`);
 })().catch((error) => {
   console.error(error.message);

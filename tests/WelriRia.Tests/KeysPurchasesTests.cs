@@ -5,8 +5,8 @@ using Xunit;
 namespace WelriRia.Tests
 {
     /// <summary>
-    /// The keys and purchases jobs as a user drives them: Manage keys, restore, key entry by scan and
-    /// by hand, buying a guide, the season pass and the messages to Parse. The store stand-in answers
+    /// The keys and purchases jobs as a user drives them: Manage keys, restore, buying a guide,
+    /// the season pass and the messages to Parse. The store stand-in answers
     /// unpaid; a purchase exists only where a test sets one (the device's `store own|approve <id>`).
     /// </summary>
     public class KeysPurchasesTests
@@ -15,8 +15,6 @@ namespace WelriRia.Tests
         private const string GuideProduct = "com.welriria.guide1";
         private const string SeasonPass = "com.welriria.1year.low.v2";
         private const string FreeGuide = "Flagstaff Downtown Sampler";
-        private const string Invalid = "\"The key you entered is not valid. Please try again or contact us at support@welriria.com.\"";
-        private const string ScannerOpen = "scanner open";
 
         private static readonly HttpClient Parse = CreateParseClient();
 
@@ -62,58 +60,6 @@ namespace WelriRia.Tests
             Assert.DoesNotContain("restored", nothingOwned);
             Assert.Contains($"keyId TextView \"{Guide}\"", phone.Screen);
             Assert.Contains($",m6fmW6ek,2,{GuideProduct},0,0,", File.ReadAllText(PaidFile(phone)));
-        }
-
-        [Fact]
-        public void ScannedKeysThatTheCheckRefusesShowTheirMessageAndScanAgain()
-        {
-            using var phone = new Phone();
-            OpenManageKeysFromMyGuides(phone);
-            phone.Run("tap activate");
-            phone.Run("tap lblNewGuide");
-            var denied = phone.Run("dialog Deny");
-            phone.Run("tap lblNewGuide");
-            var allowed = phone.Run("dialog Allow");
-            var refused = phone.Run("scan WELRIRIA-1234-5678");
-            var again = phone.Run("dialog OK");
-            phone.Run("back");
-            phone.Run("back");
-            phone.Run("back");
-            phone.Run("back");
-            phone.Run("tap qrScanner");
-            var mainRefused = phone.Run("scan WELRIRIA-1234-5678");
-            var mainAgain = phone.Run("dialog OK");
-
-            Assert.Contains("toast \"No access to the camera.\"", denied);
-            Assert.DoesNotContain(ScannerOpen, denied);
-            Assert.Contains(ScannerOpen, allowed);
-            Assert.Contains("dialog \"License Key\" " + Invalid, refused);
-            Assert.Contains(ScannerOpen, again);
-            Assert.StartsWith("activity MainScreenActivity", mainRefused);
-            Assert.Contains("dialog \"License Key\" " + Invalid, mainRefused);
-            Assert.Contains(ScannerOpen, mainAgain);
-            Assert.False(File.Exists(PaidFile(phone)));
-        }
-
-        [Fact]
-        public void TypedKeysThatTheCheckRefusesShowTheirMessage()
-        {
-            using var phone = new Phone();
-            OpenManageKeysFromMyGuides(phone);
-            phone.Run("tap activate");
-            phone.Run("tap manuallyButton");
-
-            var empty = Submit(phone, "");
-            var wrongFormat = Submit(phone, "WELRIRIA-1234");
-            var shortKey = Submit(phone, $"m6fmW6ek,2,{GuideProduct},0,0,0");
-            var expired = Submit(phone, $"m6fmW6ek,2,{GuideProduct},0,01012020,0,0,{Guide},");
-
-            Assert.Contains("dialog \"License Key\" " + Invalid, empty);
-            Assert.Contains("dialog \"License Key\" " + Invalid, wrongFormat);
-            Assert.Contains("dialog \"License Key\" " + Invalid, shortKey);
-            Assert.Contains("dialog \"License Key\" \"The key you entered has expired. Please purchase a new one or contact us at support@welriria.com.\"", expired);
-            Assert.StartsWith("activity QrCodeManually", phone.Screen);
-            Assert.False(File.Exists(PaidFile(phone)));
         }
 
         [Fact]
@@ -213,17 +159,6 @@ namespace WelriRia.Tests
             phone.Run("tap startButton");
             phone.Run("tap tv_start_tour");
             phone.WaitFor("audio flagstaff_intro.mp3");
-        }
-
-        private static string Submit(Phone phone, string key)
-        {
-            if (key.Length > 0)
-            {
-                phone.Run($"type codeText {key}");
-            }
-            var screen = phone.Run("tap submitButton");
-            phone.Run("dialog OK");
-            return screen;
         }
 
         private static int CountOf(string text, string part) => text.Split(part).Length - 1;

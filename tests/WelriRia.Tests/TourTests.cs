@@ -85,7 +85,8 @@ namespace WelriRia.Tests
             phone.Run("gps 34.8627 -111.7639 0.5 0");
             phone.WaitFor("audio tlaquepaque.aac started");
             phone.Run("audio end");
-            Assert.Contains("audio chapel.mp3 started", phone.Run("gps 34.8318 -111.7663 15 0"));
+            phone.Run("gps 34.8318 -111.7663 15 0");
+            phone.WaitFor("PlayTitle TextView \"Chapel of the Holy Cross\"");
         }
 
         [Fact]

@@ -61,6 +61,7 @@ namespace WelriRia.Screens
 
 
             ImageButton btnQRscanner = FindViewById<ImageButton>(Resource.Id.qrScanner);
+            btnQRscanner.Visibility = ViewStates.Invisible;
             btnQRscanner.Click += scanCode_Click;
 
             ImageButton btnInfo = FindViewById<ImageButton>(Resource.Id.btnInfo);

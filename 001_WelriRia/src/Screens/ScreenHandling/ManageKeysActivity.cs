@@ -62,6 +62,7 @@ namespace WelriRia.Screens
             _timeoutTimer.Interval = RESTORE_TIMEOUT; //15 sec
 
             Button activate = FindViewById<Button>(Resource.Id.activate);
+            activate.Visibility = ViewStates.Invisible;
             activate.Click += activate_Click;
 
             _jaOverlay = LayoutInflater.FromContext(this).Inflate(Resource.Layout.QRscannerOverlay, null);

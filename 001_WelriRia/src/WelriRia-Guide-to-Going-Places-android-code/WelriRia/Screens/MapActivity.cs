@@ -799,6 +799,7 @@ namespace WelriRia.Screens
             else
             {
                 ButtonSimulateGps.SetBackgroundColor(Color.Green);
+                global::MapView.Simulation.MovementSimulator.LocationChanged -= this.SimulatedLocationChanged;
                 global::MapView.Simulation.MovementSimulator.StopSimulation();
             }
         }
