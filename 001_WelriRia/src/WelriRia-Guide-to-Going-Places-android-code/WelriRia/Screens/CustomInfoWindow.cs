@@ -18,7 +18,7 @@ namespace WelriRia.Screens.MapScreen
     /// </summary>
     public class CustomInfoWindow : InfoWindow
     {
-        private readonly MapActivity _mapActivity;
+        protected readonly MapActivity _mapActivity;
 
         private readonly JaLocation _location;
 
@@ -40,6 +40,11 @@ namespace WelriRia.Screens.MapScreen
         private void InfoWindow_Click(object sender, EventArgs e)
         {
             this.Close();
+            this.OnTap();
+        }
+
+        protected virtual void OnTap()
+        {
             this._mapActivity.MarkerTapHandler(this._location);
         }
     }
