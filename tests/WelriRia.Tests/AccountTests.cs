@@ -18,8 +18,6 @@ namespace WelriRia.Tests
         private const string SignedOut = "btnSignIn Button \"Sign In\"";
         private const string Guide = "Sedona Red Rock Drive";
 
-        private static readonly HttpClient Parse = CreateParseClient();
-
         [Fact]
         public async Task SignInMakesTheUserCurrentAfterARestartAndActivatesTheDevice()
         {
@@ -216,27 +214,19 @@ namespace WelriRia.Tests
             phone.Run("tap DownloadButton");
         }
 
-        private static HttpClient CreateParseClient()
-        {
-            var client = new HttpClient { BaseAddress = new Uri(Servers.ParseUrl) };
-            client.DefaultRequestHeaders.Add("X-Parse-Application-Id", "PARSE_KEY_1");
-            client.DefaultRequestHeaders.Add("X-Parse-Master-Key", "PARSE_KEY_2");
-            return client;
-        }
-
         private static async Task<JsonObject> ParseUserAsync(string username)
         {
-            var found = await Parse.GetFromJsonAsync<JsonObject>("users?where=" + Uri.EscapeDataString(new JsonObject { ["username"] = username }.ToJsonString()));
+            var found = await Servers.Parse.GetFromJsonAsync<JsonObject>("users?where=" + Uri.EscapeDataString(new JsonObject { ["username"] = username }.ToJsonString()));
             return ((JsonArray)found["results"]).FirstOrDefault() as JsonObject;
         }
 
         private static async Task PutUserAsync(string objectId, JsonObject fields) =>
-            (await Parse.PutAsJsonAsync($"users/{objectId}", fields)).EnsureSuccessStatusCode();
+            (await Servers.Parse.PutAsJsonAsync($"users/{objectId}", fields)).EnsureSuccessStatusCode();
 
         private static async Task<int> SessionCountAsync(string userObjectId)
         {
             var where = new JsonObject { ["user"] = new JsonObject { ["__type"] = "Pointer", ["className"] = "_User", ["objectId"] = userObjectId } };
-            var found = await Parse.GetFromJsonAsync<JsonObject>("sessions?where=" + Uri.EscapeDataString(where.ToJsonString()));
+            var found = await Servers.Parse.GetFromJsonAsync<JsonObject>("sessions?where=" + Uri.EscapeDataString(where.ToJsonString()));
             return ((JsonArray)found["results"]).Count;
         }
 

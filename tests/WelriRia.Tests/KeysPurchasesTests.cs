@@ -16,8 +16,6 @@ namespace WelriRia.Tests
         private const string SeasonPass = "com.welriria.1year.low.v2";
         private const string FreeGuide = "Flagstaff Downtown Sampler";
 
-        private static readonly HttpClient Parse = CreateParseClient();
-
         [Fact]
         public void ManageKeysShowsTheKeyInAtLeastSixRowsAndDeletesItAfterItsConfirm()
         {
@@ -155,9 +153,7 @@ namespace WelriRia.Tests
         private static void PlayIntro(Phone phone)
         {
             phone.Run("tap btnPlay");
-            phone.Run($"item gridview1 {phone.RowOf(FreeGuide)}");
-            phone.Run("tap startButton");
-            phone.Run("tap tv_start_tour");
+            phone.OpenGuide(FreeGuide);
             phone.WaitFor("audio flagstaff_intro.mp3");
         }
 
@@ -165,16 +161,8 @@ namespace WelriRia.Tests
 
         private static string PaidFile(Phone phone) => Path.Combine(phone.Dir, "home", "Documents", "paid.txt");
 
-        private static HttpClient CreateParseClient()
-        {
-            var client = new HttpClient { BaseAddress = new Uri(Servers.ParseUrl) };
-            client.DefaultRequestHeaders.Add("X-Parse-Application-Id", "PARSE_KEY_1");
-            client.DefaultRequestHeaders.Add("X-Parse-Master-Key", "PARSE_KEY_2");
-            return client;
-        }
-
         private static async Task<JsonArray> QueryAsync(string path, string where) =>
-            (JsonArray)(await Parse.GetFromJsonAsync<JsonObject>($"{path}?where={Uri.EscapeDataString(where)}"))["results"];
+            (JsonArray)(await Servers.Parse.GetFromJsonAsync<JsonObject>($"{path}?where={Uri.EscapeDataString(where)}"))["results"];
 
         /// <summary>The messages of this phone (its unique id, the messages' userId) of one type.</summary>
         private static Task<JsonArray> MessagesAsync(Phone phone, string messageType)

@@ -55,7 +55,7 @@ namespace WelriRia.Tests
             phone.WaitFor("PlayTitle TextView \"Airport Mesa Overlook\"");
             phone.Run("audio end");
             phone.WaitFor("PlayTitle TextView \"Sugarloaf Loop\"");
-            CloseDialogs(phone);
+            phone.CloseDialogs();
             phone.Run("audio end");
             phone.Run(NearAirportMesa);
             Assert.Contains(Dialog, phone.Run(AtAirportMesa));
@@ -214,7 +214,7 @@ namespace WelriRia.Tests
 
             phone.WaitFor("PlayTitle TextView \"Uptown Sedona\"");
             phone.WaitFor("audio tlaquepaque.aac started", 30);
-            CloseDialogs(phone);
+            phone.CloseDialogs();
             var stop = phone.Run("tap ButtonSimulateGps").Split('\n').First(l => l.Contains("map JaMapView"));
             // Stopped on the way, one track point a second: the track's last point is 35 s from its first.
             Assert.DoesNotContain("(34.834943,-111.765421 ", stop);
@@ -227,9 +227,7 @@ namespace WelriRia.Tests
             var phone = new Phone();
             if (trialCounter != null)
             {
-                // The trial counter file of guide 1, as the stories played so far left it.
-                var appSupport = Directory.CreateDirectory(Path.Combine(phone.Dir, "home", "Library", "Application Support"));
-                File.WriteAllText(Path.Combine(appSupport.FullName, "1"), "1," + trialCounter);
+                phone.SetTrialCounter(trialCounter.Value);
             }
             phone.DownloadGuide(title);
             Open(phone, title);
@@ -239,23 +237,11 @@ namespace WelriRia.Tests
         /// <summary>Opens the downloaded guide from My Guides through the startup wizard and allows location.</summary>
         private static void Open(Phone phone, string title)
         {
-            phone.Run($"item gridview1 {phone.RowOf(title)}");
-            phone.Run("tap startButton");
-            phone.Run("tap tv_start_tour");
+            phone.OpenGuide(title);
             phone.Run("dialog Allow");
             for (var i = 0; i < 3 && phone.Screen.Contains("\naudio "); i++)
             {
                 phone.Run("audio end");
-            }
-        }
-
-        /// <summary>Closes the notices of the first fix (Preview, Offline Maps).</summary>
-        private static void CloseDialogs(Phone phone)
-        {
-            for (var i = 0; i < 3 && phone.Screen.Contains("\ndialog "); i++)
-            {
-                var dialog = phone.Screen.Split('\n').Last(l => l.StartsWith("dialog "));
-                phone.Run(dialog.Contains("[OK]") ? "dialog OK" : "dialog Cancel");
             }
         }
 

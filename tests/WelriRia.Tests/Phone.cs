@@ -119,6 +119,31 @@ namespace WelriRia.Tests
             return Screen;
         }
 
+        /// <summary>Opens a downloaded guide from My Guides, through the startup wizard, on its map.</summary>
+        public string OpenGuide(string title)
+        {
+            Run($"item gridview1 {RowOf(title)}");
+            Run("tap startButton");
+            return Run("tap tv_start_tour");
+        }
+
+        /// <summary>Writes guide 1's trial counter file as the stories played so far left it.</summary>
+        public void SetTrialCounter(int counter)
+        {
+            var appSupport = Directory.CreateDirectory(Path.Combine(Dir, "home", "Library", "Application Support"));
+            File.WriteAllText(Path.Combine(appSupport.FullName, "1"), "1," + counter);
+        }
+
+        /// <summary>Closes the dialogs on the screen (the notices of a first fix: Preview, Offline Maps).</summary>
+        public void CloseDialogs()
+        {
+            for (var i = 0; i < 3 && Screen.Contains("\ndialog "); i++)
+            {
+                var dialog = Screen.Split('\n').Last(l => l.StartsWith("dialog "));
+                Run(dialog.Contains("[OK]") ? "dialog OK" : "dialog Cancel");
+            }
+        }
+
         /// <summary>Switches the phone off and on again: the app starts anew on the same storage.</summary>
         public void Restart()
         {

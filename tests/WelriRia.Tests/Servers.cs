@@ -9,7 +9,7 @@ namespace WelriRia.Tests
         public const string ApiUrl = "http://127.0.0.1:5080/";
         public const string ParseUrl = "http://127.0.0.1:1337/1/";
 
-        private static readonly HttpClient Parse = CreateParseClient();
+        public static readonly HttpClient Parse = CreateParseClient();
 
         private static HttpClient CreateParseClient()
         {

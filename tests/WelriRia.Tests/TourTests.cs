@@ -33,7 +33,7 @@ namespace WelriRia.Tests
             Assert.Contains("marker Marker \"Mars Hill\" (arrow_e)", map);
             Assert.Contains("ButtonGps ImageButton (switchOnMark)", map);
             Assert.Contains("map JaMapView (35.2029,-111.6646 ", phone.Run("gps 35.2029 -111.6646 0 0"));
-            CloseDialogs(phone);
+            phone.CloseDialogs();
             Assert.Contains("ButtonGps ImageButton (switchOffMark)", phone.Run("tap ButtonGps"));
             Assert.Contains("map JaMapView (35.2029,-111.6646 ", phone.Run("gps 35.1977 -111.6473 0 0"));
             var help = phone.Run("tap ButtonHelp");
@@ -49,7 +49,7 @@ namespace WelriRia.Tests
             EndAudio(phone);
 
             Assert.Contains("audio depot.mp3 started", phone.Run(AtDepot));
-            CloseDialogs(phone);
+            phone.CloseDialogs();
             phone.WaitFor("PlayTitle TextView \"Flagstaff Depot\"");
             Assert.Contains("PlayerTotalTime TextView \"00:03\"", phone.Screen);
             Assert.Contains("counterLabel TextView \"\" hidden", phone.Screen);
@@ -76,7 +76,7 @@ namespace WelriRia.Tests
 
             // The chapel: approach 90-270, 120 m; the fixes are 78 m north and south of it.
             phone.Run("gps 34.8332 -111.7663 15 180");
-            CloseDialogs(phone);
+            phone.CloseDialogs();
             Assert.DoesNotContain("\naudio ", phone.Screen);
             Assert.DoesNotContain("\naudio ", phone.Run("gps 34.8318 -111.7663 15 180"));
             Assert.DoesNotContain("\naudio ", phone.Run("gps 34.8318 -111.7663 1.5 0"));
@@ -98,11 +98,11 @@ namespace WelriRia.Tests
             EndAudio(phone);
 
             Assert.Contains("audio trial_20.mp3 started", phone.Run("gps 34.8730 -111.7607 15 180"));
-            CloseDialogs(phone);
+            phone.CloseDialogs();
             Assert.Contains("audio uptown_first.mp3 started", phone.Run("audio end"));
             phone.Run("audio end");
 
-            File.WriteAllText(Path.Combine(phone.Dir, "home", "Library", "Application Support", "1"), "1,20");
+            phone.SetTrialCounter(20);
             phone.Run("home");
             Assert.Contains("counterLabel TextView \"Stories Remaining: 1\"", phone.Run("resume"));
             var expired = phone.Run("gps 34.8318 -111.7663 15 0");
@@ -118,7 +118,7 @@ namespace WelriRia.Tests
             phone.Run("dialog Allow");
             EndAudio(phone);
             Assert.Contains("audio depot.mp3 started", phone.Run(AtDepot));
-            CloseDialogs(phone);
+            phone.CloseDialogs();
 
             Assert.Contains("audio depot.mp3 paused", phone.Run("tap ButtonPause"));
             phone.Run(AtMarsHill);
@@ -149,7 +149,7 @@ namespace WelriRia.Tests
             phone.Run("dialog Allow");
             EndAudio(phone);
             Assert.Contains("audio depot.mp3 started", phone.Run(AtDepot));
-            CloseDialogs(phone);
+            phone.CloseDialogs();
 
             Assert.Contains("audio depot.mp3 paused", phone.Run("media pause"));
             phone.Run(AtMarsHill);
@@ -197,7 +197,7 @@ namespace WelriRia.Tests
             phone.Run("dialog Allow");
             EndAudio(phone);
             phone.Run(AtDepot);
-            CloseDialogs(phone);
+            phone.CloseDialogs();
             Assert.Contains("audio depot.mp3 paused", phone.Run("tap ButtonPause"));
 
             Assert.Contains("dialog \"Exit Guide\"", phone.Run("back"));
@@ -240,13 +240,9 @@ namespace WelriRia.Tests
             phone.DownloadGuide(title);
             if (trialCounter != null)
             {
-                // The trial counter file of guide 1, as the stories played so far left it.
-                var appSupport = Directory.CreateDirectory(Path.Combine(phone.Dir, "home", "Library", "Application Support"));
-                File.WriteAllText(Path.Combine(appSupport.FullName, "1"), "1," + trialCounter);
+                phone.SetTrialCounter(trialCounter.Value);
             }
-            phone.Run($"item gridview1 {phone.RowOf(title)}");
-            phone.Run("tap startButton");
-            phone.Run("tap tv_start_tour");
+            phone.OpenGuide(title);
             return phone;
         }
 
@@ -256,16 +252,6 @@ namespace WelriRia.Tests
             for (var i = 0; i < 3 && phone.Screen.Contains("\naudio "); i++)
             {
                 phone.Run("audio end");
-            }
-        }
-
-        /// <summary>Closes the first fix's notices (Preview; Offline Maps while the map server is out of reach).</summary>
-        private static void CloseDialogs(Phone phone)
-        {
-            for (var i = 0; i < 3 && phone.Screen.Contains("\ndialog "); i++)
-            {
-                var dialog = phone.Screen.Split('\n').Last(l => l.StartsWith("dialog "));
-                phone.Run(dialog.Contains("[OK]") ? "dialog OK" : "dialog Cancel");
             }
         }
     }
