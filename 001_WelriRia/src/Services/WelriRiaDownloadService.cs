@@ -142,6 +142,7 @@ namespace WelriRia
 
         private void DownloadStatusTimerElapsed(object sender, ElapsedEventArgs e)
         {
+            lock (_downloadManagerIds)
             try
             {
                 DownloadManager.Query q = new DownloadManager.Query();
@@ -326,6 +327,7 @@ namespace WelriRia
 
             long downloadManagerId = _downloadManager.Enqueue(request);
 
+            lock (_downloadManagerIds)
             if (!_downloadManagerIds.ContainsKey(url))
             {
                 _downloadManagerIds.Add(url, downloadManagerId);
