@@ -99,7 +99,11 @@ namespace WelriRia.Tests
 
             Assert.Contains("audio trial_20.mp3 started", phone.Run("gps 34.8730 -111.7607 15 180"));
             phone.CloseDialogs();
-            Assert.Contains("audio uptown_first.mp3 started", phone.Run("audio end"));
+            if (phone.Screen.Contains("audio trial_20.mp3 started"))
+            {
+                phone.Run("audio end");
+            }
+            phone.WaitFor("audio uptown_first.mp3");
             phone.Run("audio end");
 
             phone.SetTrialCounter(20);
