@@ -62,11 +62,12 @@ def write_zip(path, files):
             z.writestr(info, data)
 
 
-def database(sql_file, fill=None):
-    """Runs sql_file into a new SQLite file; returns its bytes and Media's (FileName, seconds)."""
+def database(sql_file, fill=None, schema="schema.sql"):
+    """Runs schema and sql_file into a new SQLite file; returns its bytes and Media's (FileName, seconds)."""
     path = os.path.join(TMP, "build.sqlite")
     con = sqlite3.connect(path)
-    con.executescript(open(sql_file, encoding="utf-8").read())
+    for script in [schema, sql_file] if schema else [sql_file]:
+        con.executescript(open(script, encoding="utf-8").read())
     if fill:
         fill(con)
     has_media = con.execute("SELECT 1 FROM sqlite_master WHERE name='Media'").fetchone()
@@ -99,7 +100,7 @@ for sql in sorted(glob.glob("guide*.sql")):
     write_zip(os.path.join(folder, "guide.zip"), {"Guide.sqlite": db, "cover.jpg": jpeg(), "guide_main.png": png()})
     write_zip(os.path.join(folder, "audio.zip"), audio)
     if os.path.exists(f"map{guide_id}.sql"):
-        mbtiles, _ = database(f"map{guide_id}.sql", map_tiles)
+        mbtiles, _ = database(f"map{guide_id}.sql", map_tiles, schema=None)
         write_zip(os.path.join(folder, "map.zip"), {"map.mbtiles": mbtiles})
     built.append(guide_id)
 

@@ -3,22 +3,6 @@
 -- maker's guide editor; same tables as guide1.sql. No bonus locations, tours or test track.
 BEGIN;
 
-CREATE TABLE Guide (Id INTEGER PRIMARY KEY NOT NULL, Title TEXT, Description TEXT, AudioMediaIds TEXT,
-  AppleProductID TEXT, GuideSchemaVersion INTEGER, Free INTEGER DEFAULT 0, PreviewStories TEXT,
-  DefaultTour INTEGER DEFAULT 0, DefaultTours TEXT, Planner TEXT, Notice TEXT);
-CREATE TABLE Locations (Id INTEGER PRIMARY KEY NOT NULL, Title TEXT, Description TEXT, Latitude FLOAT,
-  Longitude FLOAT, Stopped TEXT, DirectionIds TEXT, GuideId INTEGER DEFAULT 0);
-CREATE TABLE Bonus (Id INTEGER PRIMARY KEY NOT NULL, Title TEXT, Description TEXT, Latitude FLOAT,
-  Longitude FLOAT, Stopped TEXT, DirectionIds TEXT, Hidden TEXT, GuideId INTEGER DEFAULT 0);
-CREATE TABLE Directions (Id INTEGER PRIMARY KEY NOT NULL, Title TEXT, Description TEXT, StartAngle INTEGER,
-  EndAngle INTEGER, Geofence FLOAT, AudioMediaIds TEXT, Free TEXT, BonusId INTEGER DEFAULT 0);
-CREATE TABLE Media (Id INTEGER PRIMARY KEY NOT NULL, Title TEXT, Description TEXT, Type TEXT, FileName TEXT,
-  Plays TEXT, NewPlays TEXT, Related TEXT, BonusId INTEGER DEFAULT 0);
-CREATE TABLE Related (Id INTEGER, RelatedMedia TEXT);
-CREATE TABLE Tour (Id INTEGER PRIMARY KEY NOT NULL, Title TEXT, Description TEXT, TourLocationIds TEXT,
-  SortOrder INTEGER, Marker TEXT);
-CREATE TABLE TourLocations (Id INTEGER PRIMARY KEY NOT NULL, Title TEXT, Description TEXT, Latitude FLOAT,
-  Longitude FLOAT, SortOrder INTEGER, Marker TEXT);
 
 INSERT INTO Guide VALUES (2, 'Flagstaff Downtown Sampler',
   'A free walk from the old railway depot to the Weatherford Hotel.',
