@@ -136,9 +136,9 @@ public class MediaPlayer : Java.Lang.Object
 
     public void Pause() => Do("pause", () =>
     {
+        Cancel();
         if (_state != State.Started) return;
         (_offset, _state) = (Position(), State.Paused);
-        Cancel();
     }, State.Started, State.Paused, State.Completed);
 
     public void Stop() => Do("stop", () => { (_state, _offset) = (State.Stopped, 0); Cancel(); },
@@ -146,6 +146,7 @@ public class MediaPlayer : Java.Lang.Object
 
     public void SeekTo(int msec) => Do("seekTo", () =>
     {
+        Cancel();
         _offset = Math.Clamp(msec, 0, _duration);
         if (_state == State.Completed) _state = State.Paused;
         if (_state == State.Started) { _startedAt = Looper.Now(); Schedule(); }
@@ -188,16 +189,17 @@ public class MediaPlayer : Java.Lang.Object
         _timer = null;
     }
 
-    // The end of the file: the player stops at its duration and Completion runs on the player's Looper.
+    // The end of the file: the player stops at its duration and Completion runs on the player's Looper,
+    // unless a call (release, reset, stop, pause, seekTo, start) has ended that play before it runs.
     void Complete(int gen)
     {
         lock (this)
         {
             if (gen != _generation || _state != State.Started) return;
             Cancel();
-            (_state, _offset) = (State.Completed, _duration);
+            (_state, _offset, gen) = (State.Completed, _duration, _generation);
         }
-        _looper.Post(() => Completion?.Invoke(this, EventArgs.Empty));
+        _looper.Post(() => { lock (this) if (gen != _generation) return; Completion?.Invoke(this, EventArgs.Empty); });
     }
 
     internal static List<MediaPlayer> Players() { lock (Live) return Live.Select(w => w.TryGetTarget(out var p) ? p : null).Where(p => p != null).ToList(); }
