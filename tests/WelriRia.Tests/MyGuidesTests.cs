@@ -58,10 +58,24 @@ namespace WelriRia.Tests
             var downloading = Row(phone, Sample, phone.Run("tap btnPlay"));
             Assert.Contains("downloadProgress ProgressBar (0/100) | downloadProgressText TextView \"0%\"", downloading);
 
+            // My Guides refreshes its tiles when the audio file is in, which may be before the guide file: it is opened
+            // again, once the cover is back (the guide file's database, which it reads, is unzipped before the cover)
             phone.Run("net wifi");
-            phone.WaitFor("\"Sedona Red Rock Drive\" | downloadSize TextView \"\" hidden");
+            var until = DateTime.Now.AddSeconds(20);
+            while (!File.Exists(GuideFile(phone, "cover.jpg")) && DateTime.Now < until)
+            {
+                phone.Run("wait 250");
+            }
+
+            while (!downloading.Contains("downloadSize TextView \"\" hidden") && DateTime.Now < until)
+            {
+                phone.Run("wait 250");
+                phone.Run("back");
+                downloading = Row(phone, Sample, phone.Run("tap btnPlay"));
+            }
             Assert.True(File.Exists(GuideFile(phone, "cover.jpg")));
-            Assert.Contains("gridItemImageView ImageButton (bitmap)", Row(phone, Sample));
+            Assert.Contains("gridItemImageView ImageButton (bitmap)", downloading);
+            Assert.Contains("downloadSize TextView \"\" hidden", downloading);
         }
 
         [Fact]

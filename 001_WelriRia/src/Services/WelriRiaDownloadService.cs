@@ -72,10 +72,11 @@ namespace WelriRia
                 Application.Context.RegisterReceiver(_broadcastReceiver, intentFilter);
 
                 // remove all previous downloads.
+                // (none while this process still tracks some: the service may have been stopped just as a new download came in)
                 cursorT = _downloadManager.InvokeQuery(new DownloadManager.Query());
 
                 cursorT.MoveToFirst();
-                while (!cursorT.IsAfterLast)
+                while (_downloadManagerIds.Count == 0 && !cursorT.IsAfterLast)
                 {
                     _downloadManager.Remove((long)cursorT.GetInt(cursorT.GetColumnIndex(DownloadManager.ColumnId)));
                     cursorT.MoveToNext();
@@ -333,6 +334,7 @@ namespace WelriRia
                 _downloadManagerIds.Add(url, downloadManagerId);
             }
 
+            lock (_downloadManagerIds)
             _downloadStatusTimer.Enabled = true;
         }
 
