@@ -61,19 +61,14 @@ namespace WelriRia.Tests
             // My Guides refreshes its tiles when the audio file is in, which may be before the guide file: it is opened
             // again, once the cover is back (the guide file's database, which it reads, is unzipped before the cover)
             phone.Run("net wifi");
+            WaitForCover(phone);
             var until = DateTime.Now.AddSeconds(20);
-            while (!File.Exists(GuideFile(phone, "cover.jpg")) && DateTime.Now < until)
-            {
-                phone.Run("wait 250");
-            }
-
             while (!downloading.Contains("downloadSize TextView \"\" hidden") && DateTime.Now < until)
             {
                 phone.Run("wait 250");
                 phone.Run("back");
                 downloading = Row(phone, Sample, phone.Run("tap btnPlay"));
             }
-            Assert.True(File.Exists(GuideFile(phone, "cover.jpg")));
             Assert.Contains("gridItemImageView ImageButton (bitmap)", downloading);
             Assert.Contains("downloadSize TextView \"\" hidden", downloading);
         }
@@ -206,6 +201,11 @@ namespace WelriRia.Tests
             phone.Run("dialog Download Sample");
             phone.Run("dialog OK");
             phone.Run("net none");
+            WaitForCover(phone);
+        }
+
+        private static void WaitForCover(Phone phone)
+        {
             var until = DateTime.Now.AddSeconds(20);
             while (!File.Exists(GuideFile(phone, "cover.jpg")) && DateTime.Now < until)
             {
