@@ -163,4 +163,11 @@ public class Process : Object
     {
         try { if (!_process.HasExited) _process.Kill(); } catch (InvalidOperationException) { }
     }
+
+    // Java's waitFor: blocks until the program ends, returns its exit code.
+    public int WaitFor()
+    {
+        _process.WaitForExit();
+        return _process.ExitCode;
+    }
 }

@@ -207,13 +207,15 @@ public class SeekBar : AbsSeekBar
         ProgressChanged?.Invoke(this, new ProgressChangedEventArgs(this, progress, _fromUser));
     }
 
-    // The user drags the thumb to a value: tracking starts, the progress changes from the user, tracking stops.
+    // The user drags the thumb to a value: tracking starts, the progress changes from the user through each position
+    // on the way, as a finger moves it (one touch event after another, none of the app's posts run between), tracking stops.
     internal void Drag(int value)
     {
         if (!Enabled) return;
         _listener?.OnStartTrackingTouch(this);
         _fromUser = true;
-        try { Progress = value; } finally { _fromUser = false; }
+        value = Math.Clamp(value, 0, Max);
+        try { while (Progress != value) Progress += Math.Sign(value - Progress); } finally { _fromUser = false; }
         _listener?.OnStopTrackingTouch(this);
     }
 

@@ -8,11 +8,11 @@ BEGIN;
 CREATE TABLE TestTrack (Time BIGINT PRIMARY KEY NOT NULL, Latitude FLOAT, Longitude FLOAT, Altitude FLOAT,
   Speed FLOAT, HorizontalAcc FLOAT, VerticalAcc FLOAT);
 
--- Intro audio: media 1. Preview stories: directions 2 and 7 (locations) and 9 (bonus).
+-- Intro audio: media 1. Preview stories: directions 2 and 7 (locations), 9 (bonus) and 1 (a location).
 -- DefaultTours is a JSON int array (MapActivity deserialises it).
 INSERT INTO Guide VALUES (1, 'Sedona Red Rock Drive',
   'Drive from Uptown Sedona past Tlaquepaque and the Chapel of the Holy Cross to Bell Rock.',
-  '1', 'com.welriria.guide1', 1, 0, '2,7,9', 1, '[1]', 'https://www.welriria.com/planner/sedona', NULL);
+  '1', 'com.welriria.guide1', 1, 0, '2,7,9,1', 1, '[1]', 'https://www.welriria.com/planner/sedona', NULL);
 
 -- Location 2 is a stopped location: its story plays only when the car stands still.
 INSERT INTO Locations VALUES
@@ -29,11 +29,11 @@ INSERT INTO Bonus VALUES
   (2, 'Fay Canyon Arch', 'A hidden arch up a side canyon', 34.9010, -111.8660, '', '10', 'X', 1);
 
 -- Angles are the approach sector (0-360, may wrap over north), Geofence in metres.
--- Direction 7 is free of charge (Free 'x'): it plays without using a trial story; it offers bonus 1.
+-- Direction 7 is free of charge (Free 'x'): it plays without using a trial story; it offers bonus 1, as does 3.
 INSERT INTO Directions VALUES
   (1, 'Uptown from the south', 'Any approach', 0, 360, 150, '2,3', '', 0),
   (2, 'Uptown from the north', 'Coming down Oak Creek Canyon', 315, 45, 100, '4', '', 0),
-  (3, 'Tlaquepaque', 'Parked at the village', 0, 360, 80, '5', '', 0),
+  (3, 'Tlaquepaque', 'Parked at the village', 0, 360, 80, '5', '', 1),
   (4, 'Chapel Road', 'Turning off Highway 179', 90, 270, 120, '6,7', '', 0),
   (5, 'Bell Rock from the north', 'Southbound on 179', 300, 60, 150, '8', '', 0),
   (6, 'Bell Rock from the south', 'Northbound from the Village of Oak Creek', 120, 240, 150, '9', '', 0),
@@ -61,16 +61,16 @@ INSERT INTO Media VALUES
 
 INSERT INTO Related VALUES (1, '2,3,4'), (2, '8,9');
 
--- Tour 1 marks its stops with the tour's marker; tour 2's stops have their own.
+-- Tour 1 marks its stops with the tour's marker; tour 2's stops have their own. Ids need not follow on.
 INSERT INTO Tour VALUES
-  (1, 'Red Rock Highlights', 'Viewpoints and short hikes', '1,2,3,4', 1, 'gold'),
+  (1, 'Red Rock Highlights', 'Viewpoints and short hikes', '1,2,3,14', 1, 'gold'),
   (2, 'Eat and Stay', 'Food, shops and camping', '5,6,7', 2, NULL);
 
 INSERT INTO TourLocations VALUES
   (1, 'Airport Mesa Viewpoint', 'Best at sunset', 34.8531, -111.7881, 1, NULL),
   (2, 'Bell Rock Pathway', 'Easy walk around the butte', 34.7989, -111.7617, 2, 'hike'),
   (3, 'Cathedral Rock Trail', 'Steep, short climb', 34.8206, -111.7930, 3, 'hike'),
-  (4, 'Devil''s Bridge Trail', 'The largest arch in the area', 34.9027, -111.8138, 4, NULL),
+  (14, 'Devil''s Bridge Trail', 'The largest arch in the area', 34.9027, -111.8138, 4, NULL),
   (5, 'Uptown Cafe', 'Breakfast on Main Street', 34.8712, -111.7611, 1, 'food'),
   (6, 'Oak Creek Canyon Camp', 'Tent sites by the creek', 34.9203, -111.7311, 2, 'camp'),
   (7, 'Tlaquepaque Courtyard', 'Shops and galleries', 34.8625, -111.7645, 3, 'town');

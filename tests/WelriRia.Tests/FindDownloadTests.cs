@@ -118,6 +118,30 @@ namespace WelriRia.Tests
         }
 
         [Fact]
+        public void OnSiteServerIsLookedForOnTheMapAfterAQuickTripToTheBackgroundSoTheOfflineMapComesFromIt()
+        {
+            using var phone = new Phone();
+            phone.DownloadGuide(Sedona);
+            phone.OpenGuide(Sedona);
+            phone.Run("dialog Allow");
+
+            phone.Run("home");
+            phone.Run("resume");
+            phone.Run("net wifi WelriRiaOnSite");
+            phone.Run("wait 16000"); // the on-site server is looked for every 15 s
+            var from = ServicesLog().Count;
+            phone.Run("tap ButtonOnOffLine");
+            phone.Run("dialog Yes");
+
+            var until = DateTime.Now.AddSeconds(20);
+            while (!ServicesLog().Skip(from).Any(l => l.StartsWith("GET ") && l.Contains("/guides/1/map.zip")) && DateTime.Now < until)
+            {
+                phone.Run("wait 250");
+            }
+            Assert.Contains(ServicesLog().Skip(from), l => l.StartsWith("GET localhost:5080 /guides/1/map.zip 200"));
+        }
+
+        [Fact]
         public void AllGuidesSetDownloadsWhenTheParseVersionIsNewerAndNotWhenTheSame()
         {
             using var phone = new Phone();

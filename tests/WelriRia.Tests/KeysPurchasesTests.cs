@@ -1,5 +1,6 @@
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
+using SQLite;
 using Xunit;
 
 namespace WelriRia.Tests
@@ -110,6 +111,10 @@ namespace WelriRia.Tests
         {
             using var phone = new Phone();
             phone.DownloadGuide(FreeGuide);
+            using (var guide = new SQLiteConnection(Path.Combine(phone.Dir, "home", "Documents", "g2", "Guide.sqlite")))
+            {
+                guide.Execute("UPDATE Guide SET Title = ?", FreeGuide + ", Arizona");
+            }
             var settings = Path.Combine(phone.Dir, "sdcard", "Download", "settings.txt");
             File.AppendAllLines(settings, new[] { "PARSE_SERVER http://127.0.0.1:9/1/" });
             phone.Restart();
@@ -132,6 +137,7 @@ namespace WelriRia.Tests
             }
             Assert.Equal(2, (await MessagesAsync(phone, "action")).Count);
             Assert.Empty(File.ReadAllText(queuedFile));
+            Assert.All(await MessagesAsync(phone, "action"), m => Assert.Equal(FreeGuide + ", Arizona", (string)m["guideDescription"]));
         }
 
         private static void OpenManageKeysFromMyGuides(Phone phone)

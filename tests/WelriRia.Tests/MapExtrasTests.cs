@@ -30,10 +30,25 @@ namespace WelriRia.Tests
             var forward = phone.Run("tap ButtonForward");
             Assert.Contains("map JaMapView (34.853,-111.787 zoom 14", forward);
             Assert.Contains("audio airport_mesa.aac started", forward);
-            Assert.Contains("map JaMapView (34.865,-111.78 zoom 14", phone.Run("audio end"));
+            phone.Run("audio end");
+            phone.WaitFor("map JaMapView (34.865,-111.78 zoom 14");
+            // on to the last story (Uptown from the south), whose story is paused there
+            for (var i = 0; i < 3 && !phone.Screen.Contains("map JaMapView (34.8717,-111.7607 zoom 14"); i++)
+            {
+                phone.Run("audio end");
+            }
+            Assert.Contains("audio uptown_first.mp3 paused", phone.Run("tap ButtonPause"));
+            // Forward on the last story goes nowhere, and the preview starts again where it stopped.
+            Assert.Contains("audio uptown_first.mp3 paused", phone.Run("tap ButtonForward"));
             var stopped = phone.Run("tap ButtonPreviewStories");
             Assert.Contains("ButtonPreviewStories ImageButton (play_preview)", stopped);
             Assert.DoesNotContain("\naudio ", stopped);
+            var again = phone.Run("tap ButtonPreviewStories");
+            Assert.Contains("ButtonPreviewStories ImageButton (stop_preview)", again);
+            Assert.Contains("map JaMapView (34.8717,-111.7607 zoom 14", again);
+            // Of the story's audio, the one for a second visit is not in the preview.
+            phone.WaitFor("audio uptown_first.mp3 started");
+            Assert.Contains("audio preview_end.aac started", phone.Run("audio end"));
         }
 
         [Fact]
@@ -86,6 +101,9 @@ namespace WelriRia.Tests
             Assert.StartsWith("activity TourLocationsActivity", highlights);
             Assert.Contains("txtView3 TextView \"Red Rock Highlights\"", highlights);
             Assert.Contains("tv_select TextView \"Show\"", phone.Run("tap tv_select"));
+            Assert.Contains("lblTitle TextView \"Devil's Bridge Trail\"", phone.Run("tap txtLocationView1 3"));
+            phone.Run("tap btnMyTour");
+            phone.Run("back");
             var details = phone.Run("tap txtLocationView1 0");
             Assert.StartsWith("activity TourLocationDetailsActivity", details);
             Assert.Contains("lblTitle TextView \"Airport Mesa Viewpoint\"", details);
@@ -102,9 +120,10 @@ namespace WelriRia.Tests
             Assert.StartsWith("activity MapActivity", map);
             Assert.Contains("marker Marker \"Airport Mesa Viewpoint\"", map);
             Assert.DoesNotContain("\"Bell Rock Pathway\"", map);
-            Stored(phone, "SELECT SelectedTours || ' ' || MyTourLocations FROM GuideData WHERE GuideId = 1", "[9999] 1,");
+            // id 1 is kept beside id 14, whose digits hold a 1
+            Stored(phone, "SELECT SelectedTours || ' ' || MyTourLocations FROM GuideData WHERE GuideId = 1", "[9999] 14,1,");
 
-            phone.Run("item map 0");
+            phone.Run($"item map {phone.RowOf("\"Airport Mesa Viewpoint\"")}");
             Assert.Contains("btnMyTour Button \"Add To My Activities\"", phone.Run("tap btnMyTour"));
             Assert.DoesNotContain("\"Airport Mesa Viewpoint\"", phone.Run("back"));
         }
@@ -147,6 +166,25 @@ namespace WelriRia.Tests
             var offline = phone.Run("tap ButtonOnOffLine");
             Assert.Contains("MBTilesLayer map.mbtiles", offline);
             Assert.DoesNotContain("\ndialog ", offline);
+
+            // north of the offline map's bounds (34.79-34.88, -111.82 to -111.75)
+            Assert.Contains("dialog \"Offline Maps\" \"You have reached the end of our offline map coverage.", phone.Run("gps 34.9500 -111.7600 15 0"));
+        }
+
+        [Fact]
+        public void LocationWithoutDirectionsShowsOnTheMapWithTheAllRoundMarker()
+        {
+            using var phone = new Phone();
+            phone.DownloadGuide(Free);
+            using (var guide = new SQLiteConnection(Path.Combine(phone.Dir, "home", "Documents", "g2", "Guide.sqlite")))
+            {
+                guide.Execute("INSERT INTO Locations VALUES (4, 'Lowell Observatory', 'No stories yet', 35.2026, -111.6650, '', '', 2)");
+            }
+
+            Open(phone, Free);
+
+            Assert.StartsWith("activity MapActivity", phone.Screen);
+            Assert.Contains("marker Marker \"Lowell Observatory\" (arrow_all)", phone.Screen);
         }
 
         [Fact]

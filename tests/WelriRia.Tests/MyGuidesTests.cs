@@ -118,6 +118,41 @@ namespace WelriRia.Tests
         }
 
         [Fact]
+        public void GuideTakenOffTheCatalogueShowsTheNetworkErrorFromItsRibbon()
+        {
+            using var phone = new Phone();
+            phone.DownloadGuide(Sample);
+            var documents = Path.Combine(phone.Dir, "home", "Documents");
+            Directory.Move(GuideFile(phone, ""), Path.Combine(documents, "g98"));
+            Execute(Path.Combine(documents, "g98", "Guide.sqlite"), "UPDATE Guide SET Id = 98");
+            phone.Restart();
+            phone.Run("tap btnPlay");
+            phone.Run("item gridview1 0");
+
+            phone.Run("tap sampleGuide");
+
+            Assert.StartsWith("activity GuideScreenActivity", phone.WaitFor("dialog \"Network Error\""));
+        }
+
+        [Fact]
+        public void TilesOfARemovedGuideTakeOnlyTheirOwnTapsWhenTheGridIsShownAgain()
+        {
+            using var phone = new Phone();
+            phone.DownloadGuide(Free);
+            phone.Run("back");
+            phone.DownloadGuide(Sample);
+
+            phone.Run("longtap gridItemImageView 0");
+            phone.Run("menu guideDelete");
+
+            // a long press on the find tile, which offers no menu, is a tap
+            Assert.StartsWith("activity FindGuidesScreenActivity", phone.Run("longtap gridItemImageView 1"));
+            phone.Run("back");
+            Assert.StartsWith("activity ManageKeysActivity", phone.Run("item gridview1 2"));
+            Assert.StartsWith("activity BrowseScreenActivity", phone.Run("back"));
+        }
+
+        [Fact]
         public void GuideWithNoLocationsShowsGuideError()
         {
             using var phone = new Phone();
@@ -140,12 +175,13 @@ namespace WelriRia.Tests
             Assert.StartsWith("activity StartupGuideActivity2", phone.Run("tap tv_setup_wizard"));
             Assert.StartsWith("activity StartupGuideActivity3", phone.Run("tap tv_title3"));
             Assert.StartsWith("activity StartupGuideActivity8", phone.Run("tap tv_too"));
+            Assert.StartsWith("activity StartupGuideActivity4", phone.Run("tap tv_title3"));
             Assert.StartsWith("activity StartupGuideActivity5", phone.Run("tap tv_title3"));
             Assert.Contains("audio test.mp3 started", phone.Run("tap tv_click_to_play_test"));
             phone.WaitFor("activity StartupGuideActivity6");
-            Assert.Contains("audio test.mp3 completed", phone.Screen);
+            Assert.DoesNotContain("audio test.mp3", phone.Screen); // its player is released
             Assert.StartsWith("activity StartupGuideActivity9", phone.Run("tap tv_too"));
-            Assert.StartsWith("activity StartupGuideActivity5", phone.Run("tap tv_setup_by_yourself"));
+            Assert.StartsWith("activity StartupGuideActivity4", phone.Run("tap tv_setup_by_yourself"));
             Assert.StartsWith("activity MapActivity", phone.Run("tap tv_done"));
         }
 

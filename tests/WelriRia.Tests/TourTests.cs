@@ -84,6 +84,9 @@ namespace WelriRia.Tests
             Assert.DoesNotContain("\naudio ", phone.Run("gps 34.8627 -111.7639 15 0"));
             phone.Run("gps 34.8627 -111.7639 0.5 0");
             phone.WaitFor("audio tlaquepaque.aac started");
+            // its direction offers a bonus story, as a moving location's does
+            Assert.Contains("dialog \"Bonus Story\" \"Would you like to hear a story about A short loop with a view of Uptown?\"", phone.Screen);
+            phone.Run("dialog Cancel");
             phone.Run("audio end");
             phone.Run("gps 34.8318 -111.7663 15 0");
             phone.WaitFor("PlayTitle TextView \"Chapel of the Holy Cross\"");

@@ -40,7 +40,7 @@ namespace WelriRia.Utils.Android
         public static void SetupMediaButtonListener(JaApp instance)
         {
             AudioManager = (AudioManager)instance.GetSystemService(JaApp.AudioService);
-            var name = new global::Android.Content.ComponentName(instance.PackageName, typeof(CustomMediaButtonReceiver).Name);
+            var name = new global::Android.Content.ComponentName(instance, typeof(CustomMediaButtonReceiver));
 
             AudioManager.RegisterMediaButtonEventReceiver(name);
         }
@@ -120,7 +120,7 @@ namespace WelriRia.Utils.Android
 
                 if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
                 {
-                    audioFocusRequest = audioFocusRequest ?? new AudioFocusRequestClass.Builder(AudioFocus.GainTransient)
+                    audioFocusRequest = audioFocusRequest ?? new AudioFocusRequestClass.Builder(gainTransientMayDuck)
                         .SetAudioAttributes(
                             new AudioAttributes.Builder()
                             .SetContentType(AudioContentType.Speech)

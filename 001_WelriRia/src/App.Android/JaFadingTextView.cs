@@ -37,7 +37,7 @@ namespace WelriRia.Utils.Android
                 _originalAlpha = Alpha;
                 Alpha = 0.3f;
             }
-            else if (e.Action == MotionEventActions.Up)
+            else if (e.Action == MotionEventActions.Up || e.Action == MotionEventActions.Cancel)
             {
                 Alpha = _originalAlpha;
             }

@@ -45,7 +45,7 @@ namespace WelriRia.Utils.Android
                     _process.Destroy();
 
                     _process = Runtime.GetRuntime().Exec("logcat -c ");
-                    _process.Wait(1000);
+                    _process.WaitFor();
 
                     _process.Destroy();
 

@@ -471,6 +471,9 @@ namespace WelriRia.Screens
 
             _serviceConnection = null;
 
+            if (_thisActivity == this)
+                _thisActivity = null;
+
             base.OnDestroy();
         }
 

@@ -77,6 +77,11 @@ namespace WelriRia.Screens
                 this._guideInfo.DownloadComplete -= DownloadComplete;
             }
 
+            if (_thisInstance == this)
+            {
+                _thisInstance = null;
+            }
+
             base.OnDestroy();
         }
 

@@ -205,6 +205,7 @@ namespace WelriRia.Screens
                     }
                     catch (System.Threading.Tasks.TaskCanceledException)
                     {
+                        GuideFromParse.AdGuide = null;
                         userCancelled = true;
                     }
 

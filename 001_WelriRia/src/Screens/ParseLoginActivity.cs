@@ -156,7 +156,7 @@ namespace WelriRia.Screens
             if (_firstTouchUsername == 0)
             {
                 var placeholder = GetUsernameFieldPlaceholder();
-                if (txtUserName.Text.IndexOf(placeholder) > 0)
+                if (txtUserName.Text.IndexOf(placeholder) >= 0)
                 {
                     txtUserName.Text = txtUserName.Text.Remove(txtUserName.Text.ToString().IndexOf(placeholder), placeholder.Length);
                     _firstTouchUsername++;
@@ -205,7 +205,7 @@ namespace WelriRia.Screens
             var txtPass = sender as EditText;
             if (_firstTouchPassword == 0)
             {
-                if (txtPass.Text.IndexOf("Password") > 0)
+                if (txtPass.Text.IndexOf("Password") >= 0)
                 {
                     txtPass.Text = txtPass.Text.Remove(txtPass.Text.ToString().IndexOf("Password"), "Password".Length);
                     _firstTouchPassword++;

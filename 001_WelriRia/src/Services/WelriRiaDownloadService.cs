@@ -69,6 +69,9 @@ namespace WelriRia
                 var intentFilter = new IntentFilter();
                 intentFilter.AddAction(DownloadManager.ActionDownloadComplete);
 
+                _broadcastReceiver = new NetworkStatusBroadcastReceiver();
+                _broadcastReceiver.DownloadStatusChanged += BroadcastReceiverDownloadStatusChanged;
+
                 Application.Context.RegisterReceiver(_broadcastReceiver, intentFilter);
 
                 // remove all previous downloads.
@@ -143,6 +146,8 @@ namespace WelriRia
 
         private void DownloadStatusTimerElapsed(object sender, ElapsedEventArgs e)
         {
+            string downloadUrl = null;
+            ICursor cursor2 = null;
             lock (_downloadManagerIds)
             try
             {
@@ -152,13 +157,14 @@ namespace WelriRia
 
                 foreach (KeyValuePair<string, long> de in _downloadManagerIds)
                 {
+                    downloadUrl = de.Key;
                     q.SetFilterById(de.Value);
 
-                    ICursor cursor2 = _downloadManager.InvokeQuery(q);
+                    cursor2 = _downloadManager.InvokeQuery(q);
 
                     cursor2.MoveToFirst();
-                    long bytesDownloaded = cursor2.GetInt(cursor2.GetColumnIndex(DownloadManager.ColumnBytesSoFar));
-                    long totalSize = cursor2.GetInt(cursor2.GetColumnIndex(DownloadManager.ColumnTotalSizeBytes));
+                    long bytesDownloaded = cursor2.GetLong(cursor2.GetColumnIndex(DownloadManager.ColumnBytesSoFar));
+                    long totalSize = cursor2.GetLong(cursor2.GetColumnIndex(DownloadManager.ColumnTotalSizeBytes));
                     DownloadAmazonFile download = DownloadAmazonFile.GetDownloadFromTask(de.Key);
 
                     if (AppWideCode.InternalMode)
@@ -193,6 +199,12 @@ namespace WelriRia
                     {
                         case DownloadStatus.Successful:
 
+                            if (download == null)
+                            {
+                                finishedIds.Add(de.Key);
+                                break;
+                            }
+
                             if (AppWideCode.InternalMode)
                             {
                                 Logger.Log(Lg.Downloading, "Download " + download.DownloadLink + " Succesfull!");
@@ -215,11 +227,11 @@ namespace WelriRia
                             }
                             else
                             {
-                                var inputStream = _theDownloadService.ContentResolver.OpenInputStream(_downloadManager.GetUriForDownloadedFile(de.Value));
-                                var outputStream = File.Create(Path.Combine(download.TempDownloadPath, download.GetFilename()));
-
-                                inputStream.CopyTo(outputStream);
-                                outputStream.Close();
+                                using (var inputStream = _theDownloadService.ContentResolver.OpenInputStream(_downloadManager.GetUriForDownloadedFile(de.Value)))
+                                using (var outputStream = File.Create(Path.Combine(download.TempDownloadPath, download.GetFilename())))
+                                {
+                                    inputStream.CopyTo(outputStream);
+                                }
 
                                 _theDownloadService.ContentResolver.Delete(_downloadManager.GetUriForDownloadedFile(de.Value), null, null);
                             }
@@ -255,19 +267,21 @@ namespace WelriRia
                         case DownloadStatus.Failed:
                             if (AppWideCode.InternalMode)
                             {
-                                Logger.Log(Lg.Downloading, "Download " + download.DownloadLink + " Failed");
+                                Logger.Log(Lg.Downloading, "Download " + download?.DownloadLink + " Failed");
                             }
+
+                            finishedIds.Add(de.Key);
 
                             break;
                         case DownloadStatus.Paused:
                             if (AppWideCode.InternalMode)
                             {
-                                Logger.Log(Lg.Downloading, "Download " + download.DownloadLink + " Paused");
+                                Logger.Log(Lg.Downloading, "Download " + download?.DownloadLink + " Paused");
                             }
 
                             break;
                         case DownloadStatus.Pending:
-                            Logger.Log(Lg.Downloading, "Download " + download.DownloadLink + " Pending");
+                            Logger.Log(Lg.Downloading, "Download " + download?.DownloadLink + " Pending");
                             break;
                         case DownloadStatus.Running:
                             break;
@@ -277,6 +291,7 @@ namespace WelriRia
                                                             totalSize));
 
                     cursor2.Close();
+                    downloadUrl = null;
                 }
 
                 foreach (string id in finishedIds)
@@ -303,6 +318,16 @@ namespace WelriRia
                 {
                     Logger.LogExceptions(Lg.Downloading, exc);
                 }
+
+                cursor2?.Close();
+
+                // the download that failed is no longer polled, and its callers hear of it
+                if (downloadUrl != null && _downloadManagerIds.Remove(downloadUrl))
+                {
+                    OnDownloadChanged(this, new List<DownloadEventArgs> { new DownloadEventArgs(DownloadStatus.Failed, null, null, "", downloadUrl, 0, 0, 0) });
+                }
+
+                _downloadStatusTimer.Enabled = _downloadManagerIds.Count > 0;
             }
         }
 
@@ -321,9 +346,6 @@ namespace WelriRia
 
         private void StartDowloading(string url, int guideId)
         {
-            _broadcastReceiver = new NetworkStatusBroadcastReceiver();
-            _broadcastReceiver.DownloadStatusChanged += BroadcastReceiverDownloadStatusChanged;
-
             var request = CreateDowloadManagerRequest(url, guideId.ToString());
 
             long downloadManagerId = _downloadManager.Enqueue(request);
@@ -332,6 +354,11 @@ namespace WelriRia
             if (!_downloadManagerIds.ContainsKey(url))
             {
                 _downloadManagerIds.Add(url, downloadManagerId);
+            }
+            else
+            {
+                // the url is already being downloaded: the second copy would never be polled
+                _downloadManager.Remove(downloadManagerId);
             }
 
             lock (_downloadManagerIds)
@@ -347,8 +374,11 @@ namespace WelriRia
 
         public static void Cancel(string url)
         {
-            _downloadManager.Remove(GetDownloadId(url));
-            _downloadManagerIds.Remove(url);
+            lock (_downloadManagerIds)
+            {
+                _downloadManager.Remove(GetDownloadId(url));
+                _downloadManagerIds.Remove(url);
+            }
         }
 
         private static void BroadcastReceiverDownloadStatusChanged(object sender, EventArgs e)
@@ -366,7 +396,7 @@ namespace WelriRia
             // folder name 
             string basePath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
             string filename = guideId + ".zip";
-            string fullPath = Path.Combine(basePath, filename);
+            string fullPath = Path.Combine(JaApp.AppInstance.ApplicationContext.GetExternalFilesDir(basePath).AbsolutePath, filename);
 
             request.SetDestinationInExternalFilesDir(JaApp.AppInstance.ApplicationContext, basePath, filename);
 

@@ -21,7 +21,10 @@ namespace MapView.Utils
                 logFileName = AppWideCode.AppStartTime.ToString("MM-dd-yyyy-HH-mm-ss") + "-" + logFileName;
                 string fullName = Path.Combine(_folderName, logFileName);
                 string lineText = DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss-");
-                File.AppendAllText(fullName, lineText + "->" + text + System.Environment.NewLine);
+                lock (_locObject)
+                {
+                    File.AppendAllText(fullName, lineText + "->" + text + System.Environment.NewLine);
+                }
             }
         }
     }

@@ -44,6 +44,8 @@ namespace WelriRia
 
         public static Activity MapScreenActivity;
 
+        private readonly Thread.IUncaughtExceptionHandler _defaultUncaughtExceptionHandler;
+
         public JaApp(System.IntPtr handle, Android.Runtime.JniHandleOwnership transer) : base(handle, transer)
         {
             InitializeDependencies();
@@ -55,6 +57,7 @@ namespace WelriRia
 
             System.AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
             Android.Runtime.AndroidEnvironment.UnhandledExceptionRaiser += AndroidEnvironment_UnhandledExceptionRaiser;
+            _defaultUncaughtExceptionHandler = Thread.DefaultUncaughtExceptionHandler;
             Thread.DefaultUncaughtExceptionHandler = this;
         }
 
@@ -65,7 +68,7 @@ namespace WelriRia
             var ex = (System.Exception)e.ExceptionObject;
             Dictionary<string, string> props = new Dictionary<string, string>
             {
-                { UnhandledError, $"AppDomain_{AppLifeCycleIndicator.CurrentActivity?.GetType().Name ?? "NULL"}" }
+                { UnhandledError, $"AppDomain_{AppLifeCycleIndicator?.CurrentActivity?.GetType().Name ?? "NULL"}" }
             };
             Crashes.TrackError(ex, props);
         }
@@ -75,20 +78,21 @@ namespace WelriRia
             var ex = e.Exception;
             Dictionary<string, string> props = new Dictionary<string, string>
             {
-                { UnhandledError, $"AndroidEnvironment_{AppLifeCycleIndicator.CurrentActivity?.GetType().Name ?? "NULL"}" }
+                { UnhandledError, $"AndroidEnvironment_{AppLifeCycleIndicator?.CurrentActivity?.GetType().Name ?? "NULL"}" }
             };
             Crashes.TrackError(ex, props);
         }
 
         public void UncaughtException(Thread t, Throwable e)
         {
-			var ex = e.InnerException;
+			var ex = e.InnerException ?? e;
             Dictionary<string, string> props = new Dictionary<string, string>
             {
-                { UnhandledError, $"Java.Thread.UncaughtException_{AppLifeCycleIndicator.CurrentActivity?.GetType().Name ?? "NULL"}" },
+                { UnhandledError, $"Java.Thread.UncaughtException_{AppLifeCycleIndicator?.CurrentActivity?.GetType().Name ?? "NULL"}" },
                 { "JavaMessage", e.Message }
             };
 			Crashes.TrackError(ex, props);
+            _defaultUncaughtExceptionHandler?.UncaughtException(t, e);
         }
 
         public void Exit()

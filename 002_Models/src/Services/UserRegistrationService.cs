@@ -59,7 +59,7 @@ namespace WelriRia.Core.Services
             {
                 _loggingService.TrackError(ex, new Dictionary<string, string>
                 {
-                    { $"{GetType().Name}.{MethodBase.GetCurrentMethod()}", $"Error creating user. Was client disposed: {IHttpClientProvider.DidGetDisposed}" }
+                    { $"{GetType().Name}.{nameof(CreateUserAsync)}", $"Error creating user. Was client disposed: {IHttpClientProvider.DidGetDisposed}" }
                 });
 
                 return new UserInfo
@@ -102,7 +102,7 @@ namespace WelriRia.Core.Services
             {
                 _loggingService.TrackError(ex, new Dictionary<string, string>
                 {
-                    { $"{GetType().Name}.{MethodBase.GetCurrentMethod()}", $"Error adding license to user. Was client disposed: {IHttpClientProvider.DidGetDisposed}. GUID: {guid}" }
+                    { $"{GetType().Name}.{nameof(AddLicenseToUserAsync)}", $"Error adding license to user. Was client disposed: {IHttpClientProvider.DidGetDisposed}. GUID: {guid}" }
                 });
 
                 return new UserLicenseResponse
@@ -148,7 +148,7 @@ namespace WelriRia.Core.Services
             {
                 _loggingService.TrackError(ex, new Dictionary<string, string>
                 {
-                    { $"{GetType().Name}.{MethodBase.GetCurrentMethod()}", $"Error with season pass API. Was client disposed: {IHttpClientProvider.DidGetDisposed}. GUID: {guid}" }
+                    { $"{GetType().Name}.{nameof(RenewSeasonPassAsync)}", $"Error with season pass API. Was client disposed: {IHttpClientProvider.DidGetDisposed}. GUID: {guid}" }
                 });
 
                 return new UserLicenseResponse
@@ -219,7 +219,7 @@ namespace WelriRia.Core.Services
             {
                 _loggingService.TrackError(ex, new Dictionary<string, string>
                 {
-                    { $"{GetType().Name}.{MethodBase.GetCurrentMethod()}", $"Error signing user in." }
+                    { $"{GetType().Name}.{nameof(SignInAsync)}", $"Error signing user in." }
                 });
 
                 return new UserInfo
@@ -249,7 +249,16 @@ namespace WelriRia.Core.Services
                 { "Response", $"GUID: {guid}. HTTP: {statusCode}. Response length: {responseContent?.Length ?? 0}." }
             });
 
-            var response = _jsonService.DeserializeObject<TResponseModel>(responseContent);
+            TResponseModel response;
+            try
+            {
+                response = _jsonService.DeserializeObject<TResponseModel>(responseContent) ?? new TResponseModel();
+            }
+            catch (Exception) when (statusCode != HttpStatusCode.OK && statusCode != HttpStatusCode.Created)
+            {
+                // an error body that is not JSON (an error page): the status still tells the caller what happened
+                response = new TResponseModel();
+            }
             response.StatusCode = statusCode;
 
             switch (statusCode)
@@ -273,7 +282,15 @@ namespace WelriRia.Core.Services
         {
             string responseContent = await responseMessage.Content.ReadAsStringAsync().ConfigureAwait(false);
 
-            var response = _jsonService.DeserializeObject<TResponseModel>(responseContent);
+            TResponseModel response;
+            try
+            {
+                response = _jsonService.DeserializeObject<TResponseModel>(responseContent) ?? new TResponseModel();
+            }
+            catch (Exception) when (statusCode != HttpStatusCode.OK && statusCode != HttpStatusCode.Created)
+            {
+                response = new TResponseModel();
+            }
             response.StatusCode = statusCode;
 
             switch (statusCode)

@@ -83,7 +83,7 @@ namespace MapView.Utils
                     {
                         var substrings = line.Split(' ');
                         if (substrings.Length > 1 &&
-                            double.TryParse(substrings[1], out var speedLocal))
+                            double.TryParse(substrings[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var speedLocal))
                         {
                             AppWideCode.MinSpeedRegardedAsMoving = speedLocal;
                         }

@@ -79,16 +79,19 @@ namespace MapView.Utils
         {
             string keyFromSerializedObject = ParseMessages.ParseMessageToString(keyObjectToSend) + Environment.NewLine;
             string file = GuideUtils.GetQueuedFilePath();
-            if (!File.Exists(file))
+            lock (_theQueue)
             {
-                File.AppendAllText(file, keyFromSerializedObject);
-            }
-            else
-            {
-                string wholeFile = File.ReadAllText(file);
-                if (wholeFile.IndexOf(keyFromSerializedObject) == -1)
+                if (!File.Exists(file))
                 {
                     File.AppendAllText(file, keyFromSerializedObject);
+                }
+                else
+                {
+                    string wholeFile = File.ReadAllText(file);
+                    if (wholeFile.IndexOf(keyFromSerializedObject) == -1)
+                    {
+                        File.AppendAllText(file, keyFromSerializedObject);
+                    }
                 }
             }
             EnqueuAndSendParseMessage(keyObjectToSend);
@@ -107,7 +110,7 @@ namespace MapView.Utils
         {
             bool success = false;
             var client = JaRestClient.CreateClientForParseMessage(ParseMessages.GetParseMessageClassName());
-            var request = new JaRestRequest(PARSE_SEND_PERIOD);
+            var request = new JaRestRequest(PARSE_SEND_TIMEOUT);
             request.Method = Method.POST;
             request.AddJsonBody(objectToSend.Properties);
             var task =

@@ -263,7 +263,7 @@ namespace WelriRia
             SpannableString string1 = new SpannableString(mainText + newLine);
             string1.SetSpan(new AbsoluteSizeSpan(24, true), 0, string1.Length(), 0);
             desc.Append(string1);
-            SpannableString string2 = new SpannableString(auxText);
+            SpannableString string2 = new SpannableString(auxText ?? "");
             if (startRed >= 0 && redLength >= 0)
             {
                 string2.SetSpan(new ForegroundColorSpan(Color.Red), startRed, startRed + redLength, 0);

@@ -177,13 +177,13 @@ namespace WelriRia
 
                     Logger.Log(Lg.GPS, "Try to get provider and call Toys.GpsUpdate");
 
-                    try
-                    {
-                        var manualGps = false;
-                        if (location.Provider == "GPS simulation povider")
-                            manualGps = true;
+                    var manualGps = false;
+                    if (location.Provider == "GPS simulation povider")
+                        manualGps = true;
 
-                        handler.Post(() =>
+                    handler.Post(() =>
+                    {
+                        try
                         {
                             Toys.GpsUpdated(jaLocation, out screenTitle, true, TheGuide, AllLocations, manualGps, false, out directionsFired, out mediaFired, out mediaPlayed, out closestLocation);
 
@@ -200,16 +200,16 @@ namespace WelriRia
                                     ClosestLocation = closestLocation
                                 });
                             }
-                        });
-                    }
-                    catch (System.Exception ex)
-                    {
-                        Logger.Log(Lg.GPS, "Exception=" + ex.Message);
-                        if (AppWideCode.InternalMode)
-                        {
-                            Logger.LogExceptions(Lg.Diagnostic, ex);
                         }
-                    }
+                        catch (System.Exception ex)
+                        {
+                            Logger.Log(Lg.GPS, "Exception=" + ex.Message);
+                            if (AppWideCode.InternalMode)
+                            {
+                                Logger.LogExceptions(Lg.Diagnostic, ex);
+                            }
+                        }
+                    });
 
                     Logger.Log(Lg.GPS, "Before LocationChanged");
                 });
@@ -424,7 +424,8 @@ namespace WelriRia
 
             LocationProvider = LocationManager.GetBestProvider(locationCriteria, true);
 
-            LocationManager.RequestLocationUpdates(LocationProvider, 1000, 0, Instance);
+            if (LocationProvider != null)
+                LocationManager.RequestLocationUpdates(LocationProvider, 1000, 0, Instance);
 
             if (AppWideCode.InternalMode)
             {

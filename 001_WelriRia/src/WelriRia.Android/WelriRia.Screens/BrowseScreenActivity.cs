@@ -67,6 +67,12 @@ namespace WelriRia.Screens
             base.OnBackPressed();
         }
 
+        protected override void OnDestroy()
+        {
+            WelriRiaDownloadService.DownloadChanged -= WelriRiaDownloadService_DownloadChanged;
+            base.OnDestroy();
+        }
+
         private void WelriRiaDownloadService_DownloadChanged(object sender, List<DownloadEventArgs> e)
         {
             ((BrowseScreenAdapter)_gridView.Adapter).WelriRiaDownloadService_DownloadChanged(sender, e);

@@ -28,7 +28,7 @@ namespace WelriRia.Screens
             var audioTestTextView = FindViewById<TextView>(Resource.Id.tv_audio_test);
             audioTestTextView.Click += (s, a) =>
             {
-                StartupGuideActivity4.Load(this);
+                Navigations.NavigateTo(this, typeof(StartupGuideActivity5));
             };
         }
     }

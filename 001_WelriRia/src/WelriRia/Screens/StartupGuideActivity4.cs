@@ -33,7 +33,7 @@ namespace WelriRia.Screens
 
         public static void Load(Android.App.Activity sender)
         {
-            Navigations.NavigateTo(sender, typeof(StartupGuideActivity5));
+            Navigations.NavigateTo(sender, typeof(StartupGuideActivity4));
         }
     }
 }

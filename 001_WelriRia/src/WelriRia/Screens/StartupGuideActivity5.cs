@@ -44,6 +44,7 @@ namespace WelriRia.Screens
             void completionHandler(object senderObj, EventArgs evArgs)
             {
                 Player.Completion -= completionHandler;
+                Player.Release();
                 Player = null;
                 Navigations.NavigateTo(this, typeof(StartupGuideActivity6));
             }
@@ -65,6 +66,13 @@ namespace WelriRia.Screens
             Player.Prepare();
             Logging.LogText("Android Player.Start() in PlayTestAudio_Click");
             Player.Start();
+        }
+
+        protected override void OnDestroy()
+        {
+            Player?.Release();
+            Player = null;
+            base.OnDestroy();
         }
     }
 }

@@ -128,7 +128,7 @@ namespace WelriRia.Screens
                     _currentGuide.GuideData.MyTourLocations = string.Empty;
                 }
 
-                if (_currentGuide.GuideData.MyTourLocations.IndexOf(_tourLocation.Id.ToString()) < 0)
+                if (("," + _currentGuide.GuideData.MyTourLocations).IndexOf("," + _tourLocation.Id + ",") < 0)
                 {
                     _currentGuide.GuideData.MyTourLocations += _tourLocation.Id.ToString();
                     _currentGuide.GuideData.MyTourLocations += ",";

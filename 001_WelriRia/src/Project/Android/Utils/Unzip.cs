@@ -22,9 +22,10 @@ namespace MapView.Utils
 
                 Directory.CreateDirectory(folder);
 
+                ZipHandler zp = null;
                 try
                 {
-                    ZipHandler zp = ZipHandler.Open(fi.FullName, FileAccess.ReadWrite);
+                    zp = ZipHandler.Open(fi.FullName, FileAccess.ReadWrite);
 
                     var dir = zp.ReadCentralDir();
 
@@ -45,6 +46,7 @@ namespace MapView.Utils
                 }
                 catch (Exception ex)
                 {
+                    zp?.Close();
                     Logging.LogText(ex);
                 }
             }
@@ -84,9 +86,10 @@ namespace MapView.Utils
                 Directory.CreateDirectory(folder);
             }
 
+            ZipHandler zp = null;
             try
             {
-                ZipHandler zp = ZipHandler.Open(zipPath, FileAccess.ReadWrite);
+                zp = ZipHandler.Open(zipPath, FileAccess.ReadWrite);
 
                 System.Collections.Generic.List<ZipHandler.ZipFileEntry> dir = zp.ReadCentralDir();
 
@@ -113,6 +116,12 @@ namespace MapView.Utils
 
                 zp.Close();
                 
+                // cancelled: the guide is incomplete, so its zip is not deleted here and no success is logged
+                if (download.Cancelling)
+                {
+                    return;
+                }
+
                 File.Delete(zipPath);
 
                 if (download.GuideFileType == MapView.Data.Repository.InternalDataModels.GuideFileType.Map)
@@ -132,8 +141,10 @@ namespace MapView.Utils
 
                 Logger.Log(Lg.Downloading, "file unzipped successful " + zipPath, false);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                zp?.Close();
+                Logging.LogText(ex);
             }
         }
     }

@@ -79,11 +79,12 @@ namespace MapView.Utils
         public static string GetDegMinSecString(double coord)
         {
             var deg = (int)coord;
+            var sign = coord < 0 && deg == 0 ? "-" : "";
             coord = Math.Abs((coord - deg));
             var minute = (int)(coord * 60);
             coord = coord - minute / 60.0;
             double sec = (int)(coord * 3600);
-            string s = deg.ToString() + " " + minute.ToString() + " " + sec.ToString();
+            string s = sign + deg.ToString() + " " + minute.ToString() + " " + sec.ToString();
             return s;
         }
 
@@ -177,6 +178,12 @@ namespace MapView.Utils
 
         void _timerElapsed(object sender, ElapsedEventArgs e)
         {
+            // a one-shot timer has run: it is no longer running
+            if (sender == _timer && !((Timer)sender).AutoReset)
+            {
+                Stop();
+            }
+
             if (TimerStatusChanged != null)
             {
                 TimerStatusChanged(this, EventArgs.Empty);
@@ -222,6 +229,7 @@ namespace MapView.Utils
         public void StartRepeatingScheduledTimer(TimeSpan fromSeconds, PerformAction action)
         {
             Action = action;
+            Stop();
             _timer = new Timer(fromSeconds.TotalMilliseconds);
             _timer.Elapsed += _timerElapsed;
             _timer.Start();
@@ -310,6 +318,11 @@ namespace MapView.Utils
             logStr = "Updating from Simulator";
             Logging.LogText(logStr);
 
+            if (allLocations.Count == 0)
+            {
+                return;
+            }
+
             string speed = newLocation.Speed.ToString();
             logStr = "--------------> Speed=" + speed;
             Logging.LogText(logStr);
@@ -324,7 +337,7 @@ namespace MapView.Utils
                 JaLocation.CalcDistances(allLocations, 0, allLocations.Count - 1, newLocation);
                 allLocations.Sort(new LocationsDistanceComparer());
 
-                logStr = @"It took " + (System.DateTime.Now - startCalcTime).Milliseconds
+                logStr = @"It took " + (System.DateTime.Now - startCalcTime).TotalMilliseconds
                     + @" miliseconds to calculate distances to "
                     + allLocations.Count + " locations";
                 Logging.LogText(logStr);
@@ -468,11 +481,14 @@ namespace MapView.Utils
                                             audioPlayed = true;
                                             JaMedia.PlayAudioFiles(checkForRelated, allLocations[i], direction, allLocations[i].ParentGuide,
                                                                     direction.AudioMedia, playLog, playerLogger, false,
-                                                                    allLocations[i].Title, PlayMethod.Gps, out mediaFired); //play stop location
+                                                                    allLocations[i].Title, PlayMethod.Gps, out var stoppedMediaFired); //play stop location
+                                            mediaFired.AddRange(stoppedMediaFired);
 
                                             InstantLog.Log("AudioLog.txt", "PlayAudioFiles for moving location=" + allLocations[i].Title +
                                                                             ";directionIds=" + direction.Id.ToString() +
                                                                             ";play result=" + playLog);
+
+                                            directionsFired.Add(direction);
                                             var media = "";
                                             if (mediaFired != null)
                                             {
@@ -506,7 +522,8 @@ namespace MapView.Utils
                                         audioPlayed = true;
                                         JaMedia.PlayAudioFiles(checkForRelated, allLocations[i], direction, allLocations[i].ParentGuide,
                                                                 direction.AudioMedia, playLog, playerLogger, false,
-                                                                allLocations[i].Title, PlayMethod.Gps, out mediaFired);
+                                                                allLocations[i].Title, PlayMethod.Gps, out var movingMediaFired);
+                                        mediaFired.AddRange(movingMediaFired);
 
                                         InstantLog.Log("AudioLog.txt", "PlayAudioFiles for moving location=" + allLocations[i].Title +
                                                                         ";directionIds=" + direction.Id.ToString() +

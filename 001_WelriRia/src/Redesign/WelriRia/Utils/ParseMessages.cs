@@ -159,7 +159,7 @@ namespace MapView.Utils
                 bool ret = parseMessage.Properties.TryGetValue(key, out value);
                 sbParseMessage.Append(key).Append(KEY_VALUE_SEPARATOR);
                 if (ret)
-                    sbParseMessage.Append(value);
+                    sbParseMessage.Append(Uri.EscapeDataString(value ?? ""));
                 sbParseMessage.Append(',');
             }
 
@@ -177,7 +177,7 @@ namespace MapView.Utils
             {
                 string[] keyValue = msgField.Split(KEY_VALUE_SEPARATOR);
                 if (keyValue != null && keyValue.Length > 1)
-                    newMessage.Properties[keyValue[0]] = keyValue[1];
+                    newMessage.Properties[keyValue[0]] = Uri.UnescapeDataString(keyValue[1]);
             }
             return newMessage;
         }

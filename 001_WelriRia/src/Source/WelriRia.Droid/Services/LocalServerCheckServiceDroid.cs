@@ -47,6 +47,7 @@ namespace WelriRia.Services
 
             startStopCts?.Dispose();
             startStopCts = new CancellationTokenSource();
+            var token = startStopCts.Token;
 
             Task.Run(CheckForLocalServer);
 
@@ -60,7 +61,7 @@ namespace WelriRia.Services
 
                         Interlocked.Increment(ref checkPeriodCount);
 
-                        startStopCts.Token.ThrowIfCancellationRequested();
+                        token.ThrowIfCancellationRequested();
 
                         if (Interlocked.Read(ref checkPeriodCount) == IntervalSeconds)
                         {
@@ -72,12 +73,15 @@ namespace WelriRia.Services
                 catch (Exception ex)
                 {
                     Interlocked.Exchange(ref checkPeriodCount, 0);
-                    _dataService.LocalReachability = LocalReachabilityStatus.No;
+                    // a loop stopped and already started again leaves the state to the new one
+                    if (token == startStopCts.Token)
+                        _dataService.LocalReachability = LocalReachabilityStatus.No;
                     return;
                 }
                 finally
                 {
-                    IsActive = false;
+                    if (token == startStopCts.Token)
+                        IsActive = false;
                 }
             }
             );
@@ -86,6 +90,7 @@ namespace WelriRia.Services
         public void StopChecking()
         {
             startStopCts?.Cancel();
+            IsActive = false;
         }
         public static readonly List<LocalServerInfo> LocalServers = new List<LocalServerInfo>()
         {

@@ -757,6 +757,12 @@ namespace WelriRia.Screens
 
                             AudioScreen.CurrentPreviewIndex = 0;
                         }
+                        else
+                        {
+                            // forward on the last preview story: it plays on to its end
+                            AudioScreen.CurrentPreviewIndex--;
+                            AudioScreen.CurrentPreviewStory--;
+                        }
                     }
                 }
             }
@@ -1446,7 +1452,7 @@ namespace WelriRia.Screens
                     if (e.Location != null &&
                         e.Location.Latitude <= 90 && e.Location.Latitude >= -90 &&
                         e.Location.Longitude <= 180 && e.Location.Longitude >= -180)
-                        isMapExtended = Geoutils.IsWithinLimits(this._offlineMapBounds.SouthWest, this._offlineMapBounds.NorthEast, Coordinate.FromAndroidCoord(e.Location));
+                        isMapExtended = !Geoutils.IsWithinLimits(this._offlineMapBounds.SouthWest, this._offlineMapBounds.NorthEast, Coordinate.FromAndroidCoord(e.Location));
                     
                     if (isMapExtended && ! this._outSideTileMbShown)
                     {
@@ -1617,7 +1623,7 @@ namespace WelriRia.Screens
                             bonusFired = jaMedia.Parent.Parent.ParentGuide.GetBonusLocation(bonusId);
                         }
 
-                        if (bonusFired != null && bonusFired.Directions[0] != null && bonusFired.Directions[0].AudioMedia != null)
+                        if (bonusFired != null && bonusFired.Directions.FirstOrDefault()?.AudioMedia != null)
                         {
                             this.RunOnUiThread(
                                 () =>
@@ -1656,7 +1662,7 @@ namespace WelriRia.Screens
                         loc = lastD.Parent.ParentGuide.GetBonusLocation(bonusId);
                     }
 
-                    if (loc != null && loc.Directions[0] != null && loc.Directions[0].AudioMedia != null)
+                    if (loc != null && loc.Directions.FirstOrDefault()?.AudioMedia != null)
                     {
                         this.RunOnUiThread(
                             () =>
@@ -1969,6 +1975,7 @@ namespace WelriRia.Screens
 
             MiscUtils.LogMemUsage(this);
 
+            this._mapView.TapMarker -= this.TapMarker;
             this._mapView.TapMarker += this.TapMarker;
 
             if (!centerMap)
@@ -1987,7 +1994,7 @@ namespace WelriRia.Screens
             mapView.SetParentView(mapActivity);
 
             mapView.SetAccessToken(accessToken);
-            mapView.SetTileSource(new MapboxTileLayer(accessToken));
+            mapView.SetTileSource(new MapboxTileLayer(mapActivity.GetString(Resource.String.tileSourceId)));
 
             onlineBoundingBox = BoundingBoxCoords.GetBoundingBoxCoordinatesFromBoundingBox(mapView.BoundingBox);
             mapView.SetDiskCacheEnabled(true);
@@ -2120,7 +2127,8 @@ namespace WelriRia.Screens
             {
                 Marker ordinaryLocationMarker = new Marker(this._mapView, location.Title, "", new LatLng(location.Latitude, location.Longitude));
 
-                IconForAngle iconChosen = IconForAngle.GetIconNameForAngle(location.Directions[0].StartAngle, location.Directions[0].EndAngle);
+                var firstDirection = location.Directions.FirstOrDefault();
+                IconForAngle iconChosen = IconForAngle.GetIconNameForAngle(firstDirection?.StartAngle ?? 0, firstDirection?.EndAngle ?? 360);
 
                 // Strategizer marker definition overrides all
                 Android.Graphics.Drawables.Drawable locationMarkerFromJaLocation = AndroidSpecificUtils.GetDrawableFromResourceId(

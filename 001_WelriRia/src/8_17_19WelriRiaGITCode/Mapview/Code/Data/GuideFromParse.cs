@@ -21,7 +21,7 @@ namespace MapView.Data
     public class GuideFromParse
     {
         public static string AMAZON_IMAGES_LINK = "https://cdn.guides.example/images/";
-        private static readonly TimeSpan AMAZON_COVER_IMAGE_TIMEOUT = new TimeSpan(20000);
+        private static readonly TimeSpan AMAZON_COVER_IMAGE_TIMEOUT = TimeSpan.FromMilliseconds(20000);
         private static List<GuideFromParse> _guidesFromParse = new List<GuideFromParse>();
 
         public const string COL_GUIDE_ID = "guideId";
@@ -126,7 +126,7 @@ namespace MapView.Data
 
         public static async Task<List<GuideFromParse>> GetGuidesFromParseAsync(CancellationToken cts)
         {
-            var retval = new List<GuideFromParse>();
+            List<GuideFromParse> retval = null;
 
             var client = JaRestClient.CreateClientForClass(ParseGuideClassName);
             var request = new JaRestRequest(20000);
@@ -165,10 +165,10 @@ namespace MapView.Data
                         Logging.LogText(uri);
                         var startTime = DateTime.Now;
                         Logger.Log(Lg.GuideFromParse, "GuideFromParse.DownloadImage Start get async bytes for " + guide.AppleProductId);
-                        var httpClent = new HttpClient();
+                        using var httpClent = new HttpClient();
                         httpClent.Timeout = AMAZON_COVER_IMAGE_TIMEOUT;
 
-                        imageBytes = await new HttpClient().GetByteArrayAsync(uri);
+                        imageBytes = await httpClent.GetByteArrayAsync(uri);
                         Logger.Log(Lg.GuideFromParse, "GuideFromParse.DownloadImage End get async bytes for " + guide.AppleProductId + " in " + DateTime.Now.Subtract(startTime).TotalMilliseconds + " ms");
                         guide.SetImage(imageBytes, field);
                         break;
@@ -259,7 +259,9 @@ namespace MapView.Data
 
             if (guideResponse != null && guideResponse.StatusCode == HttpStatusCode.OK)
             {
-                retval = new GuideFromParse(RestParser.ParseJsonObjects<GuideFromParseJson>(guideResponse.Content)[0]);
+                var guideJson = RestParser.ParseJsonObjects<GuideFromParseJson>(guideResponse.Content).FirstOrDefault();
+                if (guideJson != null)
+                    retval = new GuideFromParse(guideJson);
             }
 
             return retval;
@@ -288,7 +290,7 @@ namespace MapView.Data
             var constraint = "{\"AppleProductId\":{\"$in\":[" + where + "]}}";
             request.AddQueryParameter("where", constraint);
             var uri = client.BuildUri(request);
-            IRestResponse response = await client.ExecuteTaskAsync(request, default(CancellationToken));
+            IRestResponse response = await client.ExecuteTaskAsync(request, cts.Token);
             if (response != null && response.StatusCode == HttpStatusCode.OK)
             {
                 _guidesFromParse = RestParser.ParseJsonGuides(response.Content);

@@ -68,6 +68,12 @@ namespace WelriRia
 
                 ImageView img2 = view.FindViewById<ImageView>(Resource.Id.imageView2);
 
+                // a recycled view may come from a guide tile or from the other button
+                img.Click -= OpenGuide;
+                img.Click -= this.FindGuideButton_Click;
+                img.Click -= this.ManagePurchasesButton_Click;
+                img.LongClick -= this.DeleteGuide;
+
                 if (item.BrowseGuideObject.GuideFolder == BrowseGuide.FIND_BUTTON ||
                     item.BrowseGuideObject.GuideFolder == BrowseGuide.MANAGE_PURCHASES_BUTTON)
                 {
@@ -149,6 +155,7 @@ namespace WelriRia
                 }
                 else
                 {
+                    img.SetImageBitmap(null);
                     img.SetBackgroundColor(Color.LightGray);
                 }
 
@@ -160,6 +167,10 @@ namespace WelriRia
                 if (!string.IsNullOrEmpty(item.Title))
                 {
                     textView.Text = item.Title;
+                }
+                else
+                {
+                    textView.Text = "";
                 }
             }
             catch (Exception exc)

@@ -451,7 +451,7 @@ namespace MapView.Data.Repository.Models
             foreach (var jaMedia in directionAllMedia)
             {
                 var logString = prefix + " Media " + jaMedia.Id + "(" + jaMedia.FileName + ")";
-                var includeAudio = true;
+                var includeAudio = false;
 
                 // Bypass checking flags if when called from the "Hear Later" menu
                 if (!checkFlags && !playAsFirst)

@@ -361,7 +361,8 @@ namespace MapView.Data.Repository.Models
         private static Guide GetGuideOnly(GuideDatabase database, string guidePath)
         {
             var guide = database.Table<Guide>().FirstOrDefault();
-            guide.GuideData.GuidePath = guidePath;
+            if (guide != null)
+                guide.GuideData.GuidePath = guidePath;
             return guide;
         }
 
@@ -566,6 +567,7 @@ namespace MapView.Data.Repository.Models
         private JaDirection GetBonusDirectionById(int id)
         {
             JaDirection jaDirection = null;
+            if (BonusLocations == null) return jaDirection;
             foreach (var location in BonusLocations)
             {
                 foreach (var direction in location.Directions)
@@ -596,7 +598,7 @@ namespace MapView.Data.Repository.Models
             if (database != null)
             {
                 var guide = GetGuideOnly(database, guidePath);
-                if (currentSchemaVersion == guide.GuideSchemaVersion)
+                if (guide != null && currentSchemaVersion == guide.GuideSchemaVersion)
                     columnStat = 0;
             }
 
@@ -611,6 +613,7 @@ namespace MapView.Data.Repository.Models
             SqliteTools.ExecuteSql(database, sqlStatement);
             sqlStatement = "DELETE FROM MediasData WHERE MediaId LIKE '" + guideId + "-%'";
             SqliteTools.ExecuteSql(database, sqlStatement);
+            database.Close();
         }
 
         public static JaTourLocation GetTourLocationById(Guide guide, int tourLocationId)

@@ -167,7 +167,7 @@ namespace MapView.Data.Repository.Models
         public JaDirection GetDirectionById(int dirId)
         {
             JaDirection jaDirection = null;
-            if (DirectionIds.IndexOf(dirId.ToString()) >= 0)
+            if (Directions != null)
             {
                 foreach (var direction in Directions)
                 {

@@ -62,6 +62,10 @@ namespace MapView.Data.Repository.InternalDataModels
 		public static DirectionData Get(JaDirection direction, Dictionary<string, DirectionData> directionsData)
 		{
 			string directionId = GetId(direction);
+			if (directionId == null)
+			{
+				return new DirectionData();
+			}
 			return Get(directionId, directionsData);
 		}
 

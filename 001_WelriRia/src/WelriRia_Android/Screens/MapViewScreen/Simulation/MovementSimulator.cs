@@ -138,7 +138,7 @@ namespace MapView.Simulation
         private static TimeSpan GetInterval()
 
         {
-            if (IntervalFromTrack)
+            if (IntervalFromTrack && Locations.Count > 1)
             {
                 return CurrentTracePointIndex == 0
                     ? NSDateToDateTime(Locations[CurrentTracePointIndex + 1].Timestamp)

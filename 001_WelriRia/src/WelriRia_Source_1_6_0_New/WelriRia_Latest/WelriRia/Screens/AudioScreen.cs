@@ -141,7 +141,7 @@ namespace WelriRia.Screens
                 bool isMuted = !StateData.GetMuted();
 
                 StateData.SetMute(isMuted);
-                RemoteLogger.LogEvent(isMuted ? "Unmute" : "Mute");
+                RemoteLogger.LogEvent(isMuted ? "Mute" : "Unmute");
                 AndroidAudio.Mute(isMuted);
                 MuteButton.SetImageResource(isMuted ? Resource.Drawable.volume_mute : Resource.Drawable.volume_on);
 
@@ -369,7 +369,6 @@ namespace WelriRia.Screens
 
                 StartProcessDragging = true;
 
-                int i = PlayerProgressBar.Progress;
                 int max = PlayerProgressBar.Max;
 
                 if (PlayerProgressTimer == null)
@@ -379,7 +378,8 @@ namespace WelriRia.Screens
 
                 PlayerProgressTimer.Start(0.5, () =>
                 {
-                    AudioUtils.SetCurrentTimePercent(i / (float)max);
+                    // the thumb may have moved on since the first position of the drag
+                    AudioUtils.SetCurrentTimePercent(PlayerProgressBar.Progress / (float)max);
                     StartProcessDragging = false;
                     if (PlayerProgressTimer == null)
                     {

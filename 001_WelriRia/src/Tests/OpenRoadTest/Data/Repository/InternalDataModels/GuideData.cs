@@ -283,12 +283,12 @@ namespace MapView.Data.Repository.InternalDataModels
                 },
                   error =>
                   {
+                      var guideData = GetGuideData(guideInfo.GuideId);
+                      guideData.IsOfflineMap = IsOfflineMap.NotExists;
+                      guideData.SaveRequest();
                       // ReSharper disable once RedundantLogicalConditionalExpressionOperand
                       if (AppWideCode.InternalMode)
                       {
-                          var guideData = GetGuideData(guideInfo.GuideId);
-                          guideData.IsOfflineMap = IsOfflineMap.NotExists;
-                          guideData.SaveRequest();
                           LogCat.L("GuideData.DownloadMapIfExists IsOfflineMap " + guideData.IsOfflineMap + " guideId " + guideInfo.GuideId + " map file not found ");
 
                       }

@@ -154,6 +154,8 @@ namespace WelriRia.Screens
         {
             if (_guideInfo != null)
                 _guideInfo.DownloadComplete -= DownloadComplete;
+            if (_thisInstance == this)
+                _thisInstance = null;
             base.OnDestroy();
         }
 
