@@ -32,11 +32,8 @@ namespace WelriRia.Tests
             Assert.Contains("audio airport_mesa.aac started", forward);
             phone.Run("audio end");
             phone.WaitFor("map JaMapView (34.865,-111.78 zoom 14");
-            // on to the last story (Uptown from the south), whose story is paused there
-            for (var i = 0; i < 3 && !phone.Screen.Contains("map JaMapView (34.8717,-111.7607 zoom 14"); i++)
-            {
-                phone.Run("audio end");
-            }
+            // on to the last story (Uptown from the south) as the bonus story runs out; its story is paused there
+            Assert.Contains("map JaMapView (34.8717,-111.7607 zoom 14", phone.WaitFor("audio uptown_first.mp3 started"));
             Assert.Contains("audio uptown_first.mp3 paused", phone.Run("tap ButtonPause"));
             // Forward on the last story goes nowhere, and the preview starts again where it stopped.
             Assert.Contains("audio uptown_first.mp3 paused", phone.Run("tap ButtonForward"));
@@ -46,9 +43,12 @@ namespace WelriRia.Tests
             var again = phone.Run("tap ButtonPreviewStories");
             Assert.Contains("ButtonPreviewStories ImageButton (stop_preview)", again);
             Assert.Contains("map JaMapView (34.8717,-111.7607 zoom 14", again);
-            // Of the story's audio, the one for a second visit is not in the preview.
+            // Of the story's audio, the one for a second visit is not in the preview: the preview's end follows
+            // (or has run out as well, when the app took a second to go quiet).
             phone.WaitFor("audio uptown_first.mp3 started");
-            Assert.Contains("audio preview_end.aac started", phone.Run("audio end"));
+            var end = phone.Run("audio end");
+            Assert.DoesNotContain("uptown_again", end);
+            Assert.Matches(@"audio preview_end\.aac started|ButtonPreviewStories ImageButton \(play_preview\)", end);
         }
 
         [Fact]

@@ -250,6 +250,11 @@ namespace WelriRia
                             System.Threading.Tasks.Task.Factory.StartNew(
                                 () =>
                                     {
+                                        // the listeners hear of the success from this tick, once it ends, before the file is unzipped and its OnComplete runs
+                                        lock (_downloadManagerIds)
+                                        {
+                                        }
+
                                         if (AppWideCode.InternalMode)
                                         {
                                             Logger.Log(Lg.Downloading,
