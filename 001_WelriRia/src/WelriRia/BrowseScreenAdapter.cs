@@ -106,9 +106,9 @@ namespace WelriRia
                 }
 
                 bool guideNotDownloading = DownloadAmazonFile.GetDownload(item.BrowseGuideObject.GuideId, GuideFileType.Guide) == null;
-                DownloadAmazonFile jsDownload = DownloadAmazonFile.GetDownload(item.BrowseGuideObject.GuideId, GuideFileType.Audio);
+                DownloadAmazonFile audioDownload = DownloadAmazonFile.GetDownload(item.BrowseGuideObject.GuideId, GuideFileType.Audio);
 
-                bool isDownloading = jsDownload != null || !guideNotDownloading;
+                bool isDownloading = audioDownload != null || !guideNotDownloading;
 
 
                 img.Click -= OpenGuide;
@@ -131,9 +131,9 @@ namespace WelriRia
                         downloadProgress.Indeterminate = false;
                     }
 
-                    if (jsDownload != null)
+                    if (audioDownload != null)
                     {
-                        downloadProgress.Progress = (int)(jsDownload.GetProcess() * 0.98);
+                        downloadProgress.Progress = (int)(audioDownload.GetProgress() * 0.98);
 
                         downloadProgressText.Text = downloadProgress.Progress.ToString() + "%";
                     }
@@ -230,9 +230,9 @@ namespace WelriRia
 
         private static void CheckAndRedownload(int guideId, GuideFileType guideFileType)
         {
-            DownloadAmazonFile jsDownload = DownloadAmazonFile.GetDownload(guideId, guideFileType);
+            DownloadAmazonFile download = DownloadAmazonFile.GetDownload(guideId, guideFileType);
 
-            if (jsDownload == null)
+            if (download == null)
             {
                 if (AppWideCode.InternalMode)
                 {
@@ -243,7 +243,7 @@ namespace WelriRia
             }
             else if (AppWideCode.InternalMode)
             {
-                LogCat.L("BrowseScreenAdapter.GetGuideTitle download progress " + jsDownload.GetProcess().ToString());
+                LogCat.L("BrowseScreenAdapter.GetGuideTitle download progress " + download.GetProgress().ToString());
             }
         }
 

@@ -453,9 +453,9 @@ namespace WelriRia
 
         public static void Init(Context serviceContext)
         {
-            var jaLocationServiceConnection = new Intent(serviceContext, typeof(WelriRiaLocationService));
+            var serviceIntent = new Intent(serviceContext, typeof(WelriRiaLocationService));
             ServiceConnection = new JaLocationServiceConnection();
-            serviceContext.BindService(jaLocationServiceConnection, ServiceConnection, Bind.AutoCreate);
+            serviceContext.BindService(serviceIntent, ServiceConnection, Bind.AutoCreate);
         }
 
         public static void Unbind(Context serviceContext)

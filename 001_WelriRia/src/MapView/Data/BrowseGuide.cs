@@ -51,8 +51,8 @@ namespace MapView.Data
                 guides.AddRange(GetGuidesFromFolder(folder));
             }
 
-            var guideData = GetCompleted(downloading, guides);
-            browsableGuides.AddRange(guideData);
+            var completedGuides = GetCompleted(downloading, guides);
+            browsableGuides.AddRange(completedGuides);
             browsableGuides.Add(new BrowseGuide(FIND_BUTTON, DateTime.MinValue, 0));
             browsableGuides.Add(new BrowseGuide(MANAGE_PURCHASES_BUTTON, DateTime.MinValue, 0));
 

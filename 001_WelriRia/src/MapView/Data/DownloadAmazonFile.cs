@@ -48,7 +48,7 @@ namespace MapView.Data
             }
         }
 
-        public int GetProcess()
+        public int GetProgress()
         {
             return TotalBytesExpectedToWrite > 0 ? (int)(100 * TotalBytesWritten / TotalBytesExpectedToWrite) : 0;
         }

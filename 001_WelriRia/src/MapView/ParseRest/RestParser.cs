@@ -28,8 +28,8 @@ namespace MapView.ParseRest
             var retval = new List<T>();
             try
             {
-                JObject googleSearch = JObject.Parse(replyAsJson);
-                IList<JToken> results = googleSearch["results"].Children().ToList();
+                JObject reply = JObject.Parse(replyAsJson);
+                IList<JToken> results = reply["results"].Children().ToList();
                 foreach (var item in results)
                 {
                     var searchResult = JsonConvert.DeserializeObject<T>(item.ToString());

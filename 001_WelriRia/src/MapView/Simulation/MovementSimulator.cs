@@ -96,7 +96,7 @@ namespace MapView.Simulation
             StartTimer(GetInterval());
         }
 
-        private static void StartTimer(TimeSpan subtract)
+        private static void StartTimer(TimeSpan interval)
         {
             if (Timer == null)
             {
@@ -106,7 +106,7 @@ namespace MapView.Simulation
             {
                 Timer.Stop();
             }
-            Timer.Start(subtract.TotalMilliseconds, UpdatePosition);
+            Timer.Start(interval.TotalMilliseconds, UpdatePosition);
 
         }
 

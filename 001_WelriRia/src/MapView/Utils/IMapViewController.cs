@@ -14,6 +14,6 @@ namespace MapView.Utils
         Guide Guide { get; }
 
         void UpdateLocationFromSimulator(Location location, bool manualGps);
-        void PopViewControllerAnimated(bool b);
+        void PopViewControllerAnimated(bool animated);
     }
 }

@@ -226,11 +226,11 @@ namespace MapView.Utils
         /// <summary>
         ///     This will run every X seconds as long as app is running
         /// </summary>
-        public void StartRepeatingScheduledTimer(TimeSpan fromSeconds, PerformAction action)
+        public void StartRepeatingScheduledTimer(TimeSpan interval, PerformAction action)
         {
             Action = action;
             Stop();
-            _timer = new Timer(fromSeconds.TotalMilliseconds);
+            _timer = new Timer(interval.TotalMilliseconds);
             _timer.Elapsed += _timerElapsed;
             _timer.Start();
         }
@@ -361,10 +361,10 @@ namespace MapView.Utils
 
             for (int i = 0; i < _locationsToLoopThrough; i++)
             {
-                DateTime nowTime0 = System.DateTime.Now;
+                DateTime nowTime = System.DateTime.Now;
 
-                nowTime0 = nowTime0.ToLocalTime();
-                Logging.LogText(nowTime0 + "  Start loop");
+                nowTime = nowTime.ToLocalTime();
+                Logging.LogText(nowTime + "  Start loop");
 
                 string loc;
                 if (_updateLocCounter != 30)
@@ -556,9 +556,9 @@ namespace MapView.Utils
                         }
                     }
                 }
-                nowTime0 = System.DateTime.Now;
-                nowTime0 = nowTime0.ToLocalTime();
-                logStr = nowTime0 + "  End loop";
+                nowTime = System.DateTime.Now;
+                nowTime = nowTime.ToLocalTime();
+                logStr = nowTime + "  End loop";
                 Logging.LogText(logStr);
                 logStr = "=================================================================";
                 Logging.LogText(logStr);
@@ -585,12 +585,12 @@ namespace MapView.Utils
                    || (string.IsNullOrEmpty(s1) && string.IsNullOrEmpty(s2));
         }
 
-        public static string GetHead(string title1, string description, int id, int messageLength)
+        public static string GetHead(string title, string description, int id, int messageLength)
         {
             string head = string.Empty;
-            if (!string.IsNullOrWhiteSpace(title1))
+            if (!string.IsNullOrWhiteSpace(title))
             {
-                head = Regex.Replace(title1.Trim(), @"\s{2,}", " ");
+                head = Regex.Replace(title.Trim(), @"\s{2,}", " ");
             }
             if (string.IsNullOrWhiteSpace(head))
             {

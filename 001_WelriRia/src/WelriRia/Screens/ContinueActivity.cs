@@ -20,10 +20,10 @@ namespace WelriRia.Screens
             RequestWindowFeature(WindowFeatures.NoTitle);
             SetContentView(Resource.Layout.ContinueScreen);
 
-            var anchor = FindViewById<TextView>(Resource.Id.btnFromScratch);
+            var fromScratchButton = FindViewById<TextView>(Resource.Id.btnFromScratch);
             var fadingTextView = FindViewById<JaFadingTextView>(Resource.Id.btnContinue);
 
-            anchor.Click += (s, e) =>
+            fromScratchButton.Click += (s, e) =>
             {
                 ClearData();
                 MapView.Data.Repository.InternalDataModels.StateData.IncrementGuideStartCount();

@@ -483,20 +483,20 @@ namespace WelriRia.Screens
 
         private void Rl_LayoutChange(object sender, View.LayoutChangeEventArgs e)
         {
-            var ximg7 = this.FindViewById<ImageButton>(Resource.Id.TourButton);
+            var tourButton = this.FindViewById<ImageButton>(Resource.Id.TourButton);
             var tourBitmap = BitmapFactory.DecodeResource(this.Resources, Resource.Drawable.tourButton);
-            float dx7 = (float)tourBitmap.Width / tourBitmap.Height;
-            var ss0 = ximg7.LayoutParameters;
-            ss0.Width = (int)(ximg7.LayoutParameters.Height * dx7);
-            ximg7.LayoutParameters = ss0;
+            float tourRatio = (float)tourBitmap.Width / tourBitmap.Height;
+            var tourLayoutParams = tourButton.LayoutParameters;
+            tourLayoutParams.Width = (int)(tourButton.LayoutParameters.Height * tourRatio);
+            tourButton.LayoutParameters = tourLayoutParams;
             tourBitmap.Recycle();
 
-            var ximg8 = this.FindViewById<ImageButton>(Resource.Id.PlannerButton);
+            var plannerButton = this.FindViewById<ImageButton>(Resource.Id.PlannerButton);
             var plannerBitmap = BitmapFactory.DecodeResource(this.Resources, Resource.Drawable.PlannerCheckOut01);
-            var dx8 = (float)plannerBitmap.Width / plannerBitmap.Height;
-            var ss1 = ximg8.LayoutParameters;
-            ss1.Width = (int)(ximg8.LayoutParameters.Height * dx8);
-            ximg8.LayoutParameters = ss1;
+            var plannerRatio = (float)plannerBitmap.Width / plannerBitmap.Height;
+            var plannerLayoutParams = plannerButton.LayoutParameters;
+            plannerLayoutParams.Width = (int)(plannerButton.LayoutParameters.Height * plannerRatio);
+            plannerButton.LayoutParameters = plannerLayoutParams;
             plannerBitmap.Recycle();
         }
 
@@ -2128,7 +2128,7 @@ namespace WelriRia.Screens
                 Marker ordinaryLocationMarker = new Marker(this._mapView, location.Title, "", new LatLng(location.Latitude, location.Longitude));
 
                 var firstDirection = location.Directions.FirstOrDefault();
-                IconForAngle iconChosen = IconForAngle.GetIconNameForAngle(firstDirection?.StartAngle ?? 0, firstDirection?.EndAngle ?? 360);
+                IconForAngle iconChosen = IconForAngle.GetIconForAngle(firstDirection?.StartAngle ?? 0, firstDirection?.EndAngle ?? 360);
 
                 // Strategizer marker definition overrides all
                 Android.Graphics.Drawables.Drawable locationMarkerFromJaLocation = AndroidSpecificUtils.GetDrawableFromResourceId(

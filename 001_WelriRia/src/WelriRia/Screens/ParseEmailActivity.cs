@@ -75,20 +75,20 @@ namespace WelriRia.Screens
 
         private void email_Click(object sender, EventArgs e)
         {
-            var parameters = sender as EditText;
+            var editText = sender as EditText;
             if (_firstTouchEmail == 0)
             {
-                parameters.Text = "";
+                editText.Text = "";
             }
             _firstTouchEmail++;
         }
 
         private void emailAgain_Click(object sender, EventArgs e)
         {
-            var parameters = sender as EditText;
+            var editText = sender as EditText;
             if (_firstTouchEmail2 == 0)
             {
-                parameters.Text = "";
+                editText.Text = "";
             }
             _firstTouchEmail2++;
         }

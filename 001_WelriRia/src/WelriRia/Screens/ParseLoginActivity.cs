@@ -170,32 +170,32 @@ namespace WelriRia.Screens
 
         void _txtUsername_Click(object sender, EventArgs e)
         {
-            var parameters = sender as EditText;
+            var editText = sender as EditText;
             if (_firstTouchUsername == 0)
             {
-                parameters.Text = "";
+                editText.Text = "";
             }
             _firstTouchUsername++;
         }
 
         void _txtUsername_FocusChange(object sender, View.FocusChangeEventArgs e)
         {
-            var parameters = sender as EditText;
-            if (_firstTouchUsername == 0 && parameters.HasFocus)
+            var editText = sender as EditText;
+            if (_firstTouchUsername == 0 && editText.HasFocus)
             {
-                parameters.Text = "";
+                editText.Text = "";
             }
             _firstTouchUsername++;
         }
 
         void _txtPassword_FocusChange(object sender, View.FocusChangeEventArgs e)
         {
-            var parameters = sender as EditText;
-            if (_firstTouchPassword == 0 && parameters.HasFocus)
+            var editText = sender as EditText;
+            if (_firstTouchPassword == 0 && editText.HasFocus)
             {
-                parameters.Text = "";
+                editText.Text = "";
             }
-            parameters.InputType = parameters.InputType | InputTypes.TextVariationPassword;
+            editText.InputType = editText.InputType | InputTypes.TextVariationPassword;
             _firstTouchPassword++;
         }
 
@@ -218,12 +218,12 @@ namespace WelriRia.Screens
 
         void _txtPassword_Click(object sender, EventArgs e)
         {
-            var parameters = sender as EditText;
+            var editText = sender as EditText;
             if (_firstTouchPassword == 0)
             {
-                parameters.Text = "";
+                editText.Text = "";
             }
-            parameters.InputType = parameters.InputType | InputTypes.TextVariationPassword;
+            editText.InputType = editText.InputType | InputTypes.TextVariationPassword;
             _firstTouchPassword++;
         }
 

@@ -34,8 +34,8 @@ namespace WelriRia.Screens
                 DoContinue();
             };
 
-            var connectTextView = FindViewById<TextView>(Resource.Id.tv_click_to_play_test);
-            connectTextView.Click += playTestAudio_Click;
+            var playTestTextView = FindViewById<TextView>(Resource.Id.tv_click_to_play_test);
+            playTestTextView.Click += playTestAudio_Click;
 
         }
 

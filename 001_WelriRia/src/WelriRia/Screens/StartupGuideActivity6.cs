@@ -30,8 +30,8 @@ namespace WelriRia.Screens
                 DoContinue();
             };
 
-            var notility = FindViewById<TextView>(Resource.Id.tv_too);
-            notility.Click += (s, a) =>
+            var tooTextView = FindViewById<TextView>(Resource.Id.tv_too);
+            tooTextView.Click += (s, a) =>
             {
                 Navigations.NavigateTo(this, typeof(StartupGuideActivity9));
             };

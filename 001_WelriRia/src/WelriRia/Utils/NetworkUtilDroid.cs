@@ -11,9 +11,9 @@ namespace WelriRia.Utils
 
         public string GetSSID()
         {
-            var connectivityManager = (WifiManager)WelriRia.JaApp.AppInstance.ApplicationContext.GetSystemService("wifi");
+            var wifiManager = (WifiManager)WelriRia.JaApp.AppInstance.ApplicationContext.GetSystemService("wifi");
 
-            WifiInfo connectionInfo = connectivityManager.ConnectionInfo;
+            WifiInfo connectionInfo = wifiManager.ConnectionInfo;
             if (connectionInfo.SupplicantState == SupplicantState.Completed)
             {
                 return connectionInfo.SSID;

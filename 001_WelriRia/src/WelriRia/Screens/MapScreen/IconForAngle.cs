@@ -36,7 +36,7 @@ namespace WelriRia.Screens.MapScreen
 
         public int AndroidResourceId { get; private set; }
 
-        public static IconForAngle GetIconNameForAngle(int startAngle, int endAngle)
+        public static IconForAngle GetIconForAngle(int startAngle, int endAngle)
         {
             int rangeWidth = endAngle - startAngle;
             if (rangeWidth < 0)

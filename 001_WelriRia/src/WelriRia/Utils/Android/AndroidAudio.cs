@@ -112,7 +112,7 @@ namespace WelriRia.Utils.Android
                    AudioFocusState == AudioFocusState.Gained;
         }
 
-        public static void RequestAudioFocus(Stream notification, AudioFocus gainTransientMayDuck)
+        public static void RequestAudioFocus(Stream streamType, AudioFocus durationHint)
         {
             if (CanRequestFocus())
             {
@@ -120,7 +120,7 @@ namespace WelriRia.Utils.Android
 
                 if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
                 {
-                    audioFocusRequest = audioFocusRequest ?? new AudioFocusRequestClass.Builder(gainTransientMayDuck)
+                    audioFocusRequest = audioFocusRequest ?? new AudioFocusRequestClass.Builder(durationHint)
                         .SetAudioAttributes(
                             new AudioAttributes.Builder()
                             .SetContentType(AudioContentType.Speech)
@@ -134,8 +134,8 @@ namespace WelriRia.Utils.Android
                 else
                 {
                     AudioManager.RequestAudioFocus(audioFocusChangeListener = audioFocusChangeListener ?? new AudioFocusChangeListener(),
-                    notification,
-                    gainTransientMayDuck);
+                    streamType,
+                    durationHint);
                 }
 
                 if (MapView.Utils.AppWideCode.InternalMode)

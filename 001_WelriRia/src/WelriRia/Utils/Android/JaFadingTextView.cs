@@ -15,15 +15,15 @@ namespace WelriRia.Utils.Android
         {
         }
 
-        public JaFadingTextView(Context context, IAttributeSet ias) : base(context, ias)
+        public JaFadingTextView(Context context, IAttributeSet attrs) : base(context, attrs)
         {
         }
 
-        public JaFadingTextView(Context context, IAttributeSet ias, int i32) : base(context, ias, i32)
+        public JaFadingTextView(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr)
         {
         }
 
-        public JaFadingTextView(Context context, IAttributeSet ias, int i32a, int i32b) : base(context, ias, i32a, i32b)
+        public JaFadingTextView(Context context, IAttributeSet attrs, int defStyleAttr, int defStyleRes) : base(context, attrs, defStyleAttr, defStyleRes)
         {
         }
         public JaFadingTextView(IntPtr handle, JniHandleOwnership owner) : base(handle, owner)

@@ -22,7 +22,7 @@ namespace MapView.Data.Repository.InternalDataModels
         // holds the guides
         private static readonly ConcurrentDictionary<int, GuideData> Data = new ConcurrentDictionary<int, GuideData>();
 
-        private List<int> _SelectedLocationIdList;
+        private List<int> _selectedTourIdList;
 
         [PrimaryKey, AutoIncrement, Column("ID")]
         public int ID { get; set; }
@@ -70,7 +70,7 @@ namespace MapView.Data.Repository.InternalDataModels
         [Column("SelectedTours")]
         public string SelectedTourIds
         {
-            get => JsonConvert.SerializeObject(_SelectedLocationIdList);
+            get => JsonConvert.SerializeObject(_selectedTourIdList);
 
             set
             {
@@ -96,8 +96,8 @@ namespace MapView.Data.Repository.InternalDataModels
         [Ignore]
         public List<int> SelectedToursList
         {
-            get => _SelectedLocationIdList ?? (_SelectedLocationIdList = new List<int>());
-            set => _SelectedLocationIdList = value;
+            get => _selectedTourIdList ?? (_selectedTourIdList = new List<int>());
+            set => _selectedTourIdList = value;
         }
 
         public void Save()

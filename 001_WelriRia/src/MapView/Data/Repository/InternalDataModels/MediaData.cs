@@ -63,10 +63,10 @@ namespace MapView.Data.Repository.InternalDataModels
 			return Get(mediaId, mediaData);
 		}
 
-		private static MediaData Get(string mediaId, Dictionary<string, MediaData> mediaData1)
+		private static MediaData Get(string mediaId, Dictionary<string, MediaData> allMediaData)
 		{
 			MediaData mediaData;
-			if ((mediaId == null) || (!mediaData1.ContainsKey(mediaId)))
+			if ((mediaId == null) || (!allMediaData.ContainsKey(mediaId)))
 			{
 				mediaData = new MediaData
 				{
@@ -74,12 +74,12 @@ namespace MapView.Data.Repository.InternalDataModels
 				};
 				if (mediaId != null)
 				{
-					mediaData1.Add(mediaData.MediaId, mediaData);
+					allMediaData.Add(mediaData.MediaId, mediaData);
 				}
 			}
 			else
 			{
-				mediaData = mediaData1[mediaId];
+				mediaData = allMediaData[mediaId];
 			}
 
 			return mediaData;

@@ -463,12 +463,12 @@ namespace MapView.Data.Repository.Models
             GuideData.SaveRequest();
         }
 
-        public void DeleteLocation(JaLocation locations)
+        public void DeleteLocation(JaLocation location)
         {
             var database = GetDatabase();
             if (database == null) return;
-            Locations.Remove(locations);
-            database.Delete(locations);
+            Locations.Remove(location);
+            database.Delete(location);
             Save(database);
         }
 
@@ -505,11 +505,9 @@ namespace MapView.Data.Repository.Models
             return AddLocation(newLocation);
         }
 
-        private JaLocation AddLocation(JaLocation center)
+        private JaLocation AddLocation(JaLocation newLocation)
         {
             var guideDB = GetDatabase();
-
-            var newLocation = center;
 
             newLocation.Save(guideDB); // need id before inserting to this.Location to prevent issues at .save when id is zero
 

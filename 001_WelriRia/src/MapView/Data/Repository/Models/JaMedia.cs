@@ -715,8 +715,8 @@ namespace MapView.Data.Repository.Models
                     // Play the good stuff
                     if (playlistToSend != null && playlistToSend.Count > 0)
                     {
-                        var locationId = 0;
-                        if (parentGuide != null) locationId = parentGuide.Id;
+                        var guideId = 0;
+                        if (parentGuide != null) guideId = parentGuide.Id;
 
                         AudioUtils.PlaySounds(playlistToSend, null, null, checkFlags, true, out var interrupted, out var interruptedLid);
 
@@ -735,7 +735,7 @@ namespace MapView.Data.Repository.Models
                             }
 
                             var oe = ParseMessages.CreateParseMessage(ParseMessages.MessageType.Action, "", os, "",
-                                locationId.ToString(),
+                                guideId.ToString(),
                                 "", "", KeyChainUtil.GetCurrentSourceCode().ToString(), "",
                                 parentGuide.GetGuideTitle(), "", "", "",
                                 ParseMessages.EventType.AudioPlayed, "", "", location.Id.ToString(),

@@ -5,27 +5,27 @@ namespace MapView.Data.Repository.Models
 {
     public class Related
     {
-        public static IDictionary<int, Related> Tt;
+        public static IDictionary<int, Related> AllRelated;
         public int Id { get; set; }
         public string RelatedMedia { get; set; }
         public static IDictionary<int, Related> GetRelated(GuideDatabase database)
         {
             if(database!=null)
             {
-                Tt = new Dictionary<int, Related>();
-                var ll = database.Table<Related>().ToList();
+                AllRelated = new Dictionary<int, Related>();
+                var rows = database.Table<Related>().ToList();
 
-                foreach (var u in ll)
-                    if (!Tt.ContainsKey(u.Id))
-                        Tt.Add(u.Id, u);
+                foreach (var related in rows)
+                    if (!AllRelated.ContainsKey(related.Id))
+                        AllRelated.Add(related.Id, related);
 
             }
-            return Tt;
+            return AllRelated;
         }
 
         public static void Invalidate()
         {
-            Tt = null;
+            AllRelated = null;
         }
     }
 }
