@@ -138,7 +138,7 @@ namespace WelriRia
 
             float ratio = ((JaApp.DipDisplaySize.X + 1) / 120f);
             ratioInt = (int)Math.Floor(ratio);
-            newWidth = (int)(float)(JaApp.DipDisplaySize.X - ratioInt + 1) / ratioInt;
+            newWidth = (JaApp.DipDisplaySize.X - ratioInt + 1) / ratioInt;
 
             newHeight = newWidth* 168 / 119;
         }

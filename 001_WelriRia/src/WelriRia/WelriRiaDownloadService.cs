@@ -81,7 +81,7 @@ namespace WelriRia
                 cursorT.MoveToFirst();
                 while (_downloadManagerIds.Count == 0 && !cursorT.IsAfterLast)
                 {
-                    _downloadManager.Remove((long)cursorT.GetInt(cursorT.GetColumnIndex(DownloadManager.ColumnId)));
+                    _downloadManager.Remove(cursorT.GetInt(cursorT.GetColumnIndex(DownloadManager.ColumnId)));
                     cursorT.MoveToNext();
                 }
 

@@ -32,8 +32,7 @@ namespace MapView.ParseRest
                 IList<JToken> results = reply["results"].Children().ToList();
                 foreach (var item in results)
                 {
-                    var searchResult = JsonConvert.DeserializeObject<T>(item.ToString());
-                    retval.Add(searchResult);
+                    retval.Add(JsonConvert.DeserializeObject<T>(item.ToString()));
                 }
             }
             catch (Exception)
@@ -66,8 +65,7 @@ namespace MapView.ParseRest
 
         public static T ParseJsonObject<T>(string replyAsJson)
         {
-            var retval = JsonConvert.DeserializeObject<T>(replyAsJson);
-            return retval;
+            return JsonConvert.DeserializeObject<T>(replyAsJson);
         }
     }
 }

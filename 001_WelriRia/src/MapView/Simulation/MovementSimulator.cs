@@ -151,8 +151,7 @@ namespace MapView.Simulation
 
         public static DateTime NSDateToDateTime(DateTime date)
         {
-            long ticks = date.Ticks;
-            var nsDate = new TimeSpan(ticks);
+            var nsDate = new TimeSpan(date.Ticks);
             return new DateTime(2001, 1, 1, 0, 0, 0).AddSeconds(nsDate.TotalSeconds);
         }
 

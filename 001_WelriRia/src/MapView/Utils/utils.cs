@@ -84,8 +84,7 @@ namespace MapView.Utils
             var minute = (int)(coord * 60);
             coord = coord - minute / 60.0;
             double sec = (int)(coord * 3600);
-            string s = sign + deg.ToString() + " " + minute.ToString() + " " + sec.ToString();
-            return s;
+            return sign + deg.ToString() + " " + minute.ToString() + " " + sec.ToString();
         }
 
         // normalizes longitude to the range of -180 and +180

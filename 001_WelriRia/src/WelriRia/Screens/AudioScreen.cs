@@ -167,8 +167,7 @@ namespace WelriRia.Screens
 
         void VolumeChange(object s, EventArgs a)
         {
-            int i = Volume.Progress;
-            _volumeMoved = i;
+            _volumeMoved = Volume.Progress;
             if (VolumeTimer == null)
             {
                 VolumeTimer = new AppTimer();

@@ -81,7 +81,7 @@ namespace WelriRia.Screens
 
                 if (imageHeader != null)
                 {
-                    ImageView imgHeader = (ImageView)FindViewById<ImageView>(Resource.Id.ImgView_P_FindDowload);
+                    ImageView imgHeader = FindViewById<ImageView>(Resource.Id.ImgView_P_FindDowload);
                     AndroidSpecificUtils.SetScaledMatrixImage(imgHeader, BitmapFactory.DecodeByteArray(imageHeader, 0, imageHeader.Length));
                 }
             };

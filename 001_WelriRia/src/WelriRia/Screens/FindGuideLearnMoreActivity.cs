@@ -125,7 +125,7 @@ namespace WelriRia.Screens
             var guideInfo = MapView.Data.GuideInfo.CreateGuideInfo(parseGuide.GuideId, parseGuide.GuideDownloadUrl, null);
             if (guideInfo != null)
             {
-                if (!MiscUtils.IsEnoughSpace((double)((guideInfo.AudioDownloadFile.FileSize + guideInfo.GuideDownloadFile.FileSize) * 3L)))
+                if (!MiscUtils.IsEnoughSpace((guideInfo.AudioDownloadFile.FileSize + guideInfo.GuideDownloadFile.FileSize) * 3L))
                 {
                     MessageService.ShowMessage(context, "Not Enough Space",
                         string.Format("There is not enough free space on this device to install this guide. Please free up space on your device and download the guide again.")

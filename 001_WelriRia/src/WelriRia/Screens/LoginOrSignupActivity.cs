@@ -22,10 +22,10 @@ namespace WelriRia.Screens
             RequestWindowFeature(WindowFeatures.NoTitle);
             SetContentView(Resource.Layout.login_or_signup);
 
-            TextView SignupText = SignupText = FindViewById<TextView>(Resource.Id.SignupText);
+            TextView SignupText = FindViewById<TextView>(Resource.Id.SignupText);
             SignupText.Click += Signup_Click;
 
-            TextView SigninText = SigninText = FindViewById<TextView>(Resource.Id.SigninText);
+            TextView SigninText = FindViewById<TextView>(Resource.Id.SigninText);
             SigninText.Click += Signin_Click;
 
             goAfterSignIn = Parameters.Parameter1 as Activity;

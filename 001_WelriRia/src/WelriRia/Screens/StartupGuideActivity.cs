@@ -18,13 +18,12 @@ namespace WelriRia.Screens {
         {
             StateData.SetStartupGuideUsed();
 
-            var tempGuide = Repository.Models.Guide.GetFirst();
-            if(tempGuide == null)
+            var guide = Repository.Models.Guide.GetFirst();
+            if(guide == null)
             {
-                tempGuide = new Repository.Models.Guide();
-                tempGuide.Locations = new System.Collections.Generic.List<Repository.Models.JaLocation>();
+                guide = new Repository.Models.Guide();
+                guide.Locations = new System.Collections.Generic.List<Repository.Models.JaLocation>();
             }
-            var guide = tempGuide;
             System.DateTime now = System.DateTime.UtcNow;
             System.TimeSpan diff = now.Subtract(guide.LastOpened);
 

@@ -8,7 +8,6 @@ using Android.OS;
 using Android.Views;
 using Android.Widget;
 using WelriRia.Screens.MapScreen;
-using Mapbox.MapboxSdk.Api;
 using Mapbox.MapboxSdk.Geometry;
 using Mapbox.MapboxSdk.Overlay;
 using Mapbox.MapboxSdk.TileProvider.Tilesource;
@@ -51,7 +50,7 @@ namespace WelriRia.Screens
 
             if (theTour != null)
             {
-                _tourLocation = (JaTourLocation)theTour.GetTourLocationById(_tourLocationId);
+                _tourLocation = theTour.GetTourLocationById(_tourLocationId);
                 if (_tourLocation != null)
                 {
                     var textViewTitle = FindViewById<TextView>(Resource.Id.lblTitle);
@@ -85,7 +84,7 @@ namespace WelriRia.Screens
 
                     marker.SetIcon(new Icon(myDrawable));
                     _mapView.AddMarker(marker);
-                    _mapView.SetCenter((ILatLng)latlng);
+                    _mapView.SetCenter(latlng);
                 }
             }
 

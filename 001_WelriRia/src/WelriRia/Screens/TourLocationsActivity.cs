@@ -106,7 +106,7 @@ namespace WelriRia.Screens
 
                 foreach (var tourLocation in selectedTour.TourLocations)
                 {
-                    tableItemsList.Add(new TourTableItem(WelriRiaLocationService.TheGuide, selectedTour, (JaTourLocation)tourLocation));
+                    tableItemsList.Add(new TourTableItem(WelriRiaLocationService.TheGuide, selectedTour, tourLocation));
                 }
 
                 var table = FindViewById<TableLayout>(Resource.Id.tableLocations);
@@ -118,7 +118,7 @@ namespace WelriRia.Screens
                     var tourLocation = new JaTourLocation();
                     tourLocation.Title = "Add an Activity";
                     tourLocation.Description = "To add an activity to this list simply tap the back button, browse through the list of tours and activities, then select an activity, and add it to the list.";
-                    tableItemsList.Add(new TourTableItem(null, null, (JaTourLocation)tourLocation));
+                    tableItemsList.Add(new TourTableItem(null, null, tourLocation));
                 }
                 AddRowsToTable(tableItemsList);
 

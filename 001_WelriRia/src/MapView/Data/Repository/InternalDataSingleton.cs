@@ -170,9 +170,7 @@ namespace MapView.Data.Repository
 
 		public static IEnumerable<T> Query<T>(string sql, object[] objects) where T :new()
 		{
-			var query = InternalDataBase.Query<T> (sql, objects);
-
-			return query;
+			return InternalDataBase.Query<T> (sql, objects);
 		}
 
 		public static void Update(object dataObj)
@@ -192,8 +190,7 @@ namespace MapView.Data.Repository
 
 		public static IEnumerable<T> Table<T>() where T : new()
 		{
-			var query = InternalDataBase.Table<T> ();
-			return query;
+			return InternalDataBase.Table<T> ();
 		}
 	}
 }

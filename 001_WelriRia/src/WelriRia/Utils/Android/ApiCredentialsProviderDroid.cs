@@ -15,8 +15,7 @@ namespace WelriRia.Utils.Android
         {
             var os = MiscUtils.GetOsName();
             var internalVersion = MiscUtils.GetInternalVersion();
-            var result = $"{os}-{internalVersion}";
-            return result;
+            return $"{os}-{internalVersion}";
         }
     }
 }

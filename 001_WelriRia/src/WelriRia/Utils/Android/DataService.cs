@@ -121,9 +121,8 @@ namespace WelriRia.Utils.Android
             else
                 guideFolder = guideId.ToString();
                 
-            var urlHost = (LocalReachability == LocalReachabilityStatus.Yes ? LOCAL_LINK : AMAZON_LINK)  + 
+            return (LocalReachability == LocalReachabilityStatus.Yes ? LOCAL_LINK : AMAZON_LINK)  + 
                             guideFolder + "/";
-            return urlHost;
         }
     }
 }

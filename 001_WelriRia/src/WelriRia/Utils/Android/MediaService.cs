@@ -36,8 +36,7 @@ namespace WelriRia.Utils.Android
             {
                 if (AudioUtils.CurrentPlaylist.PlayFrom == PlayMethod.Preview)
                 {
-                    var act = JaApp.MapScreenActivity as MapActivity;
-                    act?.ForwardPressed();
+                    (JaApp.MapScreenActivity as MapActivity)?.ForwardPressed();
                 }
                 else
                 {

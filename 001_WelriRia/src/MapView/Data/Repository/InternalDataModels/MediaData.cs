@@ -53,8 +53,7 @@ namespace MapView.Data.Repository.InternalDataModels
 
 			IEnumerable<MediaData> mdQuery = InternalDataSingleton.Query<MediaData>(sql, new object[0]);
 
-			Dictionary<string, MediaData> result = mdQuery.ToDictionary(mediaData => mediaData.MediaId);
-			return result;
+			return mdQuery.ToDictionary(mediaData => mediaData.MediaId);
 		}
 
 		public static MediaData Get(JaMedia medium, Dictionary<string, MediaData> mediaData)
