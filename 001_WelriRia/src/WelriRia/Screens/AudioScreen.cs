@@ -85,7 +85,7 @@ namespace WelriRia.Screens
 
             BackButton.Click += (s, e) =>
             {
-                MapView.Utils.AudioUtils.PlayBackwards(2000);
+                MapView.Utils.AudioUtils.PlayBackwards(AndroidAudio.BACK_BORDER);
 
             };
 
@@ -95,7 +95,7 @@ namespace WelriRia.Screens
 
             Back30Button.Click += (s, e) =>
             {
-               MapView.Utils.AudioUtils.PlayBack30(30000);
+               MapView.Utils.AudioUtils.PlayBack30(AndroidAudio.BACK_30);
 
             };
 
@@ -437,7 +437,7 @@ namespace WelriRia.Screens
 
             this.UpdateTimer.StartRepeatingScheduledTimer(TimeSpan.FromSeconds(0.4), () =>
             {
-                PlayerStatus status = AudioUtils.GetStatus(30000);
+                PlayerStatus status = AudioUtils.GetStatus(AndroidAudio.BACK_30);
                 if (!status.IsPlaying)
                 {
                     this.UpdateTimer.Stop();

@@ -1820,7 +1820,7 @@ namespace WelriRia.Screens
                         Toast.MakeText(this, Resource.String.permission_info, ToastLength.Short).Show();
                     }
 
-                    this.RequestPermissions(new[] { Manifest.Permission.AccessFineLocation }, 2);
+                    this.RequestPermissions(new[] { Manifest.Permission.AccessFineLocation }, PermissionUtil.REQUEST_LOCATION_PERMISSION);
                 }
                 else
                 {
@@ -1835,7 +1835,7 @@ namespace WelriRia.Screens
 
         public override void OnRequestPermissionsResult(int requestCode, string[] permissions, Permission[] grantResults)
         {
-            if (requestCode == 2)
+            if (requestCode == PermissionUtil.REQUEST_LOCATION_PERMISSION)
             {
                 var okGo = true;
 
@@ -2089,7 +2089,7 @@ namespace WelriRia.Screens
                             else
                             {
                                 // NB: This is a new feature: indicate that the TourLocation is within the User Selected Tour
-                                if (WelriRiaLocationService.TheGuide.GuideData.SelectedToursList.Any(s => s == 9999)
+                                if (WelriRiaLocationService.TheGuide.GuideData.SelectedToursList.Any(s => s == JaTour.UserTourId)
                                     && (WelriRiaLocationService.TheGuide.MyTour.TourLocations.Any(s => s.Id == tourLocation?.Id)))
                                 {
                                     markerDrawable = AndroidSpecificUtils.GetMarkerFromName(
@@ -2149,7 +2149,7 @@ namespace WelriRia.Screens
                         tourLocation.ParentTour.Marker);
                 }
                 // NB: This is a new feature: indicate that the TourLocation is within the User Selected Tour
-                else if (WelriRiaLocationService.TheGuide.GuideData.SelectedToursList.Any(s => s == 9999)
+                else if (WelriRiaLocationService.TheGuide.GuideData.SelectedToursList.Any(s => s == JaTour.UserTourId)
                     && (WelriRiaLocationService.TheGuide.MyTour.TourLocations.Any(s => s.Id == tourLocation?.Id)))
                 {
                     locationMarkerFromJaLocation = AndroidSpecificUtils.GetMarkerFromName(
@@ -2204,7 +2204,7 @@ namespace WelriRia.Screens
                         tourLocation.ParentTour.Marker);
                 }
                 // NB: This is a new feature: indicate that the TourLocation is within the User Selected Tour
-                else if (WelriRiaLocationService.TheGuide.GuideData.SelectedToursList.Any(s => s == 9999)
+                else if (WelriRiaLocationService.TheGuide.GuideData.SelectedToursList.Any(s => s == JaTour.UserTourId)
                     && (WelriRiaLocationService.TheGuide.MyTour.TourLocations.Any(s => s.Id == tourLocation?.Id)))
                 {
                     locationMarkerFromJaLocation = AndroidSpecificUtils.GetMarkerFromName(

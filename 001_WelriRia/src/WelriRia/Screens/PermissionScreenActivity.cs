@@ -11,6 +11,7 @@ using Android.Widget;
 using MapView.Data;
 using MapView.Data.Repository;
 using MapView.Utils;
+using RuntimePermissions;
 using Org.XmlPull.Parser;
 using System.Linq;
 
@@ -68,7 +69,7 @@ namespace WelriRia.Screens
         {
             switch (requestCode)
             {
-                case 3:
+                case PermissionUtil.REQUEST_WRITE_EXTERNAL_STORAGE_PERMISSION:
                     {
                         var everyThingWorksFine = grantResults.All(grantResult => grantResult == Permission.Granted);
                         if (everyThingWorksFine)

@@ -180,7 +180,7 @@ namespace WelriRia.Screens
                         }
                         // If the current default tour is Activities AND the location displayed is one of the guide's Activities,
                         // force it to map marker "my"
-                        else if (WelriRiaLocationService.TheGuide.GuideData.SelectedToursList.Any(s => s == 9999) &&            
+                        else if (WelriRiaLocationService.TheGuide.GuideData.SelectedToursList.Any(s => s == JaTour.UserTourId) &&            
                             WelriRiaLocationService.TheGuide.MyTour.TourLocations.Any(
                                 s => s.Id == item.TourLocation?.Id))
                         {

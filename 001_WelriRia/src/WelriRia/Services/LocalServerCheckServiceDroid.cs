@@ -57,7 +57,7 @@ namespace WelriRia.Services
                 {
                     while (true)
                     {
-                        await Task.Delay(1000);
+                        await Task.Delay(TimeSpan.FromSeconds(CheckPeriodSeconds));
 
                         Interlocked.Increment(ref checkPeriodCount);
 

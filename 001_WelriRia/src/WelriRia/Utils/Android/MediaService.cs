@@ -51,7 +51,7 @@ namespace WelriRia.Utils.Android
         public override void OnSkipToPrevious()
         {
             AudioScreen.ForceMediaSessionUpdate = true;
-            AudioUtils.PlayBackwards(2000);            
+            AudioUtils.PlayBackwards(AndroidAudio.BACK_BORDER);            
         }
 
         public override bool OnMediaButtonEvent(Intent mediaButtonEvent)

@@ -259,7 +259,7 @@ namespace MapView.Data.Repository.Models
 
                 MyTour = new JaTour
                 {
-                    Id = 9999,
+                    Id = JaTour.UserTourId,
                     Title = "My Activities",
                     Description = "Here’s my list of places I need to visit.",
                     SortOrder = 0
