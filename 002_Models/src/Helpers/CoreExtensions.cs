@@ -1,7 +1,7 @@
 using System;
 using System.Net.Mail;
 
-namespace WelriRia.Core.FormLess.Helpers
+namespace WelriRia.Core.Helpers
 {
     public static class CoreExtensions
     {

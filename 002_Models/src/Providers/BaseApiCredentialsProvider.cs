@@ -1,3 +1,4 @@
+using WelriRia.Core.Helpers;
 using WelriRia.Core.Models;
 
 namespace WelriRia.Core.Providers
@@ -28,7 +29,7 @@ namespace WelriRia.Core.Providers
 
         protected virtual string GetApiVersion()
         {
-            return "v1";
+            return CoreConstants.ApiVersion;
         }
 
         protected abstract string GetApiKey();

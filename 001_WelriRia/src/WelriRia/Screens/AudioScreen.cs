@@ -12,7 +12,6 @@ namespace WelriRia.Screens
     using MapView.Data.Repository.InternalDataModels;
     using MapView.Data.Repository.Models;
     using MapView.Utils;
-    using WelriRia.Core.FormLess;
     using WelriRia.Utils.Android;
     using Java.Lang;
     using Android.Views.Animations;
